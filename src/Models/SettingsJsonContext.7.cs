@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace GalviVik.Models
+{
+    [JsonSourceGenerationOptions(WriteIndented = true)]
+    [JsonSerializable(typeof(AppSettings))]
+    [JsonSerializable(typeof(GoodsItem))]
+    [JsonSerializable(typeof(List<GoodsItem>))]
+    [JsonSerializable(typeof(Cabinet))]
+    [JsonSerializable(typeof(List<Cabinet>))]
+    [JsonSerializable(typeof(CabinetSettings))]
+    public partial class SettingsJsonContext : JsonSerializerContext
+    {
+    }
+}

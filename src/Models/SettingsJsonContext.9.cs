@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace GalviVik.Models;
+
+/// <summary>
+/// Source-generated serializer context for the settings types; writes
+/// indented JSON.
+/// </summary>
+[JsonSourceGenerationOptions(WriteIndented = true)]
+[JsonSerializable(typeof(AppSettings))]
+[JsonSerializable(typeof(GoodsItem))]
+[JsonSerializable(typeof(List<GoodsItem>))]
+[JsonSerializable(typeof(Cabinet))]
+[JsonSerializable(typeof(List<Cabinet>))]
+[JsonSerializable(typeof(CabinetSettings))]
+public partial class SettingsJsonContext : JsonSerializerContext;

@@ -1,0 +1,17 @@
+using System.Text.Json.Serialization;
+using System.Text.Json;
+using System.Collections.Generic;
+
+namespace GalviVik.Models;
+
+// 配置JSON序列化选项和支持类型
+[JsonSourceGenerationOptions(WriteIndented = true)]
+[JsonSerializable(typeof(AppSettings))]
+[JsonSerializable(typeof(GoodsItem))]
+[JsonSerializable(typeof(List<GoodsItem>))]
+[JsonSerializable(typeof(Cabinet))]
+[JsonSerializable(typeof(List<Cabinet>))]
+[JsonSerializable(typeof(CabinetSettings))]
+public partial class SettingsJsonContext : JsonSerializerContext
+{
+}
