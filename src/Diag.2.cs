@@ -9,7 +9,7 @@ namespace GalviVik
     /// <summary>
     /// Проверочные прогоны: проверка своей логики, без сети.
     /// </summary>
-    internal static class Diag
+    internal static partial class Diag
     {
         // ===== Разбор `skus`: баркод + GTIN не теряется =====
         public static int RunSkustest(Action<string> W, AppSettings s, string[] args, string? thumb, string? outFile, System.Text.StringBuilder sb)

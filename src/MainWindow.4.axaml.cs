@@ -13,7 +13,6 @@ public partial class MainWindow : Window
     /// <summary>
     /// One immutable brush is shared by every text cell, so rows do not each allocate their own.
     /// </summary>
-    private static readonly IBrush CellForeground = new ImmutableSolidColorBrush(0xFF1A1A1Au);
 
     private static TextBlock CreateCellText(string path, bool trimmed)
     {

@@ -27,7 +27,6 @@ using System.Runtime.Intrinsics.X86;
 using System.Net.Http.Json;
 using System.Xml.Schema;
 using Avalonia.Threading;
-using Nordero;
 
 namespace GalviVik
 {

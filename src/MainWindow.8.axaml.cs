@@ -26,7 +26,7 @@ namespace GalviVik
         /// <summary>
         /// Opaque near-black in ARGB order; the leading 0xFF is full alpha.
         /// </summary>
-        private const uint CellForeground = 0xFF1A1A1A;
+        private const uint CellForegroundArgb = 0xFF1A1A1A;
 
         /// <summary>
         /// Shared base for every cell: vertically centred, 6 px side margins, and Text bound to a
@@ -37,7 +37,7 @@ namespace GalviVik
             var text = new TextBlock
             {
                 VerticalAlignment = VerticalAlignment.Center,
-                Foreground = new ImmutableSolidColorBrush(CellForeground),
+                Foreground = new ImmutableSolidColorBrush(CellForegroundArgb),
                 Margin = new Thickness(6, 0, 6, 0),
                 FontSize = 12
             };

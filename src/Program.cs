@@ -41,7 +41,7 @@ internal static class Program
 		{
 			// Attach to the launching shell's console so the message is visible there. Exit code 2
 			// marks "already running".
-			AttachConsole(ATTACH_PARENT_PROCESS);
+			if (OperatingSystem.IsWindows()) AttachConsole(ATTACH_PARENT_PROCESS);
 			Console.WriteLine("GalviVik уже запущен — вторую копию не открываю.");
 			return 2;
 		}
@@ -56,7 +56,7 @@ internal static class Program
 
 	private static async Task<int> RunDiagnostics(string[] args)
 	{
-		AttachConsole(ATTACH_PARENT_PROCESS);
+		if (OperatingSystem.IsWindows()) AttachConsole(ATTACH_PARENT_PROCESS);
 		string outFile = Path.Combine(Path.GetTempPath(), "zendetro-diag.txt");
 		var sb = new StringBuilder();
 		void Log(string s) { sb.AppendLine(s); Console.WriteLine(s); }

@@ -235,3 +235,44 @@ public sealed class CisesListItem
     [JsonPropertyName("certDoc")]
     public List<CertDocItem>? CertDoc { get; set; }
 }
+
+public class UtilisationProductInfo
+{
+	[JsonPropertyName("gtin")] public string Gtin { get; set; } = "";
+	[JsonPropertyName("productName")] public string ProductName { get; set; } = "";
+}
+
+public class IntroduceProduct
+{
+	[JsonPropertyName("uit_code")] public string UitCode { get; set; } = "";
+	/// <summary>
+	/// The optional fields below are left out of the JSON when null, so a product line carries only
+	/// the data actually filled in rather than explicit nulls.
+	/// </summary>
+	[JsonPropertyName("tnved_code")][JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? TnvedCode { get; set; }
+	[JsonPropertyName("certificate_document_data")][JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public List<CertDocumentData>? CertificateDocumentData { get; set; }
+	[JsonPropertyName("production_date")][JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? ProductionDate { get; set; }
+	[JsonPropertyName("primary_document_number")][JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? PrimaryDocumentNumber { get; set; }
+}
+
+public class CiListItem
+{
+	[JsonPropertyName("ci")] public string Ci { get; set; } = "";
+	[JsonPropertyName("status")] public string? Status { get; set; }
+}
+
+/// <summary>Ответ POST /api/v3/cis/info — информация о кодах маркировки по их списку.</summary>
+public class CisesInfoItem
+{
+	[JsonPropertyName("cis")] public string Cis { get; set; } = "";
+	[JsonPropertyName("status")] public string Status { get; set; } = "";
+	[JsonPropertyName("printView")] public string PrintView { get; set; } = "";
+}
+
+public record CertDocItem(string number, string date, string specific, CiListItem[] ciList)
+{
+    public string Number { get; set; } = number ?? "";
+    public string Date { get; set; } = date ?? "";
+    public string Specific { get; set; } = specific ?? "";
+    public CiListItem[] CiList { get; set; } = ciList ?? [];
+}

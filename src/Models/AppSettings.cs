@@ -64,7 +64,7 @@ public sealed class AppSettings
     /// </summary>
     public static int ProductGroupId(string pg) => (pg ?? "").Trim().ToLowerInvariant() == "lp" ? 1 : 0;
 
-    public (int, int) ParseLabelSize()
+    public (int w, int h) ParseLabelSize()
     {
         // Accepts "58x40", "58х40" with a Cyrillic х, "58*40" or "58 x 40"; case and spaces are
         // ignored before splitting on x.

@@ -9,14 +9,6 @@ namespace GalviVik.Models {
     /// <summary>
     /// Source-generated JSON metadata for app settings models.
     /// </summary>
-    [JsonSourceGenerationOptionsAttribute(WriteIndented=true)]
-    [JsonSerializableAttribute(typeof(AppSettings))]
-    [JsonSerializableAttribute(typeof(GoodsItem))]
-    [JsonSerializableAttribute(typeof(List<GoodsItem>))]
-    [JsonSerializableAttribute(typeof(Cabinet))]
-    [JsonSerializableAttribute(typeof(List<Cabinet>))]
-    [JsonSerializableAttribute(typeof(CabinetSettings))]
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.Json.SourceGeneration", "6.0.11.1421")]
     public partial class SettingsJsonContext : JsonSerializerContext {
         
         /// <summary>

@@ -5,6 +5,10 @@ using System.Collections.Generic;
 namespace GalviVik.Models;
 
 // 配置JSON序列化选项和支持类型
+/// <summary>
+/// Source-generated serializer context for the settings types; writes
+/// indented JSON.
+/// </summary>
 [JsonSourceGenerationOptions(WriteIndented = true)]
 [JsonSerializable(typeof(AppSettings))]
 [JsonSerializable(typeof(GoodsItem))]

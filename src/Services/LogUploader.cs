@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using GalviVik.Models;
 
 namespace GalviVik.Services;
@@ -384,4 +385,11 @@ public sealed class LogBatch
     public string Sid { get; set; } = "";
     public string Name { get; set; } = "";
     public List<LogEntry> Entries { get; set; } = new();
+}
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
+[JsonSerializable(typeof(LogBatch))]
+[JsonSerializable(typeof(LogEntry))]
+public partial class LogUploadJsonContext : JsonSerializerContext
+{
 }

@@ -1,0 +1,6 @@
+namespace GalviVik.Services;
+
+public static class SettingsStore
+{
+    public static string ConfigFilePath => Path.Combine(AppPaths.DataDir, "settings.json");
+}
