@@ -1,0 +1,8 @@
+namespace StandIn;
+
+static class License
+{
+    public static void Map(WebApplication app, State state)
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace StandIn;
+
+static class Nk
+{
+    public static void Map(WebApplication app, State state)
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace StandIn;
+
+static class Suz
+{
+    public static void Map(WebApplication app, State state)
+    {
+    }
+}

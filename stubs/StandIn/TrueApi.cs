@@ -1,0 +1,8 @@
+namespace StandIn;
+
+static class TrueApi
+{
+    public static void Map(WebApplication app, State state)
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace StandIn;
+
+static class Wb
+{
+    public static void Map(WebApplication app, State state)
+    {
+    }
+}
