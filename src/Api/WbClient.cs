@@ -9,10 +9,10 @@ namespace GalviVik.Api;
 /// the second consecutive failure raises WbRequestException immediately.</summary>
 public static class WbClient
 {
-    public const string AnalyticsHost = "https://seller-analytics-api.wildberries.ru";
-    public const string ContentHost = "https://content-api.wildberries.ru";
-    public const string CommonHost = "https://common-api.wildberries.ru";
-    public const string MarketHost = "https://marketplace-api.wildberries.ru";
+    public static readonly string AnalyticsHost = GalviVik.Services.ApiUrl.Rebase("https://seller-analytics-api.wildberries.ru");
+    public static readonly string ContentHost = GalviVik.Services.ApiUrl.Rebase("https://content-api.wildberries.ru");
+    public static readonly string CommonHost = GalviVik.Services.ApiUrl.Rebase("https://common-api.wildberries.ru");
+    public static readonly string MarketHost = GalviVik.Services.ApiUrl.Rebase("https://marketplace-api.wildberries.ru");
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(180) };
     private static readonly SemaphoreSlim GateAnalytics = new(1, 1);
