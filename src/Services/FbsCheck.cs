@@ -28,7 +28,7 @@ public sealed class FbsCheck : INotifyPropertyChanged, IGridCheckRow
     public string GtinSource { get; set; } = "";
     public string Name { get; set; } = "";
     public string SupplyId { get; set; } = "";
-    public CheckState State { get; set; } = CheckState.Unknown;
+    public CheckState State { get; set; }
     public bool Ready { get; set; }
 
     public bool Selected { get => _selected; set => Set(ref _selected, value); }
