@@ -1,0 +1,33 @@
+using SkiaSharp;
+
+namespace GalviVik.Services;
+
+/// <summary>
+/// Этикетки в PDF (SkiaSharp SKDocument): один файл на прогон, страница = этикетка размера из
+/// настроек, нарисованная так же, как при печати через драйвер.
+/// </summary>
+public static class LabelPdfService
+{
+    /// <summary>Одна этикетка: те же поля, что у LabelPrintService.PrintLabel.</summary>
+    public sealed record LabelPage(string Code, string Name, string Index, string Extra, string Barcode,
+        string Article, string Color, string Size, string Note);
+
+    /// <summary>Все страницы — в один PDF по пути path (папка создаётся).</summary>
+    public static void Save(IReadOnlyList<LabelPage> pages, LabelLayout layout, string path)
+    {
+        var dir = Path.GetDirectoryName(Path.GetFullPath(path));
+        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+        // Страница в пунктах (1/72 дюйма) по размеру в мм; рисуем в точках принтера.
+        float wPt = layout.WidthMm * 72f / 25.4f, hPt = layout.HeightMm * 72f / 25.4f;
+        using var doc = SKDocument.CreatePdf(path);
+        foreach (var p in pages)
+        {
+            var cv = doc.BeginPage(wPt, hPt);
+            cv.Scale(wPt / layout.WidthPx, hPt / layout.HeightPx);
+            LabelRenderer.DrawLabel(cv, layout, p.Code, p.Name, p.Index, p.Extra, p.Barcode, p.Article, p.Color, p.Size, p.Note);
+            doc.EndPage();
+        }
+        doc.Close();
+        Logger.Info($"PDF: этикеток {pages.Count} → {path}");
+    }
+}
