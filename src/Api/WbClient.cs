@@ -9,10 +9,10 @@ namespace GalviVik.Api;
 /// the second consecutive failure raises WbRequestException immediately.</summary>
 public static class WbClient
 {
-    public const string AnalyticsHost = "https://seller-analytics-api.wildberries.ru";
-    public const string ContentHost = "https://content-api.wildberries.ru";
-    public const string CommonHost = "https://common-api.wildberries.ru";
-    public const string MarketHost = "https://marketplace-api.wildberries.ru";
+    public static string AnalyticsHost => GalviVik.Models.ApiHost.Of("https://seller-analytics-api.wildberries.ru");
+    public static string ContentHost => GalviVik.Models.ApiHost.Of("https://content-api.wildberries.ru");
+    public static string CommonHost => GalviVik.Models.ApiHost.Of("https://common-api.wildberries.ru");
+    public static string MarketHost => GalviVik.Models.ApiHost.Of("https://marketplace-api.wildberries.ru");
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(180) };
     private static readonly SemaphoreSlim GateAnalytics = new(1, 1);

@@ -33,30 +33,30 @@ public sealed class AppSettings
 
 
     // ─── Адреса API (вычисляемые) ───────────────────────────────────────────
-    [JsonIgnore] public string TrueApiBase => UseSandbox
+    [JsonIgnore] public string TrueApiBase => ApiHost.Of(UseSandbox
         ? "https://markirovka.sandbox.crptech.ru/api/v3/true-api"
-        : "https://markirovka.crpt.ru/api/v3/true-api";
+        : "https://markirovka.crpt.ru/api/v3/true-api");
     /// <summary>
     /// Same hosts as TrueApiBase and switched by the same UseSandbox flag; only the API version
     /// segment differs.
     /// </summary>
-    [JsonIgnore] public string TrueApiBaseV4 => UseSandbox
+    [JsonIgnore] public string TrueApiBaseV4 => ApiHost.Of(UseSandbox
         ? "https://markirovka.sandbox.crptech.ru/api/v4/true-api"
-        : "https://markirovka.crpt.ru/api/v4/true-api";
+        : "https://markirovka.crpt.ru/api/v4/true-api");
     /// <summary>
     /// Fixed host with no sandbox variant, so UseSandbox does not affect it.
     /// </summary>
-    [JsonIgnore] public string NkApiBase => "https://xn--80aqu.xn----7sbabas4ajkhfocclk9d3cvfsa.xn--p1ai";
+    [JsonIgnore] public string NkApiBase => ApiHost.Of("https://xn--80aqu.xn----7sbabas4ajkhfocclk9d3cvfsa.xn--p1ai");
 
     // СУЗ и его авторизация (прод / песочница):
-    [JsonIgnore] public string SuzBase => UseSandbox
-        ? "https://demo.lp.crpt.tech/api/v3" : "https://suzgrid.crpt.ru/api/v3";
+    [JsonIgnore] public string SuzBase => ApiHost.Of(UseSandbox
+        ? "https://demo.lp.crpt.tech/api/v3" : "https://suzgrid.crpt.ru/api/v3");
     /// <summary>
     /// In sandbox, auth and orders share one host; in production, auth goes to a different host
     /// than SuzBase.
     /// </summary>
-    [JsonIgnore] public string SuzAuthBase => UseSandbox
-        ? "https://demo.lp.crpt.tech/api/v3" : "https://ismp.crpt.ru/api/v3";
+    [JsonIgnore] public string SuzAuthBase => ApiHost.Of(UseSandbox
+        ? "https://demo.lp.crpt.tech/api/v3" : "https://ismp.crpt.ru/api/v3");
 
     /// <summary>
     /// Only "lp", trimmed and case-insensitive, maps to 1; every other group, null or empty maps to
