@@ -269,10 +269,16 @@ public class CisesInfoItem
 	[JsonPropertyName("printView")] public string PrintView { get; set; } = "";
 }
 
-public record CertDocItem(string number, string date, string specific, CiListItem[] ciList)
+// Wire names as the positional parameters had them; no positional constructor, so the JSON
+// deserializer has one member per name.
+public record CertDocItem
 {
-    public string Number { get; set; } = number ?? "";
-    public string Date { get; set; } = date ?? "";
-    public string Specific { get; set; } = specific ?? "";
-    public CiListItem[] CiList { get; set; } = ciList ?? [];
+    [JsonPropertyName("number")]
+    public string Number { get; set; } = "";
+    [JsonPropertyName("date")]
+    public string Date { get; set; } = "";
+    [JsonPropertyName("specific")]
+    public string Specific { get; set; } = "";
+    [JsonPropertyName("ciList")]
+    public CiListItem[] CiList { get; set; } = [];
 }

@@ -1,0 +1,40 @@
+using Xunit;
+using GalviVik.Models;
+using GalviVik.Services;
+
+namespace GalviVik.Tests;
+
+// The licence server jobs against the stand-in: it never grants access, a payment stays unpaid,
+// the log batches arrive.
+public class LicenseTests
+{
+    [Fact]
+    public async Task Register_IsRefused_PaymentStaysUnpaid()
+    {
+        _ = Stand.State;
+        var reg = await LicenseClient.RegisterAsync("7700000021", "Кабинет");
+        Assert.False(reg.FullAccess);
+
+        var (orderId, url, amount) = await LicenseClient.CreatePaymentAsync("7700000021", "Кабинет", "year");
+        Assert.StartsWith(Stand.Url, url);
+        Assert.True(amount > 0);
+        var st = await LicenseClient.PaymentStatusAsync("7700000021", "Кабинет", orderId);
+        Assert.Equal("pending", st.OrderStatus);
+        Assert.False(st.FullAccess);
+    }
+
+    [Fact]
+    public async Task LogBatch_IsDelivered()
+    {
+        _ = Stand.State;
+        Environment.SetEnvironmentVariable("ZENDETRO_LOG_NOFLUSH", "1");
+        Environment.SetEnvironmentVariable("ZENDETRO_LOG_QUEUE", Path.Combine(TestSetup.FreshDataDir(), "log-queue.jsonl"));
+        LogUploader.Start(new AppSettings { ParticipantInn = "7700000022" });
+        LogUploader.Capture("WARN", "проверка журнала");
+
+        Assert.True(await LogUploader.FlushAsync() >= 2);
+        var sid = LicenseClient.CabinetSid("кабинет", "7700000022");
+        lock (Stand.State.Gate)
+            Assert.Contains(Stand.State.Logs[sid], e => e.GetProperty("text").GetString() == "проверка журнала");
+    }
+}
