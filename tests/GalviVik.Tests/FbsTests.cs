@@ -25,7 +25,7 @@ public class FbsTests
     /// <summary>New orders seeded in WB, put into a fresh supply through WbFbs; returns their ids.</summary>
     static async Task<(string Supply, List<long> Ids)> OrdersOnAssembly(params string[] barcodes)
     {
-        using var http = StandInServer.Client();
+        using var http = Stand.Client();
         var seeded = await (await http.PostAsJsonAsync("/standin/wb/orders", new { orders = barcodes.Select((b, i) => new { article = "SN" + i, nmId = 100 + i, chrtId = 7, skus = new[] { b } }) }))
             .Content.ReadFromJsonAsync<JsonObject>();
         var ids = seeded!["orders"]!.AsArray().Select(x => (long)x!).ToList();
@@ -96,7 +96,7 @@ public class FbsTests
         Catalogue();
         var (supply, ids) = await OrdersOnAssembly(B1, B1);
         var ours = FbsReconciler.Reconcile((await WbFbs.GetAssemblyOrdersAsync(Token, 14)).Where(o => ids.Contains(o.Id)), []);
-        using var http = StandInServer.Client();
+        using var http = Stand.Client();
         (await http.PatchAsync($"/api/v3/orders/{ids[1]}/cancel", null)).EnsureSuccessStatusCode();
 
         var ourIds = FbsSupplyAudit.OurIdsOf(ours, [supply]);
@@ -110,7 +110,7 @@ public class FbsTests
     [Fact]
     public async Task Supply_is_created_in_WB()
     {
-        _ = StandInServer.Url;
+        _ = Stand.Url;
         var id = await WbFbs.CreateSupplyAsync(Token, "Сборка 14.12");
 
         var sup = Assert.Single(await WbFbs.GetSuppliesAsync(Token), s => s.Id == id);
