@@ -422,7 +422,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                Logger.Warn($"Сверка сборки «{Title(s)}»: состав не получен ({ex.Message}).");
+                Logger.Warn($"Сверка сборки «{new FbsSupplyRow(s).Title}»: состав не получен ({ex.Message}).");
                 FbsNote("groups", "состав сборки не получен от WB — сверка не выполнена");
                 return true;           // не смогли узнать — не запираем поток зря
             }
@@ -442,7 +442,7 @@ public partial class MainWindow
             Logger.Warn("Сверка сборки: статусы не получены — " + ex.Message);
         }
 
-        string which = supplyIds.Count == 1 ? Title(targets[0]) : $"сборки: {targets.Count}";
+        string which = supplyIds.Count == 1 ? new FbsSupplyRow(targets[0]).Title : $"сборки: {targets.Count}";
         // The first supply id is passed as the key even when several supplies are merged; "which"
         // holds the label shown to the operator.
         SupplyAuditResult res = FbsSupplyAudit.Compare(supplyIds[0], which, ourIds, wbIds, statuses);
