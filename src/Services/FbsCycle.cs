@@ -16,6 +16,22 @@ public static partial class FbsCycle
         public DateTime At { get; set; } = DateTime.Now;
     }
 
+    /// <summary>
+    /// Стикеры подбора (orderId → PNG base64) на месте: номер подбора вместо плашки «WB»; с подписью —
+    /// стикер на 85% ширины, справа номер и строки подписи.
+    /// </summary>
+    public static void ApplyPickStyles(Dictionary<string, string> pngById, Dictionary<string, string> pickNos,
+        LabelLayout layout, Dictionary<string, IReadOnlyList<string>> captions, bool withCaption)
+    {
+        foreach (var id in pngById.Keys.ToList())
+        {
+            var no = pickNos.GetValueOrDefault(id) ?? "";
+            pngById[id] = withCaption
+                ? LabelRenderer.BuildPickStickerPng(pngById[id], layout, no, captions.GetValueOrDefault(id) ?? Array.Empty<string>())
+                : LabelRenderer.ApplyPickNoToPng(pngById[id], no);
+        }
+    }
+
     /// <summary>Название до первой запятой.</summary>
     public static string FirstTitle(string title)
     {
