@@ -244,12 +244,12 @@ static class TrueApi
         });
     }
 
-    static string Str(JsonElement e, string name) =>
+    internal static string Str(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     /// <summary>Checks a CMS signature (attached, or detached over <paramref name="detached"/>);
     /// returns the signed content and the signer's certificate.</summary>
-    static (byte[] Content, X509Certificate2 Cert) Verify(byte[] cms, byte[]? detached)
+    internal static (byte[] Content, X509Certificate2 Cert) Verify(byte[] cms, byte[]? detached)
     {
         var signed = detached == null ? new SignedCms() : new SignedCms(new ContentInfo(detached), detached: true);
         signed.Decode(cms);
