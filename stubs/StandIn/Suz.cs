@@ -103,7 +103,7 @@ static class Suz
             {
                 foreach (var (gtin, qty) in lines)
                 {
-                    if (!ValidGtin(gtin)) return Error(400, $"GTIN {gtin} неверен (14 цифр с контрольной)");
+                    if (gtin.Length != 14 || !gtin.All(char.IsAsciiDigit)) return Error(400, $"GTIN {gtin} неверен (нужно 14 цифр)");
                     if (qty is < 1 or > 150_000) return Error(400, $"Количество {qty} для GTIN {gtin} вне 1…150000");
                     if (s.Goods.TryGetValue(gtin, out var g) && g.OwnerInn != who.Inn)
                         return Error(400, $"GTIN {gtin} принадлежит другому участнику");
@@ -218,13 +218,4 @@ static class Suz
     static string Full(State s, string shortCode) =>
         shortCode + "\u001d91" + Convert.ToHexString(s.SuzKey, 0, 2) + "\u001d92"
         + Convert.ToBase64String(HMACSHA256.HashData(s.SuzKey, Encoding.ASCII.GetBytes(shortCode)));
-
-    /// <summary>14 digits with a valid GS1 check digit.</summary>
-    static bool ValidGtin(string g)
-    {
-        if (g.Length != 14 || !g.All(char.IsAsciiDigit)) return false;
-        var sum = 0;
-        for (var i = 0; i < 13; i++) sum += (g[i] - '0') * (i % 2 == 0 ? 3 : 1);
-        return (10 - sum % 10) % 10 == g[13] - '0';
-    }
 }
