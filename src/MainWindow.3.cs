@@ -188,6 +188,8 @@ public partial class MainWindow : Window
             if (_trueApi == null) _trueApi = new TrueApiClient();
             // All emitted codes, from both sets and compositions, go through one status request.
             var all = groups.SelectMany(g => g.Codes).ToList();
+            // Отчёт о нанесении по выпущенным КМ: без него «Нанесён» не наступит.
+            await _suz.SendUtilisationAsync(_settings, new UtilisationRequest { ProductGroup = _settings.ProductGroup, Sntins = all }, ct);
             StageSet(0, 1, "жду «Нанесён» по кодам (cises/info)…");
             SetStatus("Гейт статусов: жду «Нанесён»…");
             var gate = await CirculationService.WaitAppliedAsync(_trueApi, _settings, all,
