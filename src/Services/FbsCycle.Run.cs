@@ -57,6 +57,8 @@ public static partial class FbsCycle
 
         var groups = FbsGroups.Build(work, out int noGtin);
         if (noGtin > 0) Logger.Warn($"FBS: заданий без GTIN и без КИЗ — {noGtin}, в работу не взяты.");
+        if (work.Count - noGtin - groups.Sum(g => g.Count) is > 0 and var notReady)
+            Logger.Warn($"FBS: заданий не готово к заказу КИЗ (сверка не сошлась) — {notReady}, в работу не взяты.");
         var goodsOf = new Dictionary<FbsCheck, GoodsItem?>();
         var suzOrderOf = new Dictionary<string, string>(StringComparer.Ordinal);   // короткий КИ → заказ СУЗ
         var toApply = new List<FbsCheck>();

@@ -23,7 +23,7 @@ public class FbsTests
     }
 
     /// <summary>New orders seeded in WB, put into a fresh supply through WbFbs; returns their ids.</summary>
-    static async Task<(string Supply, List<long> Ids)> OrdersOnAssembly(params string[] barcodes)
+    internal static async Task<(string Supply, List<long> Ids)> OrdersOnAssembly(params string[] barcodes)
     {
         using var http = Stand.Client();
         var seeded = await (await http.PostAsJsonAsync("/standin/wb/orders", new { orders = barcodes.Select((b, i) => new { article = "SN" + i, nmId = 100 + i, chrtId = 7, skus = new[] { b } }) }))

@@ -14,7 +14,7 @@ public class LabelTests
     static readonly LabelLayout L58 = new() { WidthMm = 58, HeightMm = 40, Module = 4, Density = 10, Speed = 3 };
 
     // Puts the printer stand-in first on PATH with a fresh job folder; returns the folder.
-    static string PrinterStandIn()
+    internal static string PrinterStandIn()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(dir!.FullName, "stubs", "printer"))) dir = dir.Parent;
