@@ -84,6 +84,7 @@ public sealed class FbsCheck : INotifyPropertyChanged, IGridCheckRow
     public string LinkStateRu => LinkStatus switch
     {
         "" => "",
+        "ordered" => "КИЗ заказан, не привязан",
         "linked" => "КИЗ привязан в WB",
         "printed" => "напечатано",
         "error" => "ошибка привязки",

@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using GalviVik.Api;
 using GalviVik.Models;
 using GalviVik.Services;
@@ -24,6 +25,9 @@ public class FbsCycleTests
         s.OmsId = "oms-" + Inn;
         s.OmsConnection = "conn-" + Inn;
         s.LabelPickSticker = true;
+        using (var http = Stand.Client())
+            (await http.PostAsJsonAsync("/standin/suz/connections", new { inn = Inn, omsId = s.OmsId, omsConnection = s.OmsConnection }))
+                .EnsureSuccessStatusCode();
         var checks = FbsReconciler.Reconcile((await WbFbs.GetAssemblyOrdersAsync(s.WbToken, 14)).Where(o => ids.Contains(o.Id)), goods);
         var stages = new List<string>();
 
