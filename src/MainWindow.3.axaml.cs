@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         };
         // A null tag leaves Tag at its default.
         if (tag != null) cb.Tag = tag;
-        // TwoWay lets a click write straight back to the row property. For IsFavorite, the tooltip
+        // TwoWay lets a click write straight back to the row property. For FavoriteDraft, the tooltip
         // says it takes effect only on Apply.
         cb.Bind(ToggleButton.IsCheckedProperty, new Binding(path) { Mode = BindingMode.TwoWay });
         ToolTip.SetTip(cb, tip);
@@ -65,11 +65,11 @@ public partial class MainWindow : Window
 
     internal static readonly IDataTemplate FavoriteCellTemplate =
         new FuncDataTemplate<object>((_, _) =>
-            CellCheck("IsFavorite", "Закрепить: применится по кнопке «Применить»", "fav"));
+            CellCheck("FavoriteDraft", "Закрепить: применится по кнопке «Применить»", "fav"));
 
     internal static readonly IDataTemplate SelectedCellTemplate =
         new FuncDataTemplate<object>((_, _) =>
-            CellCheck("IsSelected", "Отметить задание в работу", null));
+            CellCheck("Selected", "Отметить задание в работу", null));
 
     internal static readonly IDataTemplate IdCellTemplate =
         new FuncDataTemplate<object>((_, _) => CellText("Id", false));

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         return text;
     }
 
-    private static Control BuildProductNameCell() => CreateCellText("ProductName", true);
+    private static Control BuildProductNameCell() => CreateCellText("Name", true);
 
     private static Control BuildQuantityCell() => CreateCellText("Quantity", false);
 
@@ -69,13 +69,13 @@ public partial class MainWindow : Window
 
     private static Control BuildOrderIdCell() => CreateCellText("OrderId", false);
 
-    private static Control BuildCreatedAtCell() => CreateCellText("CreatedAt", false);
+    private static Control BuildCreatedAtCell() => CreateCellText("Ts", false);
 
     private static Control BuildCodesCountCell() => CreateCellText("CodesCount", false);
 
     private static Control BuildCommentCell() => CreateCellText("Comment", true);
 
-    private static Control BuildArticleCell() => CreateCellText("Article", true);
+    private static Control BuildArticleCell() => CreateCellText("WbArticle", true);
 
     private static Control BuildBrandCell() => CreateCellText("Brand", true);
 }

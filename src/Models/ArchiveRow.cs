@@ -11,6 +11,7 @@ public sealed class ArchiveRow
     public int CodesCount { get; set; }
     public string Gtin { get; set; } = "";
     public string Name { get; set; } = "";
+    public string Status { get; set; } = "";
     public string WbArticle { get; set; } = "";
     public string WbNmId { get; set; } = "";
     public string WbName { get; set; } = "";
