@@ -63,11 +63,11 @@ public partial class MainWindow : Window
     internal static readonly IDataTemplate PostDatetimeCellTemplate =
         new FuncDataTemplate<object>((_, _) => CellText("PostDatetimeStr", true));
 
-    internal static readonly IDataTemplate FavoriteCellTemplate =
+    public static readonly IDataTemplate FavoriteCellTemplate =
         new FuncDataTemplate<object>((_, _) =>
             CellCheck("FavoriteDraft", "Закрепить: применится по кнопке «Применить»", "fav"));
 
-    internal static readonly IDataTemplate SelectedCellTemplate =
+    public static readonly IDataTemplate SelectedCellTemplate =
         new FuncDataTemplate<object>((_, _) =>
             CellCheck("Selected", "Отметить задание в работу", null));
 
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
     internal static readonly IDataTemplate ProductGroupCellTemplate =
         new FuncDataTemplate<object>((_, _) => CellText("ProductGroup", true));
 
-    internal static readonly IDataTemplate GtinCellTemplate =
+    public static readonly IDataTemplate GtinCellTemplate =
         new FuncDataTemplate<object>((_, _) => CellText("Gtin", false));
 
     internal static readonly IDataTemplate Text48CellTemplate =

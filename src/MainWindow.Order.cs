@@ -144,13 +144,15 @@ public partial class MainWindow : Window
         {
             if (_settingProduction) return;
             // Пустая дата — снова сегодня.
-            _productionDate = (dp.SelectedDate ?? DateTime.Today).Date;
+            var d = (dp.SelectedDate ?? DateTime.Today).Date;
             if (dp.SelectedDate is null)
             {
                 _settingProduction = true;
-                dp.SelectedDate = _productionDate;
+                dp.SelectedDate = d;
                 _settingProduction = false;
             }
+            if (d == _productionDate) return;
+            _productionDate = d;
             Logger.Info("Дата производства: " + RuDate(_productionDate));
         };
     }
