@@ -323,7 +323,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { Logger.Err($"Архив: печать — {ex.Message} (успели {done})"); CrashLog.Write("PrintFromArchiveAsync", ex); }
         finally
         {
-            _lastPrintedKiz.Clear();
+            if (done > 0) _lastPrintedKiz.Clear();
             foreach (var p in pages.Take(done))
                 _lastPrintedKiz.Add(new KizExportRow(p.Code, CisCode.Gtin(p.Code), p.Name, p.Barcode, "", "",
                     DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"), "Архив → печать"));

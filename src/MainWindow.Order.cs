@@ -92,7 +92,7 @@ public partial class MainWindow : Window
     private void UpdateSelInfo()
     {
         var sel = _settings.Goods.Where(g => g.Selected && !g.Hidden).ToList();
-        Tb("TxtSelInfo").Text = $"Отмечено: {sel.Count}, КМ: {sel.Sum(g => Math.Max(0, g.Quantity))}, в избранном: {_settings.Goods.Count(g => g.Favorite)}";
+        Tb("TxtSelInfo").Text = $"Отмечено: {sel.Count}, КМ: {sel.Sum(g => Math.Max(0, g.Quantity))}, в избранном: {_settings.Goods.Count(g => g.FavoriteDraft)}";
     }
 
     // ---- копирование ячейки ----
