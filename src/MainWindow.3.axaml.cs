@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         };
         // A null tag leaves Tag at its default.
         if (tag != null) cb.Tag = tag;
-        // TwoWay lets a click write straight back to the row property. For IsFavorite, the tooltip
+        // TwoWay lets a click write straight back to the row property. For FavoriteDraft, the tooltip
         // says it takes effect only on Apply.
         cb.Bind(ToggleButton.IsCheckedProperty, new Binding(path) { Mode = BindingMode.TwoWay });
         ToolTip.SetTip(cb, tip);
@@ -63,13 +63,13 @@ public partial class MainWindow : Window
     internal static readonly IDataTemplate PostDatetimeCellTemplate =
         new FuncDataTemplate<object>((_, _) => CellText("PostDatetimeStr", true));
 
-    internal static readonly IDataTemplate FavoriteCellTemplate =
+    public static readonly IDataTemplate FavoriteCellTemplate =
         new FuncDataTemplate<object>((_, _) =>
-            CellCheck("IsFavorite", "Закрепить: применится по кнопке «Применить»", "fav"));
+            CellCheck("FavoriteDraft", "Закрепить: применится по кнопке «Применить»", "fav"));
 
-    internal static readonly IDataTemplate SelectedCellTemplate =
+    public static readonly IDataTemplate SelectedCellTemplate =
         new FuncDataTemplate<object>((_, _) =>
-            CellCheck("IsSelected", "Отметить задание в работу", null));
+            CellCheck("Selected", "Отметить задание в работу", null));
 
     internal static readonly IDataTemplate IdCellTemplate =
         new FuncDataTemplate<object>((_, _) => CellText("Id", false));
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
     internal static readonly IDataTemplate ProductGroupCellTemplate =
         new FuncDataTemplate<object>((_, _) => CellText("ProductGroup", true));
 
-    internal static readonly IDataTemplate GtinCellTemplate =
+    public static readonly IDataTemplate GtinCellTemplate =
         new FuncDataTemplate<object>((_, _) => CellText("Gtin", false));
 
     internal static readonly IDataTemplate Text48CellTemplate =
