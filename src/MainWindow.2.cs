@@ -175,6 +175,8 @@ public partial class MainWindow
             case "new": RefreshFbsNewGrid(); break;
             case "groups": RefreshFbsGroupsGrid(); break;
             case "printed": RefreshFbsPrintedGrid(); break;
+            case "kiz": RefreshFbsKizGrid(); break;
+            case "pairs": RefreshFbsPairsGrid(); break;
             // The tasks view and any unknown view name both go through the supply filter.
             default: ApplySupplyFilter(); break;
         }

@@ -84,8 +84,8 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Padding = new Thickness(0, 0, 0, 0),
         };
-        // TwoWay, so ticking this box writes IsAllMarkedForReprint back to the product row.
-        markAll.Bind(CheckBox.IsCheckedProperty, new Binding("IsAllMarkedForReprint") { Mode = BindingMode.TwoWay });
+        // TwoWay, so ticking this box writes Selected back to the product row (and so to every unit).
+        markAll.Bind(CheckBox.IsCheckedProperty, new Binding("Selected") { Mode = BindingMode.TwoWay });
         ToolTip.SetTip(markAll, "Отметить ВСЕ единицы этого товара для повторной печати");
         return markAll;
     }
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        button.Bind(ContentControl.ContentProperty, new Binding("ExpandLabel"));
+        button.Bind(ContentControl.ContentProperty, new Binding("Chevron"));
         button.Classes.Add("btnMini");
         button.Click += FbsPrintedExpand_Click;
         ToolTip.SetTip(button, "Показать единицы товара ПО НОМЕРАМ, как они ушли на печать");

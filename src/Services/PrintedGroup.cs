@@ -25,6 +25,7 @@ public sealed class PrintedGroup : INotifyPropertyChanged, IGridCheckRow
         set { if (_expanded == value) return; _expanded = value; Raise("Expanded"); Raise("Chevron"); }
     }
     public string Chevron => Expanded ? "▾" : "▸";
+    public string NameTip => string.Join("\n", new[] { Name, WbName, Article.Length > 0 ? "артикул " + Article : "", WbSize.Length > 0 ? "размер " + WbSize : "", "GTIN " + Gtin }.Where(s => s.Length > 0));
     public string CountText => Count.ToString();
     /// <summary>
     /// An unparseable RunAt is shown as it is, and an empty one as "—".
