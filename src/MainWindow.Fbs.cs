@@ -212,6 +212,8 @@ public partial class MainWindow : Window
         {
             case "new":
                 RefreshFbsNewGrid();
+                if (_fbsNewLoading)
+                    FbsNote("new", "загружаю новые заказы из WB…");
                 break;
             case "groups":
                 RefreshFbsGroupsGrid();
@@ -454,8 +456,7 @@ public partial class MainWindow : Window
                 _fbsDocProblems.Clear();
             }
             SetStatus("WB: читаю сборочные задания FBS…");
-            if (_fbsView == "new")
-                FbsNote("new", "загружаю новые заказы из WB…");
+            FbsNote("new", "загружаю новые заказы из WB…");
 
             Task<List<FbsOrder>> assemblyTask = WbFbs.GetAssemblyOrdersAsync(token, _settings.FbsFeedDays);
             Task<List<FbsOrder>> newTask = WbFbs.GetNewOrdersAsync(token);
@@ -990,7 +991,7 @@ public partial class MainWindow : Window
             return;
 
         var doneIds = new List<long>();
-        bool ran = false;
+        bool ran = false, finished = false;
         try
         {
             List<FbsCheck> scope = _fbsView == "groups" && _fbsGroups.Any(g => g.Selected)
@@ -1022,10 +1023,17 @@ public partial class MainWindow : Window
             _fbsTick = 0;
             _fbsTimer.Start();
             ran = true;
-            FbsCycle.RunProgress res = await FbsCycle.RunAsync(_settings, tasks,
-                p => Dispatcher.UIThread.Post(() => { _live = p; ShowFbsLive(); RefreshStatusPanel(); }),
+            // Отчёт с другого потока идёт через диспетчер; опоздавший после конца цикла не затирает итог.
+            void Report(FbsCycle.RunProgress p)
+            {
+                void Apply() { if (!finished) { _live = p; ShowFbsLive(); RefreshStatusPanel(); } }
+                if (Dispatcher.UIThread.CheckAccess()) Apply();
+                else Dispatcher.UIThread.Post(Apply);
+            }
+            FbsCycle.RunProgress res = await FbsCycle.RunAsync(_settings, tasks, Report,
                 what => Dispatcher.UIThread.InvokeAsync(() => AwaitPrintPauseAsync(what, ct)),
                 ct);
+            finished = true;
             _live = res;
             _fbsTimer.Stop();
             ShowFbsLive();
@@ -1048,6 +1056,7 @@ public partial class MainWindow : Window
         }
         finally
         {
+            finished = true;
             _fbsTimer.Stop();
             ExitBusy();
         }
