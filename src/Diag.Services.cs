@@ -92,14 +92,14 @@ internal static partial class Diag
             foreach (var c in shorts.Distinct())
             {
                 var info = map.GetValueOrDefault(c);
-                W(info == null ? $"    {c}: ЧЗ не ответил о коде"
+                W(string.IsNullOrEmpty(info?.Status) ? $"    {c}: ЧЗ не знает код"
                     : $"    {c}: {info.Status}{(string.IsNullOrEmpty(info.StatusEx) ? "" : "/" + info.StatusEx)}, владелец {info.OwnerInn}, {info.ProductName}");
             }
-            int none = map.Values.Count(v => v == null);
-            Ck(W, $"ЧЗ знает все коды ({map.Count - none} из {map.Count})", none == 0, $"без ответа: {none}", ref fail);
+            var known = map.Where(kv => !string.IsNullOrEmpty(kv.Value?.Status)).ToDictionary(kv => kv.Key, kv => kv.Value!);
+            Ck(W, $"ЧЗ знает все коды ({known.Count} из {map.Count})", known.Count == map.Count, $"неизвестных: {map.Count - known.Count}", ref fail);
             if (s.ParticipantInn.Length > 0)
-                Ck(W, "коды принадлежат участнику", map.Values.All(v => v == null || v.OwnerInn == s.ParticipantInn),
-                    string.Join(", ", map.Where(kv => kv.Value != null && kv.Value.OwnerInn != s.ParticipantInn).Select(kv => kv.Key).Take(3)), ref fail);
+                Ck(W, "коды принадлежат участнику", known.Values.All(v => v.OwnerInn == s.ParticipantInn),
+                    string.Join(", ", known.Where(kv => kv.Value.OwnerInn != s.ParticipantInn).Select(kv => kv.Key).Take(3)), ref fail);
         }
         catch (Exception ex) { W("  FAIL: " + ex.Message); fail++; }
         return Total(W, fail);
@@ -227,9 +227,9 @@ internal static partial class Diag
                 mine == null ? "не в партии" : $"{mine.Kind}, к заказу {mine.CountToOrder}", ref fail);
             int toOrder = groups.Sum(g => g.CountToOrder);
             W($"  партии: {FbsGroups.Summarize(groups)}");
-            W(toOrder > 0
-                ? $"  в ручном режиме заказ КМ запрещён: ещё {toOrder} заданий ждут готовых марок"
-                : "  коды есть у всех — можно привязывать");
+            W(toOrder == 0 ? "  коды есть у всех — можно привязывать"
+                : s.ManualOnly ? $"  заказ КМ запрещён: ещё {toOrder} заданий ждут готовых марок"
+                : $"  без кода ещё {toOrder} заданий — их КМ закажет прогон (в «Только ручной режим» — только готовыми марками)");
         }
         catch (Exception ex) { W("  FAIL: " + ex.Message); fail++; }
         return Total(W, fail);
