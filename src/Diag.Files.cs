@@ -42,11 +42,17 @@ internal static partial class Diag
                 back != null ? $"{back.Width}x{back.Height}, ждали {layout.WidthPx}x{layout.HeightPx}" : "файл не читается", ref fail);
             if (back != null)
             {
-                // DataMatrix стоит слева вверху: читаем этот угол (поиск ZXing идёт от центра картинки).
+                // DataMatrix стоит слева вверху: читаем квадраты этого угла (поиск ZXing идёт от центра
+                // картинки, текст справа мешает), от меньшего к большему.
                 using var bgra = back.Copy(SkiaSharp.SKColorType.Bgra8888);
                 var lum = new ZXing.RGBLuminanceSource(bgra.Bytes, bgra.Width, bgra.Height, ZXing.RGBLuminanceSource.BitmapFormat.BGRA32);
                 var reader = new ZXing.BarcodeReaderGeneric { Options = { PossibleFormats = new[] { ZXing.BarcodeFormat.DATA_MATRIX }, TryHarder = true } };
-                string? read = reader.Decode(lum.crop(0, 0, bgra.Width / 2, bgra.Height * 2 / 3))?.Text;
+                string? read = null;
+                for (int k = 3; k <= 6 && read == null; k++)
+                {
+                    int side = Math.Min(bgra.Height * k / 8, bgra.Width / 2);
+                    read = reader.Decode(lum.crop(0, 0, side, side))?.Text;
+                }
                 Ck(W, "DataMatrix читается и равен коду", read == code, read ?? "не прочитан", ref fail);
             }
         }

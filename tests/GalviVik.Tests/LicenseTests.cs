@@ -32,7 +32,8 @@ public class LicenseTests
         LogUploader.Start(new AppSettings { ParticipantInn = "7700000022" });
         LogUploader.Capture("WARN", "проверка журнала");
 
-        Assert.True(await LogUploader.FlushAsync() >= 2);
+        // The start summary goes only with the first start in a process (DiagTests' --logtest may start it first).
+        Assert.True(await LogUploader.FlushAsync() >= 1);
         var sid = LicenseClient.CabinetSid("кабинет", "7700000022");
         lock (Stand.State.Gate)
             Assert.Contains(Stand.State.Logs[sid], e => e.GetProperty("text").GetString() == "проверка журнала");
