@@ -121,7 +121,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Padding = new Thickness(0),
         };
-        check.Bind(CheckBox.IsCheckedProperty, new Binding("IsMarked") { Mode = BindingMode.TwoWay });
+        check.Bind(CheckBox.IsCheckedProperty, new Binding("Marked") { Mode = BindingMode.TwoWay });
         ToolTip.SetTip(check, "Отметить для массового скрытия или показа");
         return check;
     }

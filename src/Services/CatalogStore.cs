@@ -65,6 +65,15 @@ public static class CatalogStore
         tx.Commit();
     }
 
+    /// <summary>Очистить справочник товаров (таблица goods); карточки WB и пары ШК↔GTIN остаются.</summary>
+    public static int ClearGoods()
+    {
+        using var cn = Open();
+        using var c = cn.CreateCommand();
+        c.CommandText = "DELETE FROM goods";
+        return c.ExecuteNonQuery();
+    }
+
     public static void ClearQuantities(IEnumerable<GoodsItem> goods)
     {
         var list = goods.ToList();

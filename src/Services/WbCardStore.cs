@@ -35,4 +35,25 @@ public static class WbCardStore
             };
         return cards;
     }
+
+    /// <summary>Записать карточки (по артикулу; прежняя карточка с тем же артикулом заменяется).</summary>
+    public static void Save(IEnumerable<WbCard> cards)
+    {
+        using var cn = CatalogStore.Open();
+        using var tx = cn.BeginTransaction();
+        foreach (var card in cards.Where(x => x.Article.Length > 0))
+        {
+            using var c = cn.CreateCommand();
+            c.Transaction = tx;
+            c.CommandText = "INSERT INTO wb_card(article,nm_id,title,color,sizes) VALUES($a,$n,$t,$c,$s) " +
+                "ON CONFLICT(article) DO UPDATE SET nm_id = excluded.nm_id, title = excluded.title, color = excluded.color, sizes = excluded.sizes;";
+            c.Parameters.AddWithValue("$a", card.Article);
+            c.Parameters.AddWithValue("$n", card.NmId);
+            c.Parameters.AddWithValue("$t", card.Title);
+            c.Parameters.AddWithValue("$c", card.Color);
+            c.Parameters.AddWithValue("$s", JsonSerializer.Serialize(card.Sizes, LicenseJsonContext.Default.DictionaryStringString));
+            c.ExecuteNonQuery();
+        }
+        tx.Commit();
+    }
 }
