@@ -1,6 +1,7 @@
-// Stand-in for the licence server (ZENDETRO_LICENSE_URL): cabinet registration, payment, notice
-// and the remote log. It never grants access: /api/register answers a status without full access,
-// a payment is created but stays unpaid. Log batches are kept per cabinet.
+// Stand-in for the licence server (ZENDETRO_LICENSE_URL): cabinet registration, payment, notice,
+// the remote log and the update feed. It never grants access: /api/register answers a status without
+// full access, a payment is created but stays unpaid. Log batches are kept per cabinet. The update
+// feed offers the version seeded through /standin/update, by default the caller's own version.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -17,6 +18,9 @@ public sealed partial class State
     public readonly Dictionary<string, Payment> Payments = new(StringComparer.Ordinal);
     /// <summary>sid → log entries received through /api/log, in order.</summary>
     public readonly Dictionary<string, List<JsonElement>> Logs = new(StringComparer.Ordinal);
+    /// <summary>Latest release of the update feed (seeded by /standin/update); null — the caller's version.</summary>
+    public string? ReleaseVersion;
+    public string ReleaseNotes = "";
 }
 
 static class License
@@ -69,6 +73,20 @@ static class License
             return Results.Json(new { notice = string.IsNullOrWhiteSpace(text) ? null : new { id = ShortHash(text), text, level = "info" } });
         });
 
+        // Update feed: the latest release, its download link and the md5 of what that link serves.
+        app.MapPost("/standin/update", (Dictionary<string, string> b) =>
+        {
+            lock (state.Gate) (state.ReleaseVersion, state.ReleaseNotes) = (b.GetValueOrDefault("version"), b.GetValueOrDefault("notes", ""));
+            return Results.Json(new { ok = true });
+        });
+        app.MapGet("/api/update", (HttpRequest req, string? version) =>
+        {
+            string v, notes;
+            lock (state.Gate) (v, notes) = (state.ReleaseVersion ?? version ?? "0.0.0", state.ReleaseNotes);
+            return Results.Json(new { version = v, url = $"{req.Scheme}://{req.Host}/download/{v}", md5 = Convert.ToHexString(MD5.HashData(Package(v))).ToLowerInvariant(), notes });
+        });
+        app.MapGet("/download/{version}", (string version) => Results.Bytes(Package(version), "application/octet-stream", $"GalviVik-{version}.zip"));
+
         app.MapPost("/api/log", (JsonElement b) =>
         {
             var sid = b.TryGetProperty("sid", out var s) ? s.GetString() ?? "" : "";
@@ -97,6 +115,9 @@ static class License
         if (b.GetValueOrDefault("inn", "").Trim().Length == 0) return Results.Json(new { ok = false, error = "Нужен ИНН" });
         return b.GetValueOrDefault("sid") == "zendetro-" + ShortHash(raw) ? null : Results.Json(new { ok = false, error = "sid не совпадает" });
     }
+
+    /// <summary>The stand-in's download for a version: a short text, not a real package.</summary>
+    static byte[] Package(string version) => Encoding.UTF8.GetBytes($"Стенд: пакет обновления GalviVik {version}.");
 
     static string ShortHash(string s) => Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(s))).ToLowerInvariant()[..20];
 }

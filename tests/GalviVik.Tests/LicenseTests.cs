@@ -37,4 +37,20 @@ public class LicenseTests
         lock (Stand.State.Gate)
             Assert.Contains(Stand.State.Logs[sid], e => e.GetProperty("text").GetString() == "проверка журнала");
     }
+
+    // The gate may lean on a cached full-access answer only for the same cabinet and until its date;
+    // a refusing answer wipes it.
+    [Fact]
+    public void LicenseCache_SameCabinetUntilItsDate()
+    {
+        TestSetup.FreshDataDir();
+        var now = DateTimeOffset.UtcNow;
+        LicenseCache.Store("sid-a", new LicenseInfo { Status = "paid", PaidUntil = now.AddDays(3).ToUnixTimeSeconds() });
+        Assert.Equal("paid", LicenseCache.Load("sid-a", now)?.Status);
+        Assert.Null(LicenseCache.Load("sid-b", now));
+        Assert.Null(LicenseCache.Load("sid-a", now.AddDays(4)));
+
+        LicenseCache.Store("sid-a", new LicenseInfo { Status = "expired" });
+        Assert.Null(LicenseCache.Load("sid-a", now));
+    }
 }
