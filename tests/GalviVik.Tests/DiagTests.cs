@@ -134,6 +134,9 @@ public class DiagTests
     {
         var s = Stand.Participant("7700000082");
         (s.OmsId, s.OmsConnection) = ("oms-diag", "conn-diag");
+        using (var http = Stand.Client())
+            (await http.PostAsync("/standin/suz/connections", new StringContent(
+                """{"inn":"7700000082","omsId":"oms-diag","omsConnection":"conn-diag"}""", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
         Assert.Contains("СУЗ отвечает", await RunAsync(Diag.RunSuz, s));
     }
 }

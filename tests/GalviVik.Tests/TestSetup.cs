@@ -12,7 +12,7 @@ static class TestSetup
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Path.Combine(Root, "home"));
+        Directory.CreateDirectory(Path.Combine(Root, "home", ".config"));
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "home", ".config"));
         Environment.SetEnvironmentVariable("ZENDETRO_DATA_DIR", Path.Combine(Root, "data"));
