@@ -275,7 +275,9 @@ internal static partial class Diag
         W(""); W("--- Обновление: лента, версия, MD5 ---");
         string current = LogUploader.AppVersion;
         W("  версия программы: " + (current.Length > 0 ? current : "(нет)"));
-        if (args.Length < 2) { W("  адрес ленты обновлений в программе не задан: --updatetest <адрес|файл>"); return Total(W, 1); }
+        // Без аргумента — та же лента, что спрашивает окно (сервер лицензий).
+        if (args.Length < 2) args = [args[0], LicenseClient.ServerAddress + "/api/update?version=" + Uri.EscapeDataString(current)];
+        W("  лента: " + args[1]);
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
