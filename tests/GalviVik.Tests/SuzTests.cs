@@ -13,7 +13,7 @@ public class SuzTests
     static string Gtin(AppSettings s) => "0460" + s.ParticipantInn;
 
     /// <summary>A participant with a СУЗ connection registered at the stand-in, as the active cabinet sets it.</summary>
-    static async Task<AppSettings> WithSuz(string inn)
+    internal static async Task<AppSettings> WithSuz(string inn)
     {
         var s = Stand.Participant(inn);
         var cab = Cabinet.FromSettings(s);

@@ -1,0 +1,161 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using GalviVik.Models;
+using GalviVik.Services;
+
+[assembly: AvaloniaTestApplication(typeof(GalviVik.Tests.WindowTests))]
+
+namespace GalviVik.Tests;
+
+// The window in Avalonia headless (the program's own App) against the stand-ins; jobs behind the
+// licence gate are called directly (private methods), as the gate stays closed.
+public class WindowTests
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>Saves the settings (if any) into the test's fresh data folder, then opens the window.</summary>
+    static MainWindow Open(AppSettings? s = null)
+    {
+        _ = Stand.Url;
+        if (s != null) AppData.Save(s);
+        var w = new MainWindow();
+        w.Show();
+        return w;
+    }
+
+    static T C<T>(MainWindow w, string name) where T : Control => w.FindControl<T>(name)!;
+
+    static List<T> Rows<T>(MainWindow w, string grid) => C<DataGrid>(w, grid).ItemsSource!.Cast<T>().ToList();
+
+    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    static Task Call(MainWindow w, string method, params object[] args) =>
+        (Task)typeof(MainWindow).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(w, args)!;
+
+    /// <summary>Runs the dispatcher until the condition holds (at most ~10 s).</summary>
+    static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 200 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        Assert.True(done());
+    }
+
+    static string Status(string code) { lock (Stand.State.Gate) return Stand.State.Codes[CisCode.ShortCi(code)].Status; }
+
+    [AvaloniaFact]
+    public async Task OrderLineRun_GivesArchiveRow_IntroducedCodes_AndLabels()
+    {
+        TestSetup.FreshDataDir();
+        var jobs = LabelTests.PrinterStandIn();
+        var s = await SuzTests.WithSuz("7700000071");
+        s.PrinterName = "Label-Printer";
+        var gtin = "0460" + s.ParticipantInn;
+        CatalogStore.SaveGoods([new GoodsItem { Gtin = gtin, Name = "Футболка" }]);
+        var w = Open(s);
+        var line = Assert.Single(Rows<GoodsItem>(w, "OrderGrid"));
+        (line.Selected, line.Quantity) = (true, 2);
+
+        await Call(w, "RunBatchAsync");
+
+        var rec = Assert.Single(OrderArchiveStore.ListAll());
+        Assert.Equal((gtin, 2, "INTRODUCED"), (rec.Gtin, rec.Codes.Count, rec.Status));
+        Assert.All(rec.Codes, c => Assert.Equal("INTRODUCED", Status(c)));
+        Assert.Equal("ВСЁ ХОРОШО", C<TextBlock>(w, "TxtVerdict").Text);
+        Assert.Equal(2, Directory.GetFiles(jobs, "*.job").Length);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ArchiveIntroduce_MakesAppliedCodesIntroduced()
+    {
+        TestSetup.FreshDataDir();
+        var s = Stand.Participant("7700000072");
+        var codes = new[] { 1, 2 }.Select(_ => "010460770000007221ar" + Guid.NewGuid().ToString("N")[..10]).ToArray();
+        Stand.Codes(s.ParticipantInn, "APPLIED", codes);
+        OrderArchiveStore.Save("ord-72", "blk-72", "04607700000072", "Шарф", 2, "APPLIED", codes.ToList(), "run-72", "ORDER");
+        var w = Open(s);
+        var grid = C<DataGrid>(w, "ArchGrid");
+        grid.SelectedItem = Assert.Single(Rows<ArchiveRow>(w, "ArchGrid"));
+
+        await Call(w, "IntroduceFromArchiveAsync");
+
+        Assert.Equal("INTRODUCED", Assert.Single(Rows<ArchiveRow>(w, "ArchGrid")).Status);
+        Assert.Equal("INTRODUCED", OrderArchiveStore.ListAll()[0].Status);
+        Assert.All(codes, c => Assert.Equal("INTRODUCED", Status(c)));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void ArchiveTextFilter_NarrowsAndResetBringsBack()
+    {
+        TestSetup.FreshDataDir();
+        OrderArchiveStore.Save("ord-a", "blk-a", "04600000000011", "Шарф вязаный", 1, "EMITTED", ["0104600000000011" + "21aaaaaaa"], "r", "ORDER");
+        OrderArchiveStore.Save("ord-b", "blk-b", "04600000000028", "Снуд", 1, "EMITTED", ["0104600000000028" + "21bbbbbbb"], "r", "ORDER");
+        var w = Open();
+        Assert.Equal(2, Rows<ArchiveRow>(w, "ArchGrid").Count);
+
+        C<TextBox>(w, "TxtArchiveFind").Text = "вязан";
+        Click(C<Button>(w, "BtnArchiveFind"));
+        Assert.Equal("ord-a", Assert.Single(Rows<ArchiveRow>(w, "ArchGrid")).OrderId);
+
+        Click(C<Button>(w, "BtnArchiveReset"));
+        Assert.Equal(2, Rows<ArchiveRow>(w, "ArchGrid").Count);
+        Assert.Equal("", C<TextBox>(w, "TxtArchiveFind").Text);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void SettingToggle_IsSavedAtOnce()
+    {
+        TestSetup.FreshDataDir();
+        var w = Open();
+        var chk = C<CheckBox>(w, "ChkSetOrderNoPrint");
+        Assert.False(AppData.Load().OrderNoPrint);
+
+        chk.IsChecked = true; // a click toggles, then raises Click
+        Click(chk);
+
+        Assert.True(AppData.Load().OrderNoPrint);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task RefusingLicence_ClosesGateWithReason()
+    {
+        TestSetup.FreshDataDir();
+        var w = Open(Stand.Participant("7700000075"));
+        var banner = C<TextBlock>(w, "TxtLicense");
+
+        await Until(() => banner.Text?.StartsWith("Лицензия: нет доступа") == true);
+
+        Assert.Contains("закрыты", banner.Text);
+        Assert.All(new[] { "BtnOrderRun", "BtnPrintLabels", "BtnArchiveIntroduce", "BtnFbsRunCycle" },
+            b => Assert.False(C<Button>(w, b).IsEnabled));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task FbsSync_FillsGridWithAssemblyOrders()
+    {
+        TestSetup.FreshDataDir();
+        var (_, ids) = await FbsTests.OrdersOnAssembly("4601234567893", "4601234567893");
+        var s = Stand.Participant("7700000076");
+        s.WbToken = "test-token";
+        var w = Open(s);
+
+        await Call(w, "FbsSyncAsync", true);
+
+        var shown = Rows<FbsCheck>(w, "FbsGrid").Select(c => c.OrderId).ToList();
+        Assert.All(ids, id => Assert.Contains(id, shown));
+        w.Close();
+    }
+}
