@@ -59,7 +59,7 @@ public partial class MainWindow : Window
 
     private void AddCabinet()
     {
-        SaveSettingsFromUi();
+        StoreSettingsFromUi();
         var c = new Cabinet { Id = Cabinets.NewId(), Name = Cabinets.UniqueName(_settings, "Новый кабинет") };
         // Печать и заказ нового кабинета — как сейчас; первый кабинет забирает и текущие реквизиты.
         c.Settings.CaptureFrom(_settings);
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
     {
         if (ReferenceEquals(c, Cabinets.Active(_settings))) { Logger.Info($"Кабинет «{c.Name}» уже активный."); return; }
         // Текущие поля уходят в прежний активный кабинет, затем приходят поля нового.
-        SaveSettingsFromUi();
+        StoreSettingsFromUi();
         c.ApplyTo(_settings);
         c.Settings.ApplyTo(_settings);
         _settings.ActiveCabinetId = c.Id;
@@ -213,7 +213,7 @@ public partial class MainWindow : Window
         string V(int i) => (boxes[i].Text ?? "").Trim();
         bool active = ReferenceEquals(c, Cabinets.Active(_settings));
         // Поля «Настроек» активного кабинета сначала уходят в него, потом правка поверх.
-        if (active) SaveSettingsFromUi();
+        if (active) StoreSettingsFromUi();
         var name = V(0).Length > 0 ? V(0) : c.Name;
         if (!string.Equals(name, c.Name, StringComparison.OrdinalIgnoreCase) && _settings.Cabinets.Any(x => !ReferenceEquals(x, c)
                 && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)))

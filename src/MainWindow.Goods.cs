@@ -51,7 +51,13 @@ public partial class MainWindow : Window
         Logger.Info($"Справочник перечитан: товаров {fresh.Count}.");
     }
 
-    private List<GoodsItem> SelectedGoods() => Dg("GoodsGrid").SelectedItems.OfType<GoodsItem>().ToList();
+    private List<GoodsItem> SelectedGoods()
+    {
+        var grid = Dg("GoodsGrid");
+        var rows = grid.SelectedItems.OfType<GoodsItem>().ToList();
+        if (rows.Count == 0 && grid.SelectedItem is GoodsItem one) rows.Add(one);
+        return rows;
+    }
 
     private void GoodsSetHidden(bool hide) => SetHidden(SelectedGoods(), hide, "выбранных");
 
@@ -97,17 +103,14 @@ public partial class MainWindow : Window
         if (rows.Count == 0) { Logger.Warn("Выберите товар в справочнике."); return; }
         var type = (Cmb("CmbGGoodsDocType").SelectedItem as DocTypeOption)?.Code ?? DocTypes[0].Code;
         var number = (Txt("TxtGGoodsDocNumber").Text ?? "").Trim();
+        if (number.Length == 0) { Logger.Warn("Укажите номер разрешительного документа."); return; }
         var dateText = (Txt("TxtGGoodsDocDate").Text ?? "").Trim();
-        string date = "";
-        if (dateText.Length > 0)
+        if (!DateTime.TryParseExact(dateText, new[] { "yyyy-MM-dd", "dd.MM.yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
         {
-            if (!DateTime.TryParseExact(dateText, new[] { "yyyy-MM-dd", "dd.MM.yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
-            {
-                Logger.Warn($"Дата документа «{dateText}» не понята — нужна гггг-мм-дд или дд.мм.гггг.");
-                return;
-            }
-            date = d.ToString("yyyy-MM-dd");
+            Logger.Warn($"Дата документа «{dateText}» не понята — нужна гггг-мм-дд или дд.мм.гггг.");
+            return;
         }
+        var date = d.ToString("yyyy-MM-dd");
         foreach (var g in rows) { g.DocType = type; g.DocNumber = number; g.DocDate = date; }
         CatalogStore.SaveGoods(rows);
         Txt("TxtGGoodsDocDate").Text = date;
@@ -166,6 +169,7 @@ public partial class MainWindow : Window
                         _settings.Goods.Add(g);
                         added++;
                     }
+                    bool docFromInfo = g.DocNumber.Length == 0;
                     g.IsSet = it.IsSet;
                     g.IsKit = it.IsKit;
                     if (infoBy.TryGetValue(key, out var p))
@@ -175,11 +179,9 @@ public partial class MainWindow : Window
                         var tnved = (p.TnVedCode10 ?? p.TnVedCode ?? "").Trim();
                         if (tnved.Length > 0) g.Tnved = tnved;
                         if (g.OwnerInn.Length == 0 && (p.Inn ?? "").Length > 0) g.OwnerInn = p.Inn!;
-                        if (g.DocNumber.Length == 0 && (p.ConformityDeclaration ?? "").Trim().Length > 0)
-                            (g.DocType, g.DocNumber) = ("CONFORMITY_DECLARATION", p.ConformityDeclaration!.Trim());
                     }
-                    // Состав набора/комплекта знает только НК.
-                    if (g.IsSet || g.IsKit)
+                    // Состав набора/комплекта и дату документа знает только НК.
+                    if (g.IsSet || g.IsKit || docFromInfo)
                     {
                         var card = await _nk.GetCardAsync(_settings, key, ct);
                         if (card != null)
@@ -190,6 +192,9 @@ public partial class MainWindow : Window
                             if (g.Name.Length == 0) g.Name = card.Name;
                         }
                     }
+                    // НК документа не дал — номер декларации из сведений ЧЗ (дату — проверить вручную).
+                    if (g.DocNumber.Length == 0 && infoBy.TryGetValue(key, out var pd) && (pd.ConformityDeclaration ?? "").Trim().Length > 0)
+                        (g.DocType, g.DocNumber) = ("CONFORMITY_DECLARATION", pd.ConformityDeclaration!.Trim());
                     changed.Add(g);
                 }
             }

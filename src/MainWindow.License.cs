@@ -126,7 +126,7 @@ public partial class MainWindow : Window
     // ---- оплата ----
     private async Task PayPeriodAsync(string period)
     {
-        SaveSettingsFromUi();
+        StoreSettingsFromUi();
         var inn = (_settings.ParticipantInn ?? "").Trim();
         if (inn.Length == 0)
         {

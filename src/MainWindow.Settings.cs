@@ -74,6 +74,12 @@ public partial class MainWindow : Window
 
     private void SaveSettingsFromUi()
     {
+        if (StoreSettingsFromUi()) Logger.Info("Настройки сохранены.");
+    }
+
+    /// <summary>Поля «Настроек» — в _settings и в файл, без строки в журнале; false — не записалось.</summary>
+    private bool StoreSettingsFromUi()
+    {
         var s = _settings;
         int ci = Cmb("CmbCert").SelectedIndex;
         // Сертификат, которого нет в хранилище, остаётся выбранным, пока не выбран другой.
@@ -108,14 +114,15 @@ public partial class MainWindow : Window
         try
         {
             AppData.Save(s);
-            Logger.Info("Настройки сохранены.");
+            return true;
         }
         catch (Exception ex)
         {
             Logger.Err("Настройки не сохранены: " + ex.Message);
             CrashLog.Write("SaveSettingsFromUi", ex);
+            return false;
         }
-        RefreshCabinetGrid();
+        finally { RefreshCabinetGrid(); }
     }
 
     private void ApplyOrderTogglesFromUi()
@@ -137,7 +144,7 @@ public partial class MainWindow : Window
     // ---- проверки ----
     private async Task CheckApiTokenAsync()
     {
-        SaveSettingsFromUi();
+        StoreSettingsFromUi();
         var (token, source) = FbsPipeline.ResolveWbToken(_settings);
         if (token.Length == 0) { Logger.Warn("Токен WB не задан — проверять нечего."); SetStatus("Токен WB не задан."); return; }
         var btn = Btn("BtnCheckApiTok");
@@ -181,7 +188,7 @@ public partial class MainWindow : Window
 
     private void CheckSignature()
     {
-        SaveSettingsFromUi();
+        StoreSettingsFromUi();
         if (CertProblem() is { } problem) { Logger.Err("Подпись: " + problem + "."); SetStatus("Подпись: " + problem + "."); return; }
         var c = _certs.First(x => SameThumb(x.Thumbprint, _settings.CertificateThumbprint));
         try
@@ -202,7 +209,7 @@ public partial class MainWindow : Window
 
     private async Task CheckSuzStatusAsync()
     {
-        SaveSettingsFromUi();
+        StoreSettingsFromUi();
         if (_settings.OmsId.Length == 0 || _settings.OmsConnection.Length == 0)
         {
             Logger.Warn("СУЗ: укажите OMS ID и OMS Connection.");
