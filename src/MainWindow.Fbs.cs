@@ -68,15 +68,6 @@ public partial class MainWindow : Window
         Btn("BtnFbsAudit").Click += async delegate { await FbsAuditClickAsync(); };
         Btn("BtnFbsReprint").Click += delegate { ReprintFbsMarked(); };
         Btn("BtnFbsRunCycle").Click += async delegate { await RunFbsCycleAsync(); };
-        Btn("BtnFbsStop").Click += delegate
-        {
-            if (!_busy || _runCts is null) return;
-            if (_runStopping) { Logger.Info("Остановка уже запрошена — жду завершения шага."); return; }
-            _runStopping = true;
-            _printPaused = false;
-            Logger.Warn($"⛔ Остановка: «{_busyWhat}» — прерываю после текущего шага.");
-            _runCts.Cancel();
-        };
 
         // Полоса сборок: выбор сборки сужает «Задания», «Новая поставка» — диалог создания в WB.
         ComboBox supply = Cmb("CmbFbsSupply");

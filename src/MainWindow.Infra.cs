@@ -155,7 +155,7 @@ public partial class MainWindow : Window
 
     private void SetupStopButtons()
     {
-        foreach (var name in new[] { "BtnStopRun", "BtnArchStop" })
+        foreach (var name in new[] { "BtnStopRun", "BtnArchStop", "BtnFbsStop" })
             Btn(name).Click += delegate
             {
                 if (!_busy || _runCts is null) return;
