@@ -254,7 +254,8 @@ static class Wb
     };
 }
 
-/// <summary>Gray PNG with the given digits drawn in a 3x5 block font (zlib via System.IO.Compression).</summary>
+/// <summary>RGB PNG of a WB sticker: the given digits in a 3x5 block font and the magenta «WB» plate in the top
+/// right corner (zlib via System.IO.Compression).</summary>
 static class Png
 {
     static readonly string[] Font = ["111101101101111", "010110010010111", "111001111100111", "111001111001111", "101101111001001",
@@ -262,8 +263,12 @@ static class Png
 
     public static byte[] Digits(string text, int w, int h)
     {
-        var px = new byte[w * h];
+        var px = new byte[w * h * 3];
         Array.Fill(px, (byte)255);
+        void Set(int x, int y, byte r, byte g, byte b) { int i = (y * w + x) * 3; (px[i], px[i + 1], px[i + 2]) = (r, g, b); }
+        int plate = h / 4;
+        for (int y = 2; y < 2 + plate; y++)
+            for (int x = w - 2 - plate; x < w - 2; x++) Set(x, y, 203, 17, 171);
         int scale = Math.Max(1, Math.Min(h / 7, w / (text.Length * 4 + 1)));
         int x0 = (w - text.Length * 4 * scale) / 2, y0 = (h - 5 * scale) / 2;
         for (int i = 0; i < text.Length; i++)
@@ -272,15 +277,15 @@ static class Png
             for (int cy = 0; cy < 5 * scale; cy++)
                 for (int cx = 0; cx < 3 * scale; cx++)
                     if (Font[text[i] - '0'][cy / scale * 3 + cx / scale] == '1')
-                        px[(y0 + cy) * w + x0 + i * 4 * scale + cx] = 0;
+                        Set(x0 + i * 4 * scale + cx, y0 + cy, 0, 0, 0);
         }
         var raw = new MemoryStream();
         using (var z = new ZLibStream(raw, CompressionLevel.Optimal, true))
-            for (int y = 0; y < h; y++) { z.WriteByte(0); z.Write(px, y * w, w); }
+            for (int y = 0; y < h; y++) { z.WriteByte(0); z.Write(px, y * w * 3, w * 3); }
         var png = new MemoryStream();
         png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
         var ihdr = new byte[13];
-        BE(ihdr, 0, (uint)w); BE(ihdr, 4, (uint)h); ihdr[8] = 8; // 8-bit grayscale
+        BE(ihdr, 0, (uint)w); BE(ihdr, 4, (uint)h); ihdr[8] = 8; ihdr[9] = 2; // 8-bit RGB
         Chunk(png, "IHDR", ihdr); Chunk(png, "IDAT", raw.ToArray()); Chunk(png, "IEND", []);
         return png.ToArray();
     }
