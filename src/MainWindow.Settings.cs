@@ -80,6 +80,7 @@ public partial class MainWindow : Window
         if (ci >= 0 && ci < _certs.Count) s.CertificateThumbprint = _certs[ci].Thumbprint;
         s.OmsId = (Txt("TxtOmsId").Text ?? "").Trim();
         s.OmsConnection = (Txt("TxtOmsConnection").Text ?? "").Trim();
+        var oldInn = s.ParticipantInn;
         s.ParticipantInn = (Txt("TxtParticipantInn").Text ?? "").Trim();
         s.WbToken = (Txt("TxtWbToken").Text ?? "").Trim();
         s.ReceiptEmail = (Txt("TxtReceiptEmail").Text ?? "").Trim();
@@ -109,6 +110,8 @@ public partial class MainWindow : Window
         {
             AppData.Save(s);
             Logger.Info("Настройки сохранены.");
+            // Другой ИНН — другой кабинет для сервера лицензий: замок проверяется заново.
+            if (s.ParticipantInn != oldInn) _ = CheckLicenseAsync();
         }
         catch (Exception ex)
         {
@@ -157,6 +160,7 @@ public partial class MainWindow : Window
             {
                 Txt("TxtParticipantInn").Text = _settings.ParticipantInn;
                 RefreshCabinetGrid();
+                _ = CheckLicenseAsync();
             }
         }
         catch (Exception ex)

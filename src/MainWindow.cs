@@ -614,6 +614,15 @@ public partial class MainWindow : Window
                 UpdateSelInfo();
             }
         }, Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: true);
+        // «✓» и количество в строке меняют «Отмечено / КМ» сразу (после записи привязки).
+        Dg("OrderGrid").AddHandler(Button.ClickEvent, delegate (object? _, RoutedEventArgs e)
+        {
+            if (e.Source is CheckBox cb && cb.Tag is null) UpdateSelInfo();
+        }, Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: true);
+        Dg("OrderGrid").AddHandler(TextBox.TextChangedEvent, delegate
+        {
+            Avalonia.Threading.Dispatcher.UIThread.Post(UpdateSelInfo);
+        }, Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: true);
         // Фокус в поле количества → выделить весь текст.
         Dg("OrderGrid").AddHandler(Avalonia.Input.InputElement.GotFocusEvent, delegate (object? _, Avalonia.Input.GotFocusEventArgs e)
         {
