@@ -168,6 +168,7 @@ public partial class MainWindow : Window
                     }
                     g.IsSet = it.IsSet;
                     g.IsKit = it.IsKit;
+                    bool docFromZendetro = false;
                     if (infoBy.TryGetValue(key, out var p))
                     {
                         var name = (p.Name ?? p.FullName ?? "").Trim();
@@ -176,16 +177,19 @@ public partial class MainWindow : Window
                         if (tnved.Length > 0) g.Tnved = tnved;
                         if (g.OwnerInn.Length == 0 && (p.Inn ?? "").Length > 0) g.OwnerInn = p.Inn!;
                         if (g.DocNumber.Length == 0 && (p.ConformityDeclaration ?? "").Trim().Length > 0)
+                        {
                             (g.DocType, g.DocNumber) = ("CONFORMITY_DECLARATION", p.ConformityDeclaration!.Trim());
+                            docFromZendetro = true;
+                        }
                     }
-                    // Состав набора/комплекта знает только НК.
-                    if (g.IsSet || g.IsKit)
+                    // Состав набора/комплекта и дату документа знает только НК.
+                    if (g.IsSet || g.IsKit || docFromZendetro)
                     {
                         var card = await _nk.GetCardAsync(_settings, key, ct);
                         if (card != null)
                         {
                             if (card.SetComposition.Length > 0) { g.SetComposition = card.SetComposition; sets++; }
-                            if (g.DocNumber.Length == 0 && card.DocNumber.Length > 0)
+                            if ((g.DocNumber.Length == 0 || docFromZendetro) && card.DocNumber.Length > 0)
                                 (g.DocType, g.DocNumber, g.DocDate) = (card.DocType.Length > 0 ? card.DocType : g.DocType, card.DocNumber, card.DocDate);
                             if (g.Name.Length == 0) g.Name = card.Name;
                         }

@@ -241,7 +241,7 @@ public static partial class FbsCycle
 
         bool pdfOnly = s.FbsPrintPdf;
         var pages = pdfOnly || s.FbsSavePdf ? new List<LabelPdfService.LabelPage>() : null;
-        var pdf = Path.Combine(AppPaths.DataDir, "PDF", "fbs-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".pdf");
+        var pdf = Path.Combine(AppPaths.DataDir, "pdf", "fbs-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".pdf");
         var order = OrderForPick(ids, o => stickers.TryGetValue(o, out var st) ? st.PartB : null, chrt, stickers, chrt);
         int done = 0;
         for (int i = 0; i < order.Count; i++)
