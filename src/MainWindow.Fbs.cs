@@ -1038,6 +1038,10 @@ public partial class MainWindow : Window
             _fbsTimer.Stop();
             ShowFbsLive();
             doneIds = tasks.Select(c => c.OrderId).ToList();
+            // «Копии FBS в XLSX»: коды заданий цикла — в Excel, как копии «Заказа».
+            if (_settings.FbsSaveXlsx)
+                AutoSaveKizXlsx("FBS", tasks.Where(c => c.HasKiz).Select(c => new KizExportRow(c.Kiz, c.Gtin, c.Name, c.LabelBarcode,
+                    c.OrderId.ToString(), StickerStore.Get(c.OrderId.ToString()), DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"), "FBS")).ToList());
             if (res.Stage == FbsMsgDone)
                 Logger.Ok($"Полный цикл FBS: все операции прошли успешно — заданий {res.Done} из {res.Total}.");
             else
