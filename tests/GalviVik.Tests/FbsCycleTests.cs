@@ -56,6 +56,6 @@ public class FbsCycleTests
             Assert.Contains(codes, c => label.Contains(CisCode.ShortCi(c)));
             Assert.Equal(0x89, pair[1][0]);
         }
-        Assert.Single(Directory.GetFiles(Path.Combine(AppPaths.DataDir, "PDF"), "fbs-*.pdf"));
+        Assert.Single(Directory.GetFiles(Path.Combine(AppPaths.DataDir, "pdf"), "fbs-*.pdf"));
     }
 }
