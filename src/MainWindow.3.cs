@@ -429,7 +429,7 @@ public partial class MainWindow : Window
                 : "Завершено с замечаниями");
             // SETS_UNCONFIRMED, ERROR and any other outcome share the generic message here; only
             // the stage line tells them apart.
-            SetStatus(outcome2 == "ACCEPTED" ? $"Готово: {gotCodes} КМ напечатаны и введены в оборот."
+            SetStatus(outcome2 == "ACCEPTED" ? $"Готово: {gotCodes} КМ {(noPrint ? "заказаны без печати" : "напечатаны")} и введены в оборот."
                 : outcome2 == "SETS_SENT" ? $"Готово: {gotCodes} ярлыков напечатаны; наборы отправлены на сборку."
                 : "Цикл завершён — статус ввода смотрите в журнале.");
             // Вердикт без замечаний — только при вводе в оборот или отправке
