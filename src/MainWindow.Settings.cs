@@ -81,6 +81,7 @@ public partial class MainWindow : Window
     private bool StoreSettingsFromUi()
     {
         var s = _settings;
+        var oldInn = s.ParticipantInn;
         int ci = Cmb("CmbCert").SelectedIndex;
         // Сертификат, которого нет в хранилище, остаётся выбранным, пока не выбран другой.
         if (ci >= 0 && ci < _certs.Count) s.CertificateThumbprint = _certs[ci].Thumbprint;
@@ -114,6 +115,8 @@ public partial class MainWindow : Window
         try
         {
             AppData.Save(s);
+            // Другой ИНН — другой кабинет для сервера лицензий: замок проверяется заново.
+            if (s.ParticipantInn != oldInn) _ = CheckLicenseAsync();
             return true;
         }
         catch (Exception ex)
@@ -164,6 +167,7 @@ public partial class MainWindow : Window
             {
                 Txt("TxtParticipantInn").Text = _settings.ParticipantInn;
                 RefreshCabinetGrid();
+                _ = CheckLicenseAsync();
             }
         }
         catch (Exception ex)
