@@ -101,6 +101,32 @@ static class TrueApi
     {
         State.Register(app, state);
 
+        // Stand-in only: national-catalogue cards of a participant's goods, as the catalogue would hold them.
+        // {"goods":[{"gtin":"…","ownerInn":"…","name":"…","tnved":"…","isSet":false,"setGtins":[{"gtin":"…","quantity":1}],
+        //   "docAttrId":23557,"docNumber":"…","docDate":"2024-01-10"}]}
+        app.MapPost("/standin/goods", (JsonElement body) =>
+        {
+            var list = new List<string>();
+            if (body.TryGetProperty("goods", out var goods) && goods.ValueKind == JsonValueKind.Array)
+                foreach (var g in goods.EnumerateArray())
+                {
+                    var good = new State.Good
+                    {
+                        Gtin = Str(g, "gtin"), OwnerInn = Str(g, "ownerInn"), Name = Str(g, "name"), Tnved = Str(g, "tnved"),
+                        IsSet = g.TryGetProperty("isSet", out var set) && set.ValueKind == JsonValueKind.True,
+                        DocAttrId = g.TryGetProperty("docAttrId", out var a) && a.TryGetInt64(out var id) ? id : 23557,
+                        DocNumber = Str(g, "docNumber"), DocDate = Str(g, "docDate"),
+                    };
+                    if (g.TryGetProperty("setGtins", out var parts) && parts.ValueKind == JsonValueKind.Array)
+                        foreach (var part in parts.EnumerateArray())
+                            good.SetGtins.Add((Str(part, "gtin"), part.TryGetProperty("quantity", out var q) && q.TryGetInt32(out var n) ? n : 1));
+                    if (good.Gtin.Length != 14 || good.OwnerInn.Length == 0) return Error(400, "Нужны gtin (14 цифр) и ownerInn");
+                    lock (state.Gate) state.Goods[good.Gtin] = good;
+                    list.Add(good.Gtin);
+                }
+            return Results.Json(new { goods = list });
+        });
+
         app.MapGet(V3 + "/auth/key", () =>
         {
             var uuid = Guid.NewGuid().ToString();
