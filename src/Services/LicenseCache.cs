@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 
 namespace GalviVik.Services;
@@ -6,11 +8,17 @@ namespace GalviVik.Services;
 /// <summary>
 /// Последний ответ сервера лицензий с полным доступом (license.json в AppPaths.DataDir). Пока
 /// сервер недоступен, программа держится за него — но только для того же кабинета (sid) и только
-/// до paid_until/trial_until из этого ответа. Ответ без полного доступа кэш стирает.
+/// до paid_until/trial_until из этого ответа. Ответ без полного доступа кэш стирает. Запись подписана
+/// (HMAC от полей, ключ — этот компьютер, пользователь и кабинет): правленый или чужой файл не действует.
 /// </summary>
 public static class LicenseCache
 {
     private static string FilePath => Path.Combine(AppPaths.DataDir, "license.json");
+
+    private static string Sign(string sid, string status, string trial, string paid) =>
+        Convert.ToHexString(HMACSHA256.HashData(
+            SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + Environment.UserName + "|" + sid)),
+            Encoding.UTF8.GetBytes(status + "|" + trial + "|" + paid)));
 
     /// <summary>Ответ действует сейчас: полный доступ и срок (оплата или триал) ещё не вышел.</summary>
     public static bool Valid(LicenseInfo info, DateTimeOffset now) =>
@@ -29,6 +37,7 @@ public static class LicenseCache
                 ["trial_until"] = info.TrialUntil.ToString(CultureInfo.InvariantCulture),
                 ["paid_until"] = info.PaidUntil.ToString(CultureInfo.InvariantCulture),
             };
+            d["sig"] = Sign(sid, d["status"], d["trial_until"], d["paid_until"]);
             File.WriteAllText(FilePath, JsonSerializer.Serialize(d, LicenseJsonContext.Default.DictionaryStringString));
         }
         catch (Exception ex) { Logger.Warn("Лицензия: ответ сервера не сохранён — " + ex.Message); }
@@ -42,6 +51,8 @@ public static class LicenseCache
             if (!File.Exists(FilePath)) return null;
             var d = JsonSerializer.Deserialize(File.ReadAllText(FilePath), LicenseJsonContext.Default.DictionaryStringString);
             if (d == null || d.GetValueOrDefault("sid") != sid) return null;
+            if (d.GetValueOrDefault("sig") != Sign(sid, d.GetValueOrDefault("status", ""), d.GetValueOrDefault("trial_until", ""),
+                    d.GetValueOrDefault("paid_until", ""))) return null;
             var info = new LicenseInfo
             {
                 Status = d.GetValueOrDefault("status", ""),

@@ -40,7 +40,7 @@ public class LicenseTests
     }
 
     // The gate may lean on a cached full-access answer only for the same cabinet and until its date;
-    // a refusing answer wipes it.
+    // a hand-edited file does not count, and a refusing answer wipes it.
     [Fact]
     public void LicenseCache_SameCabinetUntilItsDate()
     {
@@ -49,6 +49,9 @@ public class LicenseTests
         LicenseCache.Store("sid-a", new LicenseInfo { Status = "paid", PaidUntil = now.AddDays(3).ToUnixTimeSeconds() });
         Assert.Equal("paid", LicenseCache.Load("sid-a", now)?.Status);
         Assert.Null(LicenseCache.Load("sid-b", now));
+        Assert.Null(LicenseCache.Load("sid-a", now.AddDays(4)));
+        var file = Path.Combine(AppPaths.DataDir, "license.json");
+        File.WriteAllText(file, File.ReadAllText(file).Replace(now.AddDays(3).ToUnixTimeSeconds().ToString(), "9999999999"));
         Assert.Null(LicenseCache.Load("sid-a", now.AddDays(4)));
 
         LicenseCache.Store("sid-a", new LicenseInfo { Status = "expired" });
