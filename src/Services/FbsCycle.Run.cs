@@ -123,9 +123,11 @@ public static partial class FbsCycle
             foreach (var c in resumed) goodsOf.TryAdd(c, catalogue.FirstOrDefault(x => x.Gtin == c.Gtin));
         }
 
+        var gate = new AppliedGate();
         if (toApply.Count > 0)
         {
             Report(FbsMsgApplied, $"отчёт о нанесении: КИЗ {toApply.Count}");
+            var sent = new List<string>();   // КИЗ, чей отчёт СУЗ принял
             foreach (var byGtin in toApply.GroupBy(c => CisCode.Gtin(c.Kiz)))
             {
                 try
@@ -133,6 +135,7 @@ public static partial class FbsCycle
                     var rep = await suz.SendUtilisationAsync(s, new UtilisationRequest
                         { ProductGroup = s.ProductGroup, Sntins = byGtin.Select(c => c.Kiz).ToList() }, ct);
                     Logger.Info($"FBS: отчёт о нанесении {rep} ({byGtin.Key}, КИЗ {byGtin.Count()})");
+                    sent.AddRange(byGtin.Select(c => c.Kiz));
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
@@ -140,7 +143,7 @@ public static partial class FbsCycle
                     problems.Add($"GTIN {byGtin.Key}: отчёт о нанесении не принят ({ex.Message})");
                 }
             }
-            var gate = await CirculationService.WaitAppliedAsync(api, s, toApply.Select(c => c.Kiz).ToList(), t => Report(FbsMsgApplied, t), ct);
+            gate = await CirculationService.WaitAppliedAsync(api, s, sent, t => Report(FbsMsgApplied, t), ct);
             CirculationService.WriteArchiveStatusesFromZendetro(gate.StatusByCi, suzOrderOf);
             var ready = gate.Ready.Select(CisCode.ShortCi).ToHashSet(StringComparer.Ordinal);
             toIntroduce.AddRange(toApply.Where(c => ready.Contains(CisCode.ShortCi(c.Kiz))));
@@ -160,8 +163,8 @@ public static partial class FbsCycle
                 problems.Add($"GTIN {byGtin.Key}: не введены в оборот ({err})");
                 continue;
             }
-            CirculationService.WriteArchiveStatusesFromZendetro(
-                byGtin.ToDictionary(c => CisCode.ShortCi(c.Kiz), _ => "INTRODUCED"), suzOrderOf);
+            foreach (var c in byGtin) gate.StatusByCi[CisCode.ShortCi(c.Kiz)] = "INTRODUCED";
+            CirculationService.WriteArchiveStatusesFromZendetro(gate.StatusByCi, suzOrderOf);
             toBind.AddRange(byGtin);
         }
 
@@ -243,6 +246,7 @@ public static partial class FbsCycle
         var pages = pdfOnly || s.FbsSavePdf ? new List<LabelPdfService.LabelPage>() : null;
         var pdf = Path.Combine(AppPaths.DataDir, "pdf", "fbs-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".pdf");
         var order = OrderForPick(ids, o => stickers.TryGetValue(o, out var st) ? st.PartB : null, chrt, stickers, chrt);
+        if (pages != null) Directory.CreateDirectory(Path.GetDirectoryName(pdf)!);
         int done = 0;
         for (int i = 0; i < order.Count; i++)
         {
@@ -280,11 +284,7 @@ public static partial class FbsCycle
             // «Печать с паузой» — между товарами, не после последнего.
             if (s.FbsPrintPause && !pdfOnly && i + 1 < order.Count && byId[order[i + 1]].Gtin != c.Gtin) await pause(title);
         }
-        if (pages is { Count: > 0 })
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(pdf)!);
-            LabelPdfService.Save(pages, layout, pdf);
-        }
+        if (pages is { Count: > 0 }) LabelPdfService.Save(pages, layout, pdf);
         return done;
     }
 
