@@ -78,7 +78,8 @@ public static class CatalogStore
     {
         var list = goods.ToList();
         foreach (var g in list) g.Quantity = 0;
-        SaveGoods(list);
+        var known = LoadGoods().Select(g => g.Gtin).ToHashSet(StringComparer.Ordinal);
+        SaveGoods(list.Where(g => known.Contains(g.Gtin)));   // заглушка (товар не из каталога) в базу не попадает
     }
 
     public static Dictionary<string, CatalogRow> ByGtins(IEnumerable<string> gtins)
@@ -89,7 +90,7 @@ public static class CatalogStore
         foreach (var g in LoadGoods().Where(g => wanted.Contains(g.Gtin)))
             rows[g.Gtin] = new CatalogRow
             {
-                Gtin = g.Gtin, Name = g.Name, Barcode = g.BarcodeChoices.FirstOrDefault() ?? "",
+                Gtin = g.Gtin, Name = g.Name, Barcode = g.SelectedBarcode,
                 WbArticle = g.WbArticle, WbName = g.WbName, WbNmId = g.WbNmId,
                 Card = cards.TryGetValue(g.WbArticle, out var card) ? card : null
             };
