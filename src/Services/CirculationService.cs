@@ -28,7 +28,8 @@ public static class CirculationService
     {
         var map = new Dictionary<string, CisInfo?>(StringComparer.Ordinal);
         var done = 0;
-        foreach (var chunk in shortCodes.Distinct().Chunk(ChunkSize))
+        var all = shortCodes.Distinct().ToList();
+        foreach (var chunk in all.Chunk(ChunkSize))
         {
             foreach (var c in chunk) map[c] = null;
             foreach (var info in await api.CisesInfoAsync(s, chunk.ToList(), ct))
@@ -37,7 +38,7 @@ public static class CirculationService
                 if (map.ContainsKey(key)) map[key] = info;
             }
             done += chunk.Length;
-            progress?.Invoke($"статусы кодов: {done} из {map.Count}");
+            progress?.Invoke($"статусы кодов: {done} из {all.Count}");
         }
         return map;
     }
