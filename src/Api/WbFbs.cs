@@ -13,7 +13,7 @@ public static class WbFbs
     public static async Task<string> CreateSupplyAsync(string token, string name)
     {
         var root = await WbClient.MarketPostAsync(token, "/api/v3/supplies", null,
-            JsonSerializer.Serialize(new Dictionary<string, string> { ["name"] = name }, FbsJsonContext.Default.DictionaryStringString));
+            JsonSerializer.Serialize(new Dictionary<string, string> { ["name"] = name }, LicenseJsonContext.Default.DictionaryStringString));
         var id = root is { } r ? WbClient.Str(r, "id") ?? "" : "";
         if (id.Length == 0) throw new WbRequestException(0, "WB не вернул id поставки (проверьте токен)");
         return id;
@@ -130,7 +130,7 @@ public static class WbFbs
     /// <summary>Привязать коды маркировки к заданию.</summary>
     public static Task SetSgtinAsync(string token, long orderId, List<string> codes) =>
         WbClient.MarketPutAsync(token, $"/api/v3/orders/{orderId}/meta/sgtin", null,
-            "{\"sgtins\":" + JsonSerializer.Serialize(codes, FbsJsonContext.Default.ListString) + "}");
+            "{\"sgtins\":" + JsonSerializer.Serialize(codes, JsonContext.Default.ListString) + "}");
 
     /// <summary>Коды маркировки, привязанные к заданию в WB.</summary>
     public static async Task<MetaSgtin> GetMetaSgtinAsync(string token, long orderId)
@@ -169,7 +169,7 @@ public static class WbFbs
             }
             // Курсор следующей страницы — updatedAt и nmID последней карточки.
             if (arr.GetArrayLength() < 100 || !r.TryGetProperty("cursor", out var cur)) break;
-            cursor = $"{{\"limit\":100,\"updatedAt\":{JsonSerializer.Serialize(WbClient.Str(cur, "updatedAt") ?? "", FbsJsonContext.Default.String)},\"nmID\":{WbClient.Long(cur, "nmID") ?? 0}}}";
+            cursor = $"{{\"limit\":100,\"updatedAt\":{JsonSerializer.Serialize(WbClient.Str(cur, "updatedAt") ?? "", JsonContext.Default.String)},\"nmID\":{WbClient.Long(cur, "nmID") ?? 0}}}";
         }
         return list;
     }

@@ -14,7 +14,4 @@ public sealed class FbsLink
 
 [JsonSourceGenerationOptions(WriteIndented = true)]
 [JsonSerializable(typeof(Dictionary<string, FbsLink>))]
-[JsonSerializable(typeof(Dictionary<string, string>))]
-[JsonSerializable(typeof(List<string>))]
-[JsonSerializable(typeof(string))]
 public partial class FbsJsonContext : JsonSerializerContext;

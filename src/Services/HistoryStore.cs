@@ -10,7 +10,7 @@ public static class HistoryStore
     {
         try
         {
-            using var cn = new SqliteConnection("Data Source=" + Path.Combine(AppPaths.DataDir, "history.db"));
+            using var cn = new SqliteConnection("Data Source=" + OrderArchiveStore.DatabasePath);
             cn.Open();
             using var c = cn.CreateCommand();
             c.CommandText =
