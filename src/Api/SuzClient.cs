@@ -8,7 +8,7 @@ namespace GalviVik.Api;
 
 /// <summary>
 /// Клиент СУЗ (OMS API v3): заказ кодов маркировки, ожидание буфера, получение кодов, отчёт о
-/// нанесении (utilisation) и его статус, проверка связи (ping). Токен СУЗ (заголовок clientToken)
+/// нанесении (utilisation), проверка связи (ping). Токен СУЗ (заголовок clientToken)
 /// берётся через SuzAuthBase: auth/key → присоединённая подпись вызова → simpleSignIn/{OmsConnection}.
 /// OmsId/OmsConnection — из настроек активного кабинета.
 /// </summary>
@@ -26,10 +26,8 @@ public sealed class SuzClient
     // Заказ → GTIN его первой строки (для order/status).
     private readonly Dictionary<string, string> _gtinByOrder = new(StringComparer.Ordinal);
 
-    /// <summary>Корень путей СУЗ: в API v2 расширение (SuzExtension, «lp») — часть пути, в v3 его нет.</summary>
-    private static string Root(AppSettings s) =>
-        s.SuzBase + (s.SuzBase.EndsWith("/v2", StringComparison.Ordinal) && s.SuzExtension.Trim().Length > 0
-            ? "/" + s.SuzExtension.Trim() : "");
+    /// <summary>Корень путей СУЗ (API v3: без расширения в пути).</summary>
+    private static string Root(AppSettings s) => s.SuzBase;
 
     private static string Oms(AppSettings s) => "?omsId=" + Uri.EscapeDataString(s.OmsId.Trim());
 
@@ -94,16 +92,6 @@ public sealed class SuzClient
         if (string.IsNullOrEmpty(r?.ReportId)) throw new SuzException("СУЗ: отчёт о нанесении не принят — нет reportId в ответе.");
         Logger.Info($"СУЗ: отчёт о нанесении {r.ReportId}, кодов {req.Sntins.Count}.");
         return r.ReportId;
-    }
-
-    /// <summary>Статус отчёта (report/info); причина отказа — в журнал.</summary>
-    public async Task<string> ReportStatusAsync(AppSettings s, string reportId, CancellationToken ct)
-    {
-        var r = JsonSerializer.Deserialize(await AuthedAsync(s, HttpMethod.Get,
-            Root(s) + "/report/info" + Oms(s) + "&reportId=" + Uri.EscapeDataString(reportId), null, ct),
-            JsonContext.Default.ReportStatusDto) ?? new();
-        if (!string.IsNullOrEmpty(r.ErrorReason)) Logger.Warn($"СУЗ: отчёт {reportId} — {r.ErrorReason}");
-        return r.ReportStatus ?? "";
     }
 
     /// <summary>Сбросить токен — следующий вызов получит новый.</summary>

@@ -1,7 +1,7 @@
 // Stand-in for СУЗ (OMS API v3, suzgrid.crpt.ru/api/v3) and its sign-in (ismp.crpt.ru/api/v3):
 // a token for a signed challenge and a known OmsConnection, code orders whose buffers fill after a
 // short delay, codes taken from the buffer once each, utilisation reports that move codes to APPLIED
-// in the shared State.Codes (TrueApi.cs), report status and ping. The OmsConnection a run uses is
+// in the shared State.Codes (TrueApi.cs) and ping. The OmsConnection a run uses is
 // registered on a path СУЗ itself does not have (stand-in only):
 // POST /standin/suz/connections {"inn":"…","omsId":"…","omsConnection":"…"}.
 using System.Security.Cryptography;
@@ -18,7 +18,6 @@ public sealed partial class State
         public Queue<string> Codes = new();
     }
     public sealed class SuzOrder { public string Id = "", Inn = "", OmsId = ""; public List<SuzBuffer> Buffers = []; }
-    public sealed class SuzReport { public string Id = "", Inn = "", OmsId = "", Status = "", Error = ""; }
 
     /// <summary>Price of one code, kopecks (charged against Balances when an order is taken).</summary>
     public const long SuzCodePrice = 60;
@@ -27,7 +26,6 @@ public sealed partial class State
     /// <summary>clientToken → (participant INN, OmsId of its connection).</summary>
     public readonly Dictionary<string, (string Inn, string OmsId)> SuzTokens = new(StringComparer.Ordinal);
     public readonly Dictionary<string, SuzOrder> SuzOrders = new(StringComparer.Ordinal);
-    public readonly Dictionary<string, SuzReport> SuzReports = new(StringComparer.Ordinal);
     /// <summary>The stand-in's emission key: code 91 is its id, code 92 an HMAC of the short code under it.</summary>
     public readonly byte[] SuzKey = RandomNumberGenerator.GetBytes(32);
 }
@@ -181,24 +179,11 @@ static class Suz
                         : k.OwnerInn != who.Inn ? $"{c}: код принадлежит другому участнику"
                         : k.Status != "EMITTED" ? $"{c}: статус {k.Status}, нужен EMITTED" : null)
                     .OfType<string>().ToList();
-                // The report is taken whole or not at all.
+                // The report is accepted for checking and taken whole or not at all.
                 if (errors.Count == 0)
                     foreach (var c in codes) { s.Codes[c].Status = "APPLIED"; s.Codes[c].AppliedAt = DateTime.UtcNow; }
-                var r = new State.SuzReport { Id = Guid.NewGuid().ToString(), Inn = who.Inn, OmsId = who.OmsId,
-                    Status = errors.Count == 0 ? "SENT" : "REJECTED", Error = string.Join("; ", errors) };
-                s.SuzReports[r.Id] = r;
-                return Results.Json(new { omsId = r.OmsId, reportId = r.Id });
+                return Results.Json(new { omsId = who.OmsId, reportId = Guid.NewGuid().ToString() });
             }
-        });
-
-        app.MapGet(V3 + "/report/info", (HttpRequest req, string? omsId, string? reportId) =>
-        {
-            if (Client(s, req, omsId, out var who) is { } refused) return refused;
-            lock (s.Gate)
-                return s.SuzReports.GetValueOrDefault(reportId ?? "") is { } r && r.Inn == who.Inn && r.OmsId == who.OmsId
-                    ? Results.Json(new { omsId = r.OmsId, reportId = r.Id, reportStatus = r.Status,
-                        errorReason = r.Error.Length > 0 ? r.Error : null })
-                    : Error(404, $"Отчёт {reportId} не найден");
         });
     }
 

@@ -94,8 +94,7 @@ public class SuzTests
         var suz = new SuzClient();
         var codes = (await Order(suz, s, 3, "run-2")).Codes;
 
-        var id = await suz.SendUtilisationAsync(s, new UtilisationRequest { ProductGroup = s.ProductGroup, Sntins = codes }, default);
-        Assert.Equal("SENT", await suz.ReportStatusAsync(s, id, default));
+        await suz.SendUtilisationAsync(s, new UtilisationRequest { ProductGroup = s.ProductGroup, Sntins = codes }, default);
         using var api = new TrueApiClient();
         var gate = await CirculationService.WaitAppliedAsync(api, s, codes, _ => { }, default);
         Assert.Equal(codes, gate.Ready);
@@ -103,8 +102,7 @@ public class SuzTests
 
         // A report naming a code already applied is rejected whole.
         Stand.Codes("7700000044", "EMITTED", "01" + Gtin(s) + "21ut-fresh");
-        id = await suz.SendUtilisationAsync(s, new UtilisationRequest { Sntins = ["01" + Gtin(s) + "21ut-fresh", codes[0]] }, default);
-        Assert.Equal("REJECTED", await suz.ReportStatusAsync(s, id, default));
+        await suz.SendUtilisationAsync(s, new UtilisationRequest { Sntins = ["01" + Gtin(s) + "21ut-fresh", codes[0]] }, default);
         Assert.Equal("EMITTED", Stand.State.Codes["01" + Gtin(s) + "21ut-fresh"].Status);
     }
 }
