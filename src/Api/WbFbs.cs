@@ -47,15 +47,7 @@ public static class WbFbs
 
     /// <summary>Id сборочных заданий поставки.</summary>
     public static async Task<List<long>> GetSupplyOrderIdsAsync(string token, string supplyId) =>
-        (await GetSupplyOrdersAsync(token, supplyId)).Select(o => o.Id).ToList();
-
-    public static async Task<List<FbsOrder>> GetSupplyOrdersAsync(string token, string supplyId)
-    {
-        var root = await WbClient.MarketGetAsync(token, "/api/v3/supplies/" + Uri.EscapeDataString(supplyId) + "/orders");
-        var list = Orders(root);
-        foreach (var o in list) if (o.SupplyId.Length == 0) o.SupplyId = supplyId;
-        return list;
-    }
+        Orders(await WbClient.MarketGetAsync(token, "/api/v3/supplies/" + Uri.EscapeDataString(supplyId) + "/orders")).Select(o => o.Id).ToList();
 
     /// <summary>Статусы заданий: id → (supplierStatus, wbStatus). Запрос — до 1000 id.</summary>
     public static async Task<Dictionary<long, (string, string)>> GetStatusesAsync(string token, List<long> orderIds)
