@@ -39,8 +39,6 @@ public static class AppData
             active.Settings.CaptureFrom(s);
         }
         var path = SettingsStore.ConfigFilePath;
-        var tmp = path + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(s, SettingsJsonContext.Default.AppSettings));
-        File.Move(tmp, path, true);
+        File.WriteAllText(path, JsonSerializer.Serialize(s, SettingsJsonContext.Default.AppSettings));
     }
 }

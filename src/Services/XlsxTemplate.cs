@@ -100,14 +100,12 @@ public sealed class XlsxTemplate
                 "Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>",
             ["xl/worksheets/sheet1.xml"] = sb.ToString()
         };
-        var tmp = path + ".tmp";
-        using (var zip = ZipFile.Open(tmp, ZipArchiveMode.Create))
+        using (var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
             foreach (var (name, xml) in parts)
             {
                 using var w = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
                 w.Write(xml);
             }
-        File.Move(tmp, path, true);
     }
 
     // Управляющие символы (GS в КИЗ) в XML недопустимы: в ячейке они пишутся как _xHHHH_.
