@@ -2,7 +2,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.RegularExpressions;
 
 namespace GalviVik.Services;
 
@@ -57,7 +56,7 @@ public static class CryptoServices
     }
 
     /// <summary>ИНН из имени субъекта: атрибут ИНН ЮЛ, затем ИНН (у ЮЛ в старых сертификатах —
-    /// «00» + 10 цифр), затем текст «ИНН ЮЛ=»/«ИНН=».</summary>
+    /// «00» + 10 цифр).</summary>
     public static string InnOf(X500DistinguishedName name)
     {
         string inn = "", innLe = "";
@@ -68,12 +67,6 @@ public static class CryptoServices
             var v = (rdn.GetSingleElementValue() ?? "").Trim();
             if (oid == OidInnLe && innLe.Length == 0) innLe = v;
             else if (oid == OidInn && inn.Length == 0) inn = v;
-        }
-        if (innLe.Length == 0 && inn.Length == 0)
-        {
-            var text = name.Name;
-            innLe = Regex.Match(text, @"(?:ИНН ЮЛ|ИННЮЛ|INNLE)=(\d+)").Groups[1].Value;
-            inn = Regex.Match(text, @"(?:^|[,\s])(?:ИНН|INN)=(\d+)").Groups[1].Value;
         }
         if (innLe.Length > 0) return innLe;
         return inn.Length == 12 && inn.StartsWith("00", StringComparison.Ordinal) ? inn[2..] : inn;

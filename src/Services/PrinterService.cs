@@ -18,12 +18,7 @@ public static class PrinterService
         {
             if (OperatingSystem.IsWindows()) return WinPrinters();
             var (rc, text) = Run("lpstat", new[] { "-e" }, null);
-            if (rc == 0) return Lines(text);
-            // Старый CUPS без -e: «printer NAME is idle.  enabled since …»
-            (rc, text) = Run("lpstat", new[] { "-p" }, null);
-            return rc != 0 ? new List<string>() : Lines(text)
-                .Where(l => l.StartsWith("printer ", StringComparison.Ordinal))
-                .Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]).ToList();
+            return rc == 0 ? Lines(text) : new List<string>();
         }
         catch (Exception ex)
         {
