@@ -17,7 +17,7 @@ public sealed partial class State
         public string Gtin = ""; public int Total; public DateTime ReadyAt;
         public Queue<string> Codes = new();
     }
-    public sealed class SuzOrder { public string Id = "", Inn = "", OmsId = ""; public List<SuzBuffer> Buffers = []; }
+    public sealed class SuzOrder { public string Id = "", Inn = "", OmsId = "", ProductGroup = ""; public List<SuzBuffer> Buffers = []; }
 
     /// <summary>Price of one code, kopecks (charged against Balances when an order is taken).</summary>
     public const long SuzCodePrice = 60;
@@ -109,7 +109,7 @@ static class Suz
                 var cost = lines.Sum(l => (long)l.Qty) * State.SuzCodePrice;
                 if (s.Balances.GetValueOrDefault(who.Inn) < cost) return Error(400, "Недостаточно средств на лицевом счёте");
                 s.Balances[who.Inn] -= cost;
-                var order = new State.SuzOrder { Id = Guid.NewGuid().ToString(), Inn = who.Inn, OmsId = who.OmsId };
+                var order = new State.SuzOrder { Id = Guid.NewGuid().ToString(), Inn = who.Inn, OmsId = who.OmsId, ProductGroup = TrueApi.Str(body, "productGroup") };
                 foreach (var (gtin, qty) in lines)
                 {
                     s.Goods.TryAdd(gtin, new State.Good { Gtin = gtin, OwnerInn = who.Inn });
@@ -151,7 +151,7 @@ static class Suz
             if (Client(s, req, omsId, out var who) is { } refused) return refused;
             lock (s.Gate)
             {
-                if (Order(s, who, orderId)?.Buffers.FirstOrDefault(b => b.Gtin == gtin) is not { } b)
+                if (Order(s, who, orderId) is not { } o || o.Buffers.FirstOrDefault(b => b.Gtin == gtin) is not { } b)
                     return Error(404, $"Заказ {orderId} с GTIN {gtin} не найден");
                 if (DateTime.UtcNow < b.ReadyAt) return Error(400, "Буфер ещё не готов");
                 var q = quantity ?? 0;
@@ -161,7 +161,7 @@ static class Suz
                 {
                     var c = b.Codes.Dequeue();
                     codes.Add(c);
-                    s.Codes[State.ShortCode(c)] = new State.Code { Gtin = b.Gtin, Status = "EMITTED", OwnerInn = who.Inn };
+                    s.Codes[State.ShortCode(c)] = new State.Code { Gtin = b.Gtin, Status = "EMITTED", OwnerInn = who.Inn, ProductGroup = o.ProductGroup };
                 }
                 return Results.Json(new { omsId = who.OmsId, codes, blockId = Guid.NewGuid().ToString() });
             }

@@ -30,6 +30,8 @@ public sealed partial class State
         public string Gtin { get; set; } = "";
         public string Status { get; set; } = "EMITTED";
         public string OwnerInn { get; set; } = "";
+        /// <summary>Product group of the СУЗ order that issued the code (a code seeded without one is «lp»).</summary>
+        public string ProductGroup { get; set; } = "lp";
         public DateTime EmittedAt { get; set; } = DateTime.UtcNow;
         public DateTime? AppliedAt { get; set; }
         public DateTime? IntroducedAt { get; set; }
@@ -65,6 +67,8 @@ public sealed partial class State
     }
 
     public const long StartBalance = 1_000_000;
+    /// <summary>Product group → its id in Честный знак (balance answers by id).</summary>
+    public static readonly string[] ProductGroupIds = ["", "lp", "shoes", "tobacco", "perfumery", "tires", "electronics", "pharma", "milk", "bicycle", "wheelchairs"];
 
     public readonly Dictionary<string, Code> Codes = new(StringComparer.Ordinal);
     public readonly Dictionary<string, Good> Goods = new(StringComparer.Ordinal);
@@ -168,7 +172,7 @@ static class TrueApi
                         cisInfo = new
                         {
                             requestedCis = c, cis = State.ShortCode(c), gtin = k.Gtin, status = k.Status,
-                            ownerInn = k.OwnerInn, producerInn = k.OwnerInn, productGroup = "lp",
+                            ownerInn = k.OwnerInn, producerInn = k.OwnerInn, productGroup = k.ProductGroup,
                             productName = state.Goods.GetValueOrDefault(k.Gtin)?.Name,
                             emissionDate = k.EmittedAt.ToString("o"), applicationDate = k.AppliedAt?.ToString("o"),
                             introducedDate = k.IntroducedAt?.ToString("o")
@@ -234,7 +238,9 @@ static class TrueApi
             var inn = state.InnOfBearer(req);
             if (inn == null) return Error(401, "Нет токена");
             lock (state.Gate)
-                return Results.Json(new[] { new { balance = state.Balances.GetValueOrDefault(inn), productGroupId = 1 } });
+                // One personal account; a row for each product group the participant has codes in.
+                return Results.Json(state.Codes.Values.Where(k => k.OwnerInn == inn).Select(k => k.ProductGroup).Distinct()
+                    .Select(g => new { balance = state.Balances.GetValueOrDefault(inn), productGroupId = Array.IndexOf(State.ProductGroupIds, g) }).ToList());
         });
 
         app.MapPost(V4 + "/product/info", (HttpRequest req, JsonElement body) =>
@@ -245,7 +251,8 @@ static class TrueApi
             lock (state.Gate)
             {
                 var results = gtins.Select(x => state.Goods.GetValueOrDefault(x)).OfType<State.Good>()
-                    .Select(x => new { name = x.Name, fullName = x.Name, gtin = x.Gtin, brand = x.Brand, productGroup = "lp",
+                    .Select(x => new { name = x.Name, fullName = x.Name, gtin = x.Gtin, brand = x.Brand,
+                        productGroup = state.Codes.Values.FirstOrDefault(k => k.Gtin == x.Gtin)?.ProductGroup,
                         goodStatus = x.Status, tnVedCode10 = x.Tnved, tnVedCode = x.Tnved.Length >= 4 ? x.Tnved[..4] : x.Tnved,
                         inn = x.OwnerInn, conformityDeclaration = x.DocNumber })
                     .ToList();

@@ -87,6 +87,7 @@ public class TrueApiTests
         using var api = new TrueApiClient();
         await api.GetTokenAsync(s, default);
         lock (Stand.State.Gate) Stand.State.Balances["7700000014"] = 123456;
+        Stand.Codes("7700000014", "EMITTED", "0104650000000014" + "21bal");   // a code in «lp»
         var b = Assert.Single(await api.BalanceAsync(s, default));
         Assert.Equal(123456, b.Balance);
         Assert.Equal(AppSettingsLp, b.ProductGroupId);
