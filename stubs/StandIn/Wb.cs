@@ -3,6 +3,8 @@
 // change with the calls. Seeding paths under /standin/wb/ exist only in this stand-in (WB has none):
 // tests and tries put orders, cards and the seller there.
 using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace StandIn;
@@ -204,17 +206,20 @@ static class Wb
             {
                 var page = s.WbCards.OrderBy(c => (long?)c["nmID"] ?? 0).Where(c => ((long?)c["nmID"] ?? 0) > after).Take(limit).ToList();
                 var last = page.Count > 0 ? (long?)page[^1]["nmID"] ?? 0 : after;
+                var lastAt = page.Count > 0 ? page[^1]["updatedAt"]?.DeepClone() : cur?["updatedAt"]?.DeepClone();
                 return Results.Json(new JsonObject
                 {
                     ["cards"] = Arr(page.Select(c => c.DeepClone())),
-                    ["cursor"] = new JsonObject { ["updatedAt"] = DateTime.UtcNow.ToString("o"), ["nmID"] = last, ["total"] = page.Count },
+                    ["cursor"] = new JsonObject { ["updatedAt"] = lastAt, ["nmID"] = last, ["total"] = page.Count },
                 });
             });
         });
 
         // ---- common-api: seller; seller-analytics: excise report from the codes bound to orders ----
         app.MapGet("/api/v1/seller-info", (HttpRequest req) => Auth(req) ?? Locked(s, () =>
-            Results.Json(new JsonObject { ["name"] = s.WbSellerName, ["sid"] = Guid.Empty.ToString(), ["tin"] = s.WbSellerTin, ["tradeMark"] = s.WbSellerName })));
+            Results.Json(new JsonObject { ["name"] = s.WbSellerName, ["tin"] = s.WbSellerTin, ["tradeMark"] = s.WbSellerName,
+                // The seller's id: one per token.
+                ["sid"] = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(req.Headers.Authorization.ToString()))[..16]).ToString() })));
 
         app.MapPost("/api/v1/analytics/excise-report", (HttpRequest req, string? dateFrom, string? dateTo) => Auth(req) ?? Locked(s, () =>
         {
