@@ -265,25 +265,16 @@ internal static partial class Diag
             }
             if (codes.Count == 0) { W("  кодов нет: укажите коды или файл с кодами"); return Total(W, 1); }
 
-            var doc = new IntroduceGoodsDocument
-            {
-                ParticipantInn = s.ParticipantInn, ProducerInn = s.ProducerInn, OwnerInn = s.OwnerInn,
-                ProductionDate = DateTime.Today.ToString("yyyy-MM-dd"),
-            };
             var unknown = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var code in codes)
+            var groups = new List<(GoodsItem, List<string>)>();
+            foreach (var byGtin in codes.GroupBy(CisCode.Gtin))
             {
-                string gtin = CisCode.Gtin(code);
-                var g = s.Goods.FirstOrDefault(x => x.Gtin == gtin);
-                if (g == null) { unknown.Add(gtin); continue; }
-                doc.Products.Add(new IntroduceProduct
-                {
-                    UitCode = CisCode.ShortCi(code), TnvedCode = g.Tnved,
-                    CertificateDocumentData = g.DocNumber.Length == 0 ? null
-                        : [new CertDocumentData { CertificateType = g.DocType, CertificateNumber = g.DocNumber, CertificateDate = g.DocDate }],
-                });
+                var g = s.Goods.FirstOrDefault(x => x.Gtin == byGtin.Key);
+                if (g == null) unknown.Add(byGtin.Key);
+                else groups.Add((g, byGtin.ToList()));
             }
-            string json = System.Text.Json.JsonSerializer.Serialize(doc, JsonContext.Default.IntroduceGoodsDocument);
+            var doc = IntroduceDocument.Build(s, groups, DateTime.Today);
+            string json = IntroduceDocument.Json(doc);
             W("  документ: " + (json.Length > 600 ? json[..600] + "…" : json));
 
             bool Inn(string v) => v.Length is 10 or 12 && v.All(char.IsAsciiDigit);

@@ -16,10 +16,6 @@ public partial class MainWindow : Window
     private static readonly XlsxTemplate KizXlsx = new(new[]
         { "КИЗ", "GTIN", "Наименование", "Штрихкод", "Заказ", "Стикер", "Напечатан", "Источник" });
 
-    // Опрос статуса документа ввода: не дольше ~1,5 мин.
-    private const int DocStatusPolls = 30;
-    private const int DocStatusPauseMs = 3000;
-
     // Товары, у которых черновик избранного уже взят из сохранённого (черновик живёт до «Применить»).
     private readonly HashSet<GoodsItem> _favDraftSeen = new(ReferenceEqualityComparer.Instance);
 
@@ -309,10 +305,11 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Ввод в оборот: состав наборов и обычные товары — документом LP_INTRODUCE_GOODS (подпись,
-    /// отправка, опрос статуса); коды наборов уходят на сборку — ЧЗ вводит их сам после агрегации
-    /// состава. ACCEPTED — документ принят (наборов нет); SETS_SENT — принят, наборы собраны из
-    /// введённого состава; SETS_UNCONFIRMED — наборы есть, а состав не подтверждён; ERROR —
-    /// документ отклонён или не ушёл; UNCONFIRMED — статус не дождались.
+    /// отправка, опрос статуса); коды наборов уходят на сборку документом AGGREGATION_DOCUMENT — ЧЗ
+    /// вводит их сам после агрегации состава. ACCEPTED — документ принят (наборов нет); SETS_SENT —
+    /// принят, и агрегация наборов из введённого состава принята; SETS_UNCONFIRMED — наборы есть, а
+    /// состав или агрегация не подтверждены; ERROR — документ отклонён или не ушёл; UNCONFIRMED —
+    /// статус не дождались.
     /// </summary>
     private async Task<string> IntroduceWithSetsAsync(List<IntroduceGroup> groups, DateTime prodDate,
         Action<string> progress, CancellationToken ct)
@@ -340,15 +337,17 @@ public partial class MainWindow : Window
             bag.AddRange(g.Codes);
         }
         int incomplete = 0;
+        var units = new List<AggregationUnit>();
         foreach (var sg in sets.GroupBy(x => x.Goods.SetComposition, StringComparer.Ordinal))
         {
             var parts = OrderExpander.CompositionWithQty(sg.Key);
             int need = parts.Sum(p => p.Qty);
             foreach (var pair in SetAggregator.Pair(sg.Key, sg.SelectMany(x => x.Codes).ToList(), pool))
             {
-                if (pair.Nested.Count < need) incomplete++;
+                if (need == 0 || pair.Nested.Count < need) incomplete++;
                 foreach (var (cg, _) in parts)
                     if (pool.TryGetValue(cg, out var bag)) bag.RemoveAll(pair.Nested.Contains);
+                units.Add(new AggregationUnit { UnitSerialNumber = CisCode.ShortCi(pair.SetCode), Sntins = pair.Nested.Select(CisCode.ShortCi).ToList() });
             }
         }
         if (incomplete > 0)
@@ -356,10 +355,19 @@ public partial class MainWindow : Window
             Logger.Warn($"Наборы: у {incomplete} из {setCodes} КМ наборов не хватает введённого состава — сборка не подтверждена.");
             return "SETS_UNCONFIRMED";
         }
+        var agg = new AggregationDocument { ParticipantId = _settings.ParticipantInn.Trim(), AggregationUnits = units };
+        var (res, docId, _) = await IntroduceDocument.SendAsync(_trueApi, _settings, "AGGREGATION_DOCUMENT",
+            JsonSerializer.Serialize(agg, AggregationJsonContext.Default.AggregationDocument), "Наборы", progress, ct);
+        if (docId.Length > 0) _lastDocId = docId;
+        if (res != "ACCEPTED")
+        {
+            Logger.Warn($"Наборы: документ агрегации не принят — {setCodes} КМ наборов не собраны.");
+            return "SETS_UNCONFIRMED";
+        }
         foreach (var g in sets)
-            HistoryStore.Add("INTRODUCE", g.Goods.Gtin, g.Name, g.Codes.Count, g.SuOrderId, null, null, null, "SETS_SENT");
-        Logger.Ok($"Наборы: {setCodes} КМ отправлены на сборку — ЧЗ переведёт их в оборот.");
-        progress($"наборы отправлены на сборку: {setCodes} КМ");
+            HistoryStore.Add("INTRODUCE", g.Goods.Gtin, g.Name, g.Codes.Count, g.SuOrderId, null, docId, null, "SETS_SENT");
+        Logger.Ok($"Наборы: документ агрегации {docId} принят — {setCodes} КМ наборов собраны ЧЗ и в обороте.");
+        progress($"наборы собраны: {setCodes} КМ");
         return "SETS_SENT";
     }
 
@@ -367,66 +375,16 @@ public partial class MainWindow : Window
     private async Task<string> SendIntroduceDocumentAsync(List<IntroduceGroup> groups, DateTime prodDate,
         Action<string> progress, CancellationToken ct)
     {
-        string Or(string a, string b) => string.IsNullOrWhiteSpace(a) ? b : a.Trim();
-        var doc = new IntroduceGoodsDocument
-        {
-            ParticipantInn = _settings.ParticipantInn.Trim(),
-            ProducerInn = Or(_settings.ProducerInn, _settings.ParticipantInn.Trim()),
-            OwnerInn = Or(_settings.OwnerInn, _settings.ParticipantInn.Trim()),
-            ProductionDate = prodDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            Products = groups.SelectMany(g => g.Codes.Select(c => new IntroduceProduct
-            {
-                UitCode = CisCode.ShortCi(c),
-                TnvedCode = g.Goods.Tnved.Trim().Length > 0 ? g.Goods.Tnved.Trim() : null,
-                CertificateDocumentData = g.Goods.DocNumber.Trim().Length > 0
-                    ? new List<CertDocumentData> { new() { CertificateType = g.Goods.DocType, CertificateNumber = g.Goods.DocNumber.Trim(),
-                        CertificateDate = g.Goods.DocDate } }
-                    : null
-            })).ToList()
-        };
+        var doc = IntroduceDocument.Build(_settings, groups.Select(g => (g.Goods, g.Codes)), prodDate);
         int total = doc.Products.Count;
-        string docId;
-        try
+        progress($"документ ввода: {total} КМ");
+        var (outcome, docId, _) = await IntroduceDocument.SendAsync(_trueApi!, _settings, doc, progress, ct);
+        if (outcome == "ACCEPTED")
         {
-            progress($"подписываю и отправляю документ ({total} КМ)…");
-            docId = await _trueApi!.CreateDocumentAsync(_settings, "LP_INTRODUCE_GOODS",
-                JsonSerializer.Serialize(doc, JsonContext.Default.IntroduceGoodsDocument), ct);
-            Logger.Info($"Ввод в оборот: документ {docId} отправлен, КМ {total}.");
+            foreach (var g in groups)
+                HistoryStore.Add("INTRODUCE", g.Goods.Gtin, g.Name, g.Codes.Count, g.SuOrderId, null, docId, null, "INTRODUCED");
+            Logger.Ok($"Ввод в оборот: документ {docId} принят — КМ {total} в обороте.");
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            Logger.Err("Ввод в оборот: документ не отправлен — " + ex.Message);
-            return "ERROR";
-        }
-
-        for (int i = 0; i < DocStatusPolls; i++)
-        {
-            await Task.Delay(i == 0 ? 1000 : DocStatusPauseMs, ct);
-            DocumentStatus st;
-            try { st = await _trueApi.DocumentStatusAsync(_settings, docId, ct); }
-            catch (TrueApiException ex) when (ex.StatusCode == 404) { progress($"документ {docId}: ещё не виден в ЧЗ…"); continue; }
-            catch (Exception ex) when (ex is not OperationCanceledException)
-            {
-                Logger.Warn("Ввод в оборот: статус документа — " + ex.Message);
-                continue;
-            }
-            progress($"документ {docId}: {(st.Status.Length > 0 ? st.Status : "обрабатывается")} ({i + 1}/{DocStatusPolls})");
-            if (st.Status is "CHECKED_OK" or "ACCEPTED")
-            {
-                foreach (var g in groups)
-                    HistoryStore.Add("INTRODUCE", g.Goods.Gtin, g.Name, g.Codes.Count, g.SuOrderId, null, docId, null, "INTRODUCED");
-                Logger.Ok($"Ввод в оборот: документ {docId} принят — КМ {total} в обороте.");
-                return "ACCEPTED";
-            }
-            if (st.Status is "CHECKED_NOT_OK" or "PARSE_ERROR" or "REJECTED" || st.Errors.Count > 0)
-            {
-                Logger.Err($"Ввод в оборот: документ {docId} отклонён ({st.Status}).");
-                foreach (var e in st.Errors.Take(20)) Logger.Err("  " + e);
-                if (st.Errors.Count > 20) Logger.Err($"  … ещё ошибок: {st.Errors.Count - 20}");
-                return "ERROR";
-            }
-        }
-        Logger.Warn($"Ввод в оборот: документ {docId} — статус не дождались, проверьте в кабинете ЧЗ.");
-        return "UNCONFIRMED";
+        return outcome;
     }
 }

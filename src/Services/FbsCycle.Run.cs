@@ -292,34 +292,8 @@ public static partial class FbsCycle
     /// каталога), подписанный и отправленный в ЧЗ; ждём итога проверки. Пусто — принят, иначе причина.</summary>
     static async Task<string> IntroduceAsync(TrueApiClient api, AppSettings s, GoodsItem? g, List<string> codes, CancellationToken ct)
     {
-        static string Or(params string?[] v) => v.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x))?.Trim() ?? "";
-        var doc = new IntroduceGoodsDocument
-        {
-            ParticipantInn = s.ParticipantInn,
-            ProducerInn = Or(g?.ProducerInn, s.ProducerInn, s.ParticipantInn),
-            OwnerInn = Or(g?.OwnerInn, s.OwnerInn, s.ParticipantInn),
-            ProductionDate = DateTime.Today.ToString("yyyy-MM-dd"),
-            Products = codes.Select(c => new IntroduceProduct
-            {
-                UitCode = CisCode.ShortCi(c),
-                TnvedCode = g is { Tnved.Length: > 0 } ? g.Tnved : null,
-                CertificateDocumentData = g is { DocNumber.Length: > 0 }
-                    ? [new CertDocumentData { CertificateType = g.DocType, CertificateNumber = g.DocNumber, CertificateDate = g.DocDate }] : null,
-            }).ToList(),
-        };
-        var id = await api.CreateDocumentAsync(s, "LP_INTRODUCE_GOODS", JsonSerializer.Serialize(doc, JsonContext.Default.IntroduceGoodsDocument), ct);
-        Logger.Info($"FBS: документ ввода в оборот {id}, КИЗ {codes.Count}");
-        for (int i = 0; ; i++)
-        {
-            DocumentStatus? st = null;
-            // Только что созданный документ ЧЗ может ещё не отдавать (404).
-            try { st = await api.DocumentStatusAsync(s, id, ct); }
-            catch (TrueApiException ex) when (ex.StatusCode == 404) { }
-            if (st?.Status is "CHECKED_OK" or "ACCEPTED") return "";
-            if (st?.Status is "CHECKED_NOT_OK" or "PARSE_ERROR" or "CANCELLED")
-                return $"документ {id}: {st.Status}" + (st.Errors.Count > 0 ? " — " + string.Join("; ", st.Errors) : "");
-            if (i >= 60) return $"документ {id} не проверен за 3 минуты ({st?.Status})";
-            await Task.Delay(3000, ct);
-        }
+        var doc = IntroduceDocument.Build(s, [(g ?? new GoodsItem(), codes)], DateTime.Today);
+        var (outcome, _, detail) = await IntroduceDocument.SendAsync(api, s, doc, _ => { }, ct);
+        return outcome == "ACCEPTED" ? "" : detail;
     }
 }

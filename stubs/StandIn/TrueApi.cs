@@ -1,5 +1,5 @@
 // Stand-in for the Честный знак True API (markirovka.crpt.ru/api/v3|v4/true-api): sign-in by a
-// signed challenge, code statuses (cises/info), LP_INTRODUCE_GOODS documents and their status,
+// signed challenge, code statuses (cises/info), LP_INTRODUCE_GOODS and AGGREGATION_DOCUMENT documents and their status,
 // the balance, product info and the participant's GTIN list. Every signature is checked
 // (CMS, .NET SignedCms); answers come from the shared State below.
 using System.Runtime.CompilerServices;
@@ -15,7 +15,8 @@ namespace StandIn;
 /// Shared Честный знак state of the stand-in, for every part (True API, НК, СУЗ, WB). All changes under lock(Gate).
 /// - Codes: short code (01+GTIN+21+serial, the part before the first GS) → Code {Gtin, Status, OwnerInn}.
 ///   Status goes EMITTED (issued by СУЗ) → APPLIED (its utilisation report arrived, СУЗ part)
-///   → INTRODUCED (named by an accepted LP_INTRODUCE_GOODS document, True API part).
+///   → INTRODUCED (named by an accepted LP_INTRODUCE_GOODS document, or a set code assembled by an
+///   accepted AGGREGATION_DOCUMENT, True API part).
 /// - Goods: GTIN → Good (the national-catalogue card): owner, name, ТН ВЭД, set composition, permit
 ///   document. Registered when codes are ordered for a GTIN (СУЗ part) or as an НК card.
 /// - Tokens: bearer token → participant INN (from the certificate that signed the challenge).
@@ -182,7 +183,7 @@ static class TrueApi
             var inn = state.InnOfBearer(req);
             if (inn == null) return Error(401, "Нет токена");
             var type = Str(body, "type");
-            if (type != "LP_INTRODUCE_GOODS") return Error(400, $"Тип документа {type} стендом не поддерживается");
+            if (type is not ("LP_INTRODUCE_GOODS" or "AGGREGATION_DOCUMENT")) return Error(400, $"Тип документа {type} стендом не поддерживается");
             byte[] docBytes;
             X509Certificate2 cert;
             try
@@ -197,6 +198,7 @@ static class TrueApi
             using (var json = JsonDocument.Parse(docBytes))
             {
                 var root = json.RootElement;
+                if (type == "AGGREGATION_DOCUMENT") { Aggregate(state, root, inn, doc); return Results.Text(doc.Id); }
                 if (Str(root, "participant_inn") != inn) doc.Errors.Add("participant_inn не совпадает с участником");
                 var codes = root.TryGetProperty("products", out var p) && p.ValueKind == JsonValueKind.Array
                     ? p.EnumerateArray().Select(x => State.ShortCode(Str(x, "uit_code"))).ToList() : new();
@@ -268,6 +270,38 @@ static class TrueApi
                 });
             }
         });
+    }
+
+    /// <summary>AGGREGATION_DOCUMENT: sets assembled from their parts. Each unit's set code must be the sender's and
+    /// EMITTED or APPLIED, each nested code the sender's and INTRODUCED (or APPLIED); then the set codes become INTRODUCED.</summary>
+    static void Aggregate(State state, JsonElement root, string inn, State.Document doc)
+    {
+        if (Str(root, "participantId") != inn) doc.Errors.Add("participantId не совпадает с участником");
+        var units = root.TryGetProperty("aggregationUnits", out var u) && u.ValueKind == JsonValueKind.Array
+            ? u.EnumerateArray().Select(x => (Set: State.ShortCode(Str(x, "unitSerialNumber")),
+                Nested: x.TryGetProperty("sntins", out var n) && n.ValueKind == JsonValueKind.Array
+                    ? n.EnumerateArray().Select(c => State.ShortCode(c.GetString() ?? "")).ToList() : new List<string>())).ToList()
+            : new();
+        if (units.Count == 0) doc.Errors.Add("В документе нет наборов");
+        lock (state.Gate)
+        {
+            void Check(string c, params string[] allowed)
+            {
+                if (!state.Codes.TryGetValue(c, out var k)) doc.Errors.Add($"{c}: код не найден");
+                else if (k.OwnerInn != inn) doc.Errors.Add($"{c}: код принадлежит другому участнику");
+                else if (!allowed.Contains(k.Status)) doc.Errors.Add($"{c}: статус {k.Status}, нужен {string.Join(" или ", allowed)}");
+            }
+            foreach (var (set, nested) in units)
+            {
+                Check(set, "EMITTED", "APPLIED");
+                if (nested.Count == 0) doc.Errors.Add($"{set}: в наборе нет кодов");
+                foreach (var c in nested) Check(c, "INTRODUCED", "APPLIED");
+            }
+            doc.Status = doc.Errors.Count == 0 ? "CHECKED_OK" : "CHECKED_NOT_OK";
+            if (doc.Errors.Count == 0)
+                foreach (var (set, _) in units) { state.Codes[set].Status = "INTRODUCED"; state.Codes[set].IntroducedAt = DateTime.UtcNow; }
+            state.Documents[doc.Id] = doc;
+        }
     }
 
     internal static string Str(JsonElement e, string name) =>

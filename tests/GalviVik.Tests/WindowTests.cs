@@ -95,6 +95,28 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public async Task SetWithComposition_IsAssembledByAggregationDocument()
+    {
+        TestSetup.FreshDataDir();
+        var s = Stand.Participant("7700000073");
+        string setGtin = "04607700000073", partGtin = "04607700000080";
+        string set = "01" + setGtin + "21st" + Guid.NewGuid().ToString("N")[..10], part = "01" + partGtin + "21pt" + Guid.NewGuid().ToString("N")[..10];
+        Stand.Codes(s.ParticipantInn, "APPLIED", set, part);
+        var w = Open(s);
+        var groups = new List<IntroduceGroup>
+        {
+            new(new GoodsItem { Gtin = setGtin, IsSet = true, SetComposition = partGtin }, "Набор", [set], "", ""),
+            new(new GoodsItem { Gtin = partGtin }, "Шапка", [part], setGtin, ""),
+        };
+
+        var rep = await (Task<string>)Call(w, "IntroduceWithSetsAsync", groups, DateTime.Today, (Action<string>)(_ => { }), CancellationToken.None);
+
+        Assert.Equal("SETS_SENT", rep);
+        Assert.Equal(("INTRODUCED", "INTRODUCED"), (Status(set), Status(part)));
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public void ArchiveTextFilter_NarrowsAndResetBringsBack()
     {
         TestSetup.FreshDataDir();
