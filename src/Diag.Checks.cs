@@ -49,12 +49,7 @@ internal static partial class Diag
         return fail;
     }
 
-    /// <summary>Макет этикетки из настроек (как в RunPicktest).</summary>
-    private static LabelLayout LayoutOf(AppSettings s) => new LabelLayout
-    {
-        WidthMm = s.ParseLabelSize().w, HeightMm = s.ParseLabelSize().h,
-        Module = s.LabelModule, Density = s.PrintDensity, Speed = s.PrintSpeed, ViaDriver = s.LabelPrintViaDriver
-    };
+    private static LabelLayout LayoutOf(AppSettings s) => LabelLayout.From(s);
 
     /// <summary>
     /// Отдельный каталог данных на время проверки (как в RunKiztest): настоящие файлы не трогаются.

@@ -13,13 +13,9 @@ namespace GalviVik;
 /// <summary>Этикетки в файл, PDF и на принтер — настоящими службами печати.</summary>
 internal static partial class Diag
 {
-    /// <summary>Страница этикетки для кода: название и штрих-код — из каталога.</summary>
-    private static LabelPdfService.LabelPage PageFor(AppSettings s, string code, int index)
-    {
-        var g = s.Goods.FirstOrDefault(x => x.Gtin == CisCode.Gtin(code));
-        return new LabelPdfService.LabelPage(code, g?.Name ?? "Проверка этикетки", index.ToString(), "", LabelBarcodeFromSettings(s, code),
-            g?.WbArticle ?? "", g?.WbColor ?? "", g?.WbSize ?? "", "");
-    }
+    /// <summary>Страница этикетки для кода — по правилу окна (каталог и карточки WB).</summary>
+    private static LabelPdfService.LabelPage PageFor(AppSettings s, string code, int index) =>
+        LabelPdfService.PageFor(s, code, index, WbCardStore.All());
 
     // ===== Этикетка в PNG: размер по настройкам, DataMatrix читается обратно =====
     public static int RunLabel(Action<string> W, AppSettings s, string[] args, string? thumb, string outFile, StringBuilder sb)

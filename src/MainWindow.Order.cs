@@ -154,21 +154,9 @@ public partial class MainWindow : Window
     }
 
     // ---- этикетка ----
-    private LabelLayout BuildLayout()
-    {
-        var (w, h) = _settings.ParseLabelSize();
-        return new LabelLayout { WidthMm = w, HeightMm = h, Module = _settings.LabelModule, Density = _settings.PrintDensity,
-            Speed = _settings.PrintSpeed, ViaDriver = _settings.LabelPrintViaDriver };
-    }
+    private LabelLayout BuildLayout() => LabelLayout.From(_settings);
 
-    private string LabelBarcodeFor(string gtin, string fallback)
-    {
-        if (_settings.OrderGtinAsBarcode && gtin.Length > 0) return gtin;
-        var key = SetDocResolver.Normalize(gtin);
-        var g = _settings.Goods.FirstOrDefault(x => x.Gtin == gtin || (key.Length > 0 && SetDocResolver.Normalize(x.Gtin) == key));
-        var bc = (g?.SelectedBarcode ?? "").Trim();
-        return bc.Length > 0 ? bc : fallback;
-    }
+    private string LabelBarcodeFor(string gtin, string fallback) => LabelPdfService.BarcodeFor(_settings, gtin, fallback);
 
     private async Task AwaitPrintPauseAsync(string what, CancellationToken ct)
     {

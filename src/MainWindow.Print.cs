@@ -42,16 +42,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Страница ярлыка кода: товар по GTIN кода, карточка WB по артикулу, штрихкод товара.</summary>
-    private LabelPdfService.LabelPage LabelPageFor(string code, int index, Dictionary<string, WbCard> cards)
-    {
-        var gtin = CisCode.Gtin(code);
-        var g = _settings.Goods.FirstOrDefault(x => SetDocResolver.Normalize(x.Gtin) == gtin);
-        string ph = (g?.WbArticle ?? "").Trim();
-        WbCard? card = ph.Length > 0 && cards.TryGetValue(ph, out var c) ? c : null;
-        string nm = card != null && card.Title.Length > 0 ? card.Title : g != null && g.Name.Length > 0 ? g.Name : gtin;
-        string bc = LabelBarcodeFor(g?.Gtin ?? gtin, "");
-        return new LabelPdfService.LabelPage(code, nm, index.ToString(), "", bc, ph, card?.Color ?? "", card?.SizeFor(bc) ?? "", "");
-    }
+    private LabelPdfService.LabelPage LabelPageFor(string code, int index, Dictionary<string, WbCard> cards) =>
+        LabelPdfService.PageFor(_settings, code, index, cards);
 
     private List<LabelPdfService.LabelPage> PrintPages()
     {

@@ -209,8 +209,7 @@ public static partial class FbsCycle
     static async Task<int> PrintAsync(AppSettings s, string token, List<FbsCheck> list, Dictionary<FbsCheck, GoodsItem?> goodsOf,
         List<string> problems, Func<string, Task> pause, Action<int> progress, CancellationToken ct)
     {
-        var layout = new LabelLayout { WidthMm = s.ParseLabelSize().w, HeightMm = s.ParseLabelSize().h, Module = s.LabelModule,
-            Density = s.PrintDensity, Speed = s.PrintSpeed, ViaDriver = s.LabelPrintViaDriver };
+        var layout = LabelLayout.From(s);
         var byId = list.GroupBy(c => c.OrderId).ToDictionary(g => g.Key, g => g.First());
         var ids = byId.Keys.ToList();
         var stickers = new Dictionary<long, FbsSticker>();

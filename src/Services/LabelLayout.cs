@@ -1,3 +1,5 @@
+using GalviVik.Models;
+
 namespace GalviVik.Services;
 
 /// <summary>
@@ -20,4 +22,12 @@ public sealed class LabelLayout
     public int WidthPx => (int)Math.Round(WidthMm * Dpi / 25.4);
     /// <summary>Высота в точках принтера.</summary>
     public int HeightPx => (int)Math.Round(HeightMm * Dpi / 25.4);
+
+    /// <summary>Макет из настроек: размер этикетки, модуль, плотность, скорость, печать через драйвер.</summary>
+    public static LabelLayout From(AppSettings s)
+    {
+        var (w, h) = s.ParseLabelSize();
+        return new LabelLayout { WidthMm = w, HeightMm = h, Module = s.LabelModule, Density = s.PrintDensity,
+            Speed = s.PrintSpeed, ViaDriver = s.LabelPrintViaDriver };
+    }
 }
