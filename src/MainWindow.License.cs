@@ -15,6 +15,8 @@ public partial class MainWindow : Window
 {
     /// <summary>Ответ в _license — запомненный (LicenseCache), а не живой ответ сервера.</summary>
     private bool _licenseCached;
+    /// <summary>Кабинет (sid), к которому относится ответ в _license.</summary>
+    private string _licenseSid = "";
     private string _payUrl = "";
 
     private static readonly TimeSpan LicRecheck = TimeSpan.FromMinutes(30);
@@ -39,7 +41,7 @@ public partial class MainWindow : Window
     private void AutoCheckLicense()
     {
         // До ответа сервера действует только запомненный ответ этого кабинета.
-        _license = LicenseCache.Load(LicenseSid(), DateTimeOffset.UtcNow)!;
+        _license = LicenseCache.Load(_licenseSid = LicenseSid(), DateTimeOffset.UtcNow)!;
         _licenseCached = _license != null;
         ApplyLicenseGate(_license == null ? "Лицензия: проверяю…" : null);
         LogUploader.Start(_settings);
@@ -53,17 +55,29 @@ public partial class MainWindow : Window
     {
         try
         {
-            if ((_settings.ParticipantInn ?? "").Trim().Length == 0 && FbsPipeline.ResolveWbToken(_settings).Token.Length > 0)
-                await ParticipantInnService.EnsureAsync(_settings);
+            if ((_settings.ParticipantInn ?? "").Trim().Length == 0 && FbsPipeline.ResolveWbToken(_settings).Token.Length > 0
+                && await ParticipantInnService.EnsureAsync(_settings))
+                Txt("TxtParticipantInn").Text = _settings.ParticipantInn;
             var inn = (_settings.ParticipantInn ?? "").Trim();
             if (inn.Length == 0)
             {
                 _license = null!;
+                _licenseSid = "";
                 ApplyLicenseGate("Лицензия: укажите ИНН участника (вкладка «Настройки») — заказ, печать и ввод в оборот закрыты.");
                 return;
             }
             var sid = LicenseSid();
+            if (sid != _licenseSid)
+            {
+                // Другой кабинет или ИНН: до ответа сервера — только запомненный ответ нового кабинета.
+                _licenseSid = sid;
+                _license = LicenseCache.Load(sid, DateTimeOffset.UtcNow)!;
+                _licenseCached = _license != null;
+                ApplyLicenseGate(_license == null ? "Лицензия: проверяю…" : null);
+            }
             var info = await LicenseClient.RegisterAsync(inn, LicenseName(), _settings.ReceiptEmail);
+            // Пока шёл запрос, сменились кабинет или ИНН — ответ не к нему.
+            if (sid != LicenseSid()) return;
             if (info.Status == "unreachable")
             {
                 // Сервер недоступен: держимся только за запомненный ответ с полным доступом.
