@@ -205,14 +205,19 @@ public partial class MainWindow : Window
             Txt(name).AddHandler(TextBox.PastingFromClipboardEvent, async (object? s, Avalonia.Interactivity.RoutedEventArgs e) =>
             {
                 if (s is not TextBox tb || Clipboard is null) return;
-                var text = await Clipboard.GetTextAsync();
-                if (string.IsNullOrEmpty(text)) return;
+                // До await: иначе TextBox вставит текст сам, и он окажется в поле дважды.
                 e.Handled = true;
-                var lines = text.Replace("\r", "").Split('\n').Select(l => CisCode.NormalizeScanned(l, false, null));
-                var ins = string.Join(Environment.NewLine, lines);
-                int at = Math.Min(tb.CaretIndex, (tb.Text ?? "").Length);
-                tb.Text = (tb.Text ?? "").Insert(at, ins);
-                tb.CaretIndex = at + ins.Length;
+                try
+                {
+                    var text = await Clipboard.GetTextAsync();
+                    if (string.IsNullOrEmpty(text)) return;
+                    var lines = text.Replace("\r", "").Split('\n').Select(l => CisCode.NormalizeScanned(l, _settings.ScannedGsCut, _settings.ScannedGsSegments));
+                    var ins = string.Join(Environment.NewLine, lines);
+                    int at = Math.Min(tb.CaretIndex, (tb.Text ?? "").Length);
+                    tb.Text = (tb.Text ?? "").Insert(at, ins);
+                    tb.CaretIndex = at + ins.Length;
+                }
+                catch (Exception ex) { Logger.Err("Вставка кодов: " + ex.Message); CrashLog.Write("AttachPasteHandlers", ex); }
             }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
     }
 
@@ -224,12 +229,16 @@ public partial class MainWindow : Window
         if (_busy && PowerOffUnsafe.Contains(_busyWhat) && !_closeConfirmed)
         {
             e.Cancel = true;
-            bool yes = await ConfirmDialog.Ask(this, "Идёт операция",
-                $"Сейчас выполняется «{_busyWhat}». Закрыть программу всё равно?", "Закрыть", "Остаться");
-            if (!yes) return;
-            _closeConfirmed = true;
-            _runCts?.Cancel();
-            Close();
+            try
+            {
+                bool yes = await ConfirmDialog.Ask(this, "Идёт операция",
+                    $"Сейчас выполняется «{_busyWhat}». Закрыть программу всё равно?", "Закрыть", "Остаться");
+                if (!yes) return;
+                _closeConfirmed = true;
+                _runCts?.Cancel();
+                Close();
+            }
+            catch (Exception ex) { Logger.Err("Закрытие окна: " + ex.Message); CrashLog.Write("OnWindowClosing", ex); }
             return;
         }
         try { AppData.Save(_settings); } catch (Exception ex) { Logger.Warn("Настройки при выходе не сохранены: " + ex.Message); }
