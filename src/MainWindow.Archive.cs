@@ -252,12 +252,16 @@ public partial class MainWindow : Window
     {
         var rows = ArchiveSelectedRows();
         if (rows.Count == 0) { Logger.Warn("Архив: отметьте записи для удаления."); return; }
-        if (!await ConfirmDialog.Ask(this, "Удаление из архива",
-                $"Удалить из архива записей: {rows.Count} (кодов {rows.Sum(r => r.CodesCount)})? " +
-                "В Честном знаке коды останутся, из архива программы они исчезнут.", "Удалить")) return;
-        foreach (var r in rows) OrderArchiveStore.Delete(r.Id);
-        Logger.Info($"Архив: удалено записей {rows.Count}.");
-        RefreshArchiveList();
+        try
+        {
+            if (!await ConfirmDialog.Ask(this, "Удаление из архива",
+                    $"Удалить из архива записей: {rows.Count} (кодов {rows.Sum(r => r.CodesCount)})? " +
+                    "В Честном знаке коды останутся, из архива программы они исчезнут.", "Удалить")) return;
+            foreach (var r in rows) OrderArchiveStore.Delete(r.Id);
+            Logger.Info($"Архив: удалено записей {rows.Count}.");
+            RefreshArchiveList();
+        }
+        catch (Exception ex) { Logger.Err("Архив: удаление — " + ex.Message); CrashLog.Write("DeleteArchiveEntryAsync", ex); }
     }
 
     private async Task LinkArchiveSetAsync()
@@ -267,22 +271,26 @@ public partial class MainWindow : Window
         var setRows = rows.Where(r => r.IsSet).ToList();
         var comp = rows.Except(setRows).ToList();
         var setGtins = setRows.Select(r => r.Gtin).Distinct().ToList();
-        if (setGtins.Count == 0)
+        try
         {
-            var linked = comp.Where(r => r.SetOf.Length > 0).ToList();
-            if (linked.Count == 0) { Logger.Warn("Архив: среди отмеченных нет набора — отметьте набор вместе с его составом."); return; }
-            if (!await ConfirmDialog.Ask(this, "Набор", $"Снять связь с набором у записей: {linked.Count}?", "Снять связь")) return;
-            OrderArchiveStore.ClearSetOf(linked.Select(r => r.Id));
-            Logger.Info($"Архив: связь с набором снята у записей {linked.Count}.");
+            if (setGtins.Count == 0)
+            {
+                var linked = comp.Where(r => r.SetOf.Length > 0).ToList();
+                if (linked.Count == 0) { Logger.Warn("Архив: среди отмеченных нет набора — отметьте набор вместе с его составом."); return; }
+                if (!await ConfirmDialog.Ask(this, "Набор", $"Снять связь с набором у записей: {linked.Count}?", "Снять связь")) return;
+                OrderArchiveStore.ClearSetOf(linked.Select(r => r.Id));
+                Logger.Info($"Архив: связь с набором снята у записей {linked.Count}.");
+            }
+            else if (setGtins.Count > 1) { Logger.Warn("Архив: отмечено несколько наборов (" + string.Join(", ", setGtins) + ") — свяжите по одному."); return; }
+            else if (comp.Count == 0) { Logger.Warn("Архив: отметьте вместе с набором записи его состава."); return; }
+            else
+            {
+                foreach (var r in comp) OrderArchiveStore.SetSetOf(r.Id, setGtins[0]);
+                Logger.Ok($"Архив: записей состава {comp.Count} связано с набором {setGtins[0]}.");
+            }
+            RefreshArchiveList();
         }
-        else if (setGtins.Count > 1) { Logger.Warn("Архив: отмечено несколько наборов (" + string.Join(", ", setGtins) + ") — свяжите по одному."); return; }
-        else if (comp.Count == 0) { Logger.Warn("Архив: отметьте вместе с набором записи его состава."); return; }
-        else
-        {
-            foreach (var r in comp) OrderArchiveStore.SetSetOf(r.Id, setGtins[0]);
-            Logger.Ok($"Архив: записей состава {comp.Count} связано с набором {setGtins[0]}.");
-        }
-        RefreshArchiveList();
+        catch (Exception ex) { Logger.Err("Архив: набор — " + ex.Message); CrashLog.Write("LinkArchiveSetAsync", ex); }
     }
 
     private async Task PrintFromArchiveAsync(bool regeneratePdf)
@@ -291,9 +299,14 @@ public partial class MainWindow : Window
         var codes = _archCodeRows.Where(c => c.Selected).Select(c => c.Code).ToList();
         if (codes.Count == 0) codes = rows.SelectMany(r => TakenCodesFor(r.Id)).ToList();
         if (codes.Count == 0) { Logger.Warn("Архив: отметьте записи (или коды) для печати."); return; }
-        SaveSettingsFromUi();
-        var cards = WbCardStore.All();
-        var pages = codes.Select((c, i) => LabelPageFor(c, i + 1, cards)).ToList();
+        List<LabelPdfService.LabelPage> pages;
+        try
+        {
+            StoreSettingsFromUi();
+            var cards = WbCardStore.All();
+            pages = codes.Select((c, i) => LabelPageFor(c, i + 1, cards)).ToList();
+        }
+        catch (Exception ex) { Logger.Err("Архив: ярлыки — " + ex.Message); CrashLog.Write("PrintFromArchiveAsync", ex); return; }
         if (regeneratePdf)
         {
             var path = await SavePdfBatchAsync(pages, "Архив");
@@ -345,7 +358,7 @@ public partial class MainWindow : Window
                 if (k.Length > 0) ownerByCi.TryAdd(k, r.OrderId);
             }
         if (ownerByCi.Count == 0) { Logger.Warn("Архив: нет кодов для проверки статусов."); return; }
-        SaveSettingsFromUi();
+        StoreSettingsFromUi();
         if (!TryEnterBusy("проверка статусов архива")) return;
         try
         {

@@ -17,7 +17,11 @@ public partial class MainWindow : Window
         var grid = Dg("CabGrid");
         if (grid.Columns.FirstOrDefault() is DataGridTemplateColumn pencil)
             pencil.CellTemplate = new FuncDataTemplate<Cabinet>((_, _) => BuildCabPencilButton());
-        Btn("BtnCabAdd").Click += delegate { AddCabinet(); };
+        Btn("BtnCabAdd").Click += async delegate
+        {
+            try { await AddCabinetAsync(); }
+            catch (Exception ex) { Logger.Err("Кабинет: " + ex.Message); CrashLog.Write("AddCabinetAsync", ex); }
+        };
         Btn("BtnCabActivate").Click += delegate
         {
             if (grid.SelectedItem is Cabinet c) ActivateCabinet(c);
@@ -57,7 +61,7 @@ public partial class MainWindow : Window
         finally { _cabGridBusy = false; }
     }
 
-    private void AddCabinet()
+    private async Task AddCabinetAsync()
     {
         StoreSettingsFromUi();
         var c = new Cabinet { Id = Cabinets.NewId(), Name = Cabinets.UniqueName(_settings, "Новый кабинет") };
@@ -75,22 +79,26 @@ public partial class MainWindow : Window
         AppData.Save(_settings);
         RefreshCabinetGrid();
         Logger.Info($"Кабинет «{c.Name}» добавлен — заполните его реквизиты (✎).");
-        _ = EditCabinetAsync(c);
+        await EditCabinetAsync(c);
     }
 
     private void ActivateCabinet(Cabinet c)
     {
         if (ReferenceEquals(c, Cabinets.Active(_settings))) { Logger.Info($"Кабинет «{c.Name}» уже активный."); return; }
-        // Текущие поля уходят в прежний активный кабинет, затем приходят поля нового.
-        StoreSettingsFromUi();
-        c.ApplyTo(_settings);
-        c.Settings.ApplyTo(_settings);
-        _settings.ActiveCabinetId = c.Id;
-        _settings.ActiveCabinet = c.Name;
-        _settings.NoActiveCabinet = false;
-        AppData.Save(_settings);
-        AfterCabinetChange();
-        Logger.Ok($"Активный кабинет: «{c.Name}» (ИНН {c.ParticipantInn}).");
+        try
+        {
+            // Текущие поля уходят в прежний активный кабинет, затем приходят поля нового.
+            StoreSettingsFromUi();
+            c.ApplyTo(_settings);
+            c.Settings.ApplyTo(_settings);
+            _settings.ActiveCabinetId = c.Id;
+            _settings.ActiveCabinet = c.Name;
+            _settings.NoActiveCabinet = false;
+            AppData.Save(_settings);
+            AfterCabinetChange();
+            Logger.Ok($"Активный кабинет: «{c.Name}» (ИНН {c.ParticipantInn}).");
+        }
+        catch (Exception ex) { Logger.Err("Кабинет: " + ex.Message); CrashLog.Write("ActivateCabinet", ex); }
     }
 
     /// <summary>После смены активного кабинета: поля, токены, баланс, журнал, лицензия.</summary>

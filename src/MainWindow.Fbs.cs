@@ -46,10 +46,14 @@ public partial class MainWindow : Window
             string view = v.View;
             Btn(v.Button).Click += async delegate
             {
-                FbsSetView(view);
-                // Виды с заданиями WB подтягивают свежую сверку, но не чаще FbsViewSyncCooldown.
-                if (view is "tasks" or "new")
-                    await FbsSyncAsync(false);
+                try
+                {
+                    FbsSetView(view);
+                    // Виды с заданиями WB подтягивают свежую сверку, но не чаще FbsViewSyncCooldown.
+                    if (view is "tasks" or "new")
+                        await FbsSyncAsync(false);
+                }
+                catch (Exception ex) { Logger.Err("FBS: вид — " + ex.Message); CrashLog.Write("FbsSetView", ex); }
             };
         }
 

@@ -120,13 +120,17 @@ public partial class MainWindow : Window
     private async Task GoodsClearDbAsync()
     {
         int n = _settings.Goods.Count;
-        if (!await ConfirmDialog.Ask(this, "Очистить справочник",
-                $"Удалить все товары ({n}) из справочника? Их можно будет снова загрузить из ЧЗ/НК и с WB; " +
-                "отмеченное избранное, скрытие и документы пропадут.", "Очистить", "Отмена")) return;
-        CatalogStore.ClearGoods();
-        _settings.Goods = new List<GoodsItem>();
-        GoodsChanged();
-        Logger.Warn($"Справочник очищен: удалено товаров {n}.");
+        try
+        {
+            if (!await ConfirmDialog.Ask(this, "Очистить справочник",
+                    $"Удалить все товары ({n}) из справочника? Их можно будет снова загрузить из ЧЗ/НК и с WB; " +
+                    "отмеченное избранное, скрытие и документы пропадут.", "Очистить", "Отмена")) return;
+            CatalogStore.ClearGoods();
+            _settings.Goods = new List<GoodsItem>();
+            GoodsChanged();
+            Logger.Warn($"Справочник очищен: удалено товаров {n}.");
+        }
+        catch (Exception ex) { Logger.Err("Очистка справочника: " + ex.Message); CrashLog.Write("GoodsClearDbAsync", ex); }
     }
 
     private async Task LoadGtinsFromZendetroAsync()

@@ -72,17 +72,25 @@ public partial class MainWindow : Window
         int changed = 0;
         foreach (var g in _settings.Goods)
             if (g.Favorite != g.FavoriteDraft) { g.Favorite = g.FavoriteDraft; changed++; }
-        CatalogStore.SaveGoods(_settings.Goods);
-        RefreshOrderGrid();
-        Logger.Info($"Избранное применено: изменено {changed}, в избранном {_settings.Goods.Count(g => g.Favorite)} — они вверху списка.");
+        try
+        {
+            CatalogStore.SaveGoods(_settings.Goods);
+            RefreshOrderGrid();
+            Logger.Info($"Избранное применено: изменено {changed}, в избранном {_settings.Goods.Count(g => g.Favorite)} — они вверху списка.");
+        }
+        catch (Exception ex) { Logger.Err("Избранное: " + ex.Message); CrashLog.Write("ApplyFavorites", ex); }
     }
 
     private void ClearOrderSelection()
     {
         foreach (var g in _settings.Goods) g.Selected = false;
-        CatalogStore.ClearQuantities(_settings.Goods);
-        RefreshOrderGrid();
-        Logger.Info("Заказ: отметки и количество сняты.");
+        try
+        {
+            CatalogStore.ClearQuantities(_settings.Goods);
+            RefreshOrderGrid();
+            Logger.Info("Заказ: отметки и количество сняты.");
+        }
+        catch (Exception ex) { Logger.Err("Заказ: отметки — " + ex.Message); CrashLog.Write("ClearOrderSelection", ex); }
     }
 
     private void UpdateSelInfo()

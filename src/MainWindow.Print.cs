@@ -68,8 +68,9 @@ public partial class MainWindow : Window
 
     private void PrintLabelsFromUi()
     {
-        SaveSettingsFromUi();
-        var pages = PrintPages();
+        List<LabelPdfService.LabelPage> pages;
+        try { StoreSettingsFromUi(); pages = PrintPages(); }
+        catch (Exception ex) { Logger.Err("Печать: " + ex.Message); CrashLog.Write("PrintLabelsFromUi", ex); return; }
         if (pages.Count == 0) { Logger.Warn("Печать: нет кодов — вставьте коды и нажмите «Разобрать»."); return; }
         if (string.IsNullOrWhiteSpace(_settings.PrinterName)) { Logger.Warn("Принтер не выбран — настройте на вкладке «Настройки»."); SetStatus("Принтер не выбран."); return; }
         if (!TryEnterBusy("печать ярлыков")) return;
