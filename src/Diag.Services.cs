@@ -276,7 +276,7 @@ internal static partial class Diag
         string current = LogUploader.AppVersion;
         W("  версия программы: " + (current.Length > 0 ? current : "(нет)"));
         // Без аргумента — та же лента, что спрашивает окно (сервер лицензий).
-        if (args.Length < 2) args = [args[0], LicenseClient.ServerAddress + "/api/update?version=" + Uri.EscapeDataString(current)];
+        if (args.Length < 2) args = [args[0], LicenseClient.UpdateFeedUrl()];
         W("  лента: " + args[1]);
         try
         {

@@ -229,8 +229,7 @@ public partial class MainWindow : Window
     private async Task CheckUpdateCoreAsync(bool interactive)
     {
         var current = LogUploader.AppVersion;
-        var json = await UpdateHttp.GetStringAsync(LicenseClient.ServerAddress + "/api/update?version="
-            + Uri.EscapeDataString(current) + "&os=" + Uri.EscapeDataString(LogUploader.OsName));
+        var json = await UpdateHttp.GetStringAsync(LicenseClient.UpdateFeedUrl());
         var rel = JsonSerializer.Deserialize(json, UpdateJsonContext.Default.ReleaseInfo);
         if (rel == null || !Version.TryParse(rel.version, out var remote) || !Version.TryParse(current, out var local))
         {

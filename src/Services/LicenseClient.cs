@@ -39,6 +39,10 @@ public static class LicenseClient
     public static bool Enabled { get; }
     public static string ServerAddress => BaseUrl;
 
+    /// <summary>Лента обновлений для этой версии и ОС — одна для окна и диагностики.</summary>
+    public static string UpdateFeedUrl() => ServerAddress + "/api/update?version="
+        + Uri.EscapeDataString(LogUploader.AppVersion) + "&os=" + Uri.EscapeDataString(LogUploader.OsName);
+
     internal static string BuildBody(Dictionary<string, string> body)
         => JsonSerializer.Serialize(body, LicenseJsonContext.Default.DictionaryStringString);
 
