@@ -185,10 +185,9 @@ public partial class MainWindow : Window
         };
     }
 
-    // Двойной щелчок по строке архива показывает её коды, по строке товара — переходит к нему в заказе.
+    // Двойной щелчок по строке товара переходит к нему в заказе (коды строки архива показывает выбор строки).
     private void SetupRowCardClicks()
     {
-        Dg("ArchGrid").DoubleTapped += delegate { ShowArchiveCodes(); };
         Dg("GoodsGrid").DoubleTapped += delegate
         {
             if (Dg("GoodsGrid").SelectedItem is not Models.GoodsItem g) return;

@@ -604,21 +604,17 @@ public partial class MainWindow : Window
         {
             UpdateSelInfo();
         };
-        // Button.ClickEvent is handled here because CheckBox raises it; only the checkbox tagged
-        // "fav" changes the selection count.
+        // Button.ClickEvent is handled here because CheckBox raises it; the checkbox tagged "fav"
+        // and the untagged «✓» change the selection count at once (after the binding is written).
         Dg("OrderGrid").AddHandler(Button.ClickEvent, delegate (object? _, RoutedEventArgs e)
         {
             // Other checkboxes or buttons in the grid bubble through here and are ignored.
-            if (e.Source is CheckBox cb && (cb.Tag as string) == "fav")
+            if (e.Source is CheckBox cb && (cb.Tag is null || (cb.Tag as string) == "fav"))
             {
                 UpdateSelInfo();
             }
         }, Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: true);
-        // «✓» и количество в строке меняют «Отмечено / КМ» сразу (после записи привязки).
-        Dg("OrderGrid").AddHandler(Button.ClickEvent, delegate (object? _, RoutedEventArgs e)
-        {
-            if (e.Source is CheckBox cb && cb.Tag is null) UpdateSelInfo();
-        }, Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: true);
+        // Количество в строке меняет «Отмечено / КМ» сразу (после записи привязки).
         Dg("OrderGrid").AddHandler(TextBox.TextChangedEvent, delegate
         {
             Avalonia.Threading.Dispatcher.UIThread.Post(UpdateSelInfo);
