@@ -126,7 +126,7 @@ internal static partial class Diag
                 var p = PageFor(s, SampleKiz, 1);
                 LabelPrintService.PrintLabel(printer, p.Code, "ПРОБНАЯ ЭТИКЕТКА", "1", DateTime.Now.ToString("dd.MM.yyyy HH:mm"), layout,
                     p.Barcode.Length > 0 ? p.Barcode : SampleBarcode, p.Article, p.Color, p.Size, "");
-                Ck(W, "задание принято принтером", true, "", ref fail);
+                W("  задание отправлено на принтер");
             }
         }
         catch (Exception ex) { W("  FAIL: " + ex.Message); fail++; }
