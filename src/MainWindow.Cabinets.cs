@@ -170,12 +170,12 @@ public partial class MainWindow : Window
             form.Children.Add(label); form.Children.Add(box);
             boxes.Add(box);
         }
-        _certs = CryptoServices.ListCertificates();
+        var certs = CryptoServices.ListCertificates();
         var cert = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0, 2),
-            ItemsSource = _certs.Select(x => $"{x.Subject} — ИНН {x.Inn}, до {x.NotAfter:dd.MM.yyyy}").ToList(),
-            SelectedIndex = _certs.FindIndex(x => SameThumb(x.Thumbprint, c.CertificateThumbprint)),
+            ItemsSource = certs.Select(x => $"{x.Subject} — ИНН {x.Inn}, до {x.NotAfter:dd.MM.yyyy}").ToList(),
+            SelectedIndex = certs.FindIndex(x => SameThumb(x.Thumbprint, c.CertificateThumbprint)),
         };
         var certLabel = new TextBlock { Text = "Сертификат подписи", VerticalAlignment = VerticalAlignment.Center };
         Grid.SetRow(certLabel, fields.Length); Grid.SetRow(cert, fields.Length); Grid.SetColumn(cert, 1);
@@ -235,10 +235,10 @@ public partial class MainWindow : Window
         // Сменился токен — ИНН и отпечаток токена сбрасываются; ИНН, введённый или взятый из WB сейчас, остаётся.
         c.InvalidateTokenDerived(oldToken);
         if (V(5) != oldInn || innFetched || c.ParticipantInn.Length > 0) c.ParticipantInn = V(5);
-        if (cert.SelectedIndex >= 0 && cert.SelectedIndex < _certs.Count)
+        if (cert.SelectedIndex >= 0 && cert.SelectedIndex < certs.Count)
         {
-            c.CertificateThumbprint = _certs[cert.SelectedIndex].Thumbprint;
-            c.CertificateInn = _certs[cert.SelectedIndex].Inn;
+            c.CertificateThumbprint = certs[cert.SelectedIndex].Thumbprint;
+            c.CertificateInn = certs[cert.SelectedIndex].Inn;
         }
         if (active)
         {

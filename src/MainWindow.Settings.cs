@@ -183,8 +183,7 @@ public partial class MainWindow : Window
     {
         var tp = (_settings.CertificateThumbprint ?? "").Trim();
         if (tp.Length == 0) return "сертификат не выбран (вкладка «Настройки»)";
-        _certs = CryptoServices.ListCertificates();
-        var c = _certs.FirstOrDefault(x => SameThumb(x.Thumbprint, tp));
+        var c = CryptoServices.ListCertificates().FirstOrDefault(x => SameThumb(x.Thumbprint, tp));
         if (c == null) return $"сертификат {tp} с закрытым ключом не найден в хранилище «Личное»";
         if (c.NotAfter < DateTime.Now) return $"сертификат «{c.Subject}» истёк {c.NotAfter:dd.MM.yyyy}";
         return null;
@@ -194,7 +193,7 @@ public partial class MainWindow : Window
     {
         StoreSettingsFromUi();
         if (CertProblem() is { } problem) { Logger.Err("Подпись: " + problem + "."); SetStatus("Подпись: " + problem + "."); return; }
-        var c = _certs.First(x => SameThumb(x.Thumbprint, _settings.CertificateThumbprint));
+        var c = CryptoServices.ListCertificates().First(x => SameThumb(x.Thumbprint, _settings.CertificateThumbprint));
         try
         {
             var sig = CryptoServices.SignAttached(c.Thumbprint, Encoding.UTF8.GetBytes("Проверка подписи " + DateTime.Now.ToString("O")), _settings.HashOid);
@@ -310,7 +309,7 @@ public partial class MainWindow : Window
         {
             var items = await _trueApi.BalanceAsync(_settings, CancellationToken.None);
             int pg = AppSettings.ProductGroupId(_settings.ProductGroup);
-            var item = items.FirstOrDefault(x => x.ProductGroupId == pg) ?? items.FirstOrDefault();
+            var item = items.FirstOrDefault(x => x.ProductGroupId == pg);
             _zendetroBalanceKopecks = item?.Balance is { } b ? (long)Math.Round(b) : null;
             return _zendetroBalanceKopecks;
         }
