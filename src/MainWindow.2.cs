@@ -217,6 +217,8 @@ public partial class MainWindow
         "new" => _fbsNew.Count(MatchesFbsCheck),
         "groups" => _fbsGroups.Count(MatchesFbsGroup),
         "printed" => _fbsPrintedGroups.Count(MatchesPrintedGroup),
+        "kiz" => (Dg("FbsKizGrid").ItemsSource as List<FbsCheck>)?.Count ?? 0,
+        "pairs" => (Dg("FbsPairsGrid").ItemsSource as List<GtinPair>)?.Count ?? 0,
         _ => _fbsList.Count(MatchesFbsCheck),
     };
 

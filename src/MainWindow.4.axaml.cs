@@ -10,10 +10,6 @@ namespace GalviVik;
 
 public partial class MainWindow : Window
 {
-    /// <summary>
-    /// One immutable brush is shared by every text cell, so rows do not each allocate their own.
-    /// </summary>
-
     private static TextBlock CreateCellText(string path, bool trimmed)
     {
         var text = new TextBlock

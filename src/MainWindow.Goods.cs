@@ -10,13 +10,10 @@ namespace GalviVik;
 // «Товары»: справочник GTIN — загрузка из ЧЗ/НК и карточек WB, скрытие, документы, очистка.
 public partial class MainWindow : Window
 {
-    private bool _goodsTabReady;
     private bool _goodsLoadBusy;
 
     private void SetupGoodsTab()
     {
-        if (_goodsTabReady) return;
-        _goodsTabReady = true;
         if (Dg("GoodsGrid").Columns.FirstOrDefault() is DataGridTemplateColumn mark)
             mark.CellTemplate = new FuncDataTemplate<GoodsItem>((_, _) => BuildHideToggle());
         Btn("BtnGoodsDocSave").Click += delegate { GoodsSaveDoc(); };
@@ -148,11 +145,12 @@ public partial class MainWindow : Window
             SetStatus("ЧЗ: читаю список GTIN…");
             const int page = 1000;
             var list = new List<GtinListItem>();
-            while (true)
+            for (int offset = 0; ; )
             {
-                var r = await _trueApi.GtinListAsync(_settings, page, list.Count, ct);
+                var r = await _trueApi.GtinListAsync(_settings, page, offset, ct);
+                offset += r.Results.Count;
                 list.AddRange(r.Results.Where(x => !string.IsNullOrWhiteSpace(x.Gtin)));
-                if (r.Results.Count < page || list.Count >= r.Total) break;
+                if (r.Results.Count < page || offset >= r.Total) break;
             }
             var byGtin = new Dictionary<string, GoodsItem>(StringComparer.Ordinal);
             foreach (var g in _settings.Goods) byGtin.TryAdd(Gtin14(g.Gtin), g);
