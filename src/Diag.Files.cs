@@ -13,13 +13,9 @@ namespace GalviVik;
 /// <summary>Этикетки в файл, PDF и на принтер — настоящими службами печати.</summary>
 internal static partial class Diag
 {
-    /// <summary>Страница этикетки для кода: название и штрих-код — из каталога.</summary>
-    private static LabelPdfService.LabelPage PageFor(AppSettings s, string code, int index)
-    {
-        var g = s.Goods.FirstOrDefault(x => x.Gtin == CisCode.Gtin(code));
-        return new LabelPdfService.LabelPage(code, g?.Name ?? "Проверка этикетки", index.ToString(), "", LabelBarcodeFromSettings(s, code),
-            g?.WbArticle ?? "", g?.WbColor ?? "", g?.WbSize ?? "", "");
-    }
+    /// <summary>Страница этикетки для кода — по правилу окна (каталог и карточки WB).</summary>
+    private static LabelPdfService.LabelPage PageFor(AppSettings s, string code, int index) =>
+        LabelPdfService.PageFor(s, code, index, WbCardStore.All());
 
     // ===== Этикетка в PNG: размер по настройкам, DataMatrix читается обратно =====
     public static int RunLabel(Action<string> W, AppSettings s, string[] args, string? thumb, string outFile, StringBuilder sb)
@@ -130,7 +126,7 @@ internal static partial class Diag
                 var p = PageFor(s, SampleKiz, 1);
                 LabelPrintService.PrintLabel(printer, p.Code, "ПРОБНАЯ ЭТИКЕТКА", "1", DateTime.Now.ToString("dd.MM.yyyy HH:mm"), layout,
                     p.Barcode.Length > 0 ? p.Barcode : SampleBarcode, p.Article, p.Color, p.Size, "");
-                Ck(W, "задание принято принтером", true, "", ref fail);
+                W("  задание отправлено на принтер");
             }
         }
         catch (Exception ex) { W("  FAIL: " + ex.Message); fail++; }

@@ -17,7 +17,11 @@ public partial class MainWindow : Window
         var grid = Dg("CabGrid");
         if (grid.Columns.FirstOrDefault() is DataGridTemplateColumn pencil)
             pencil.CellTemplate = new FuncDataTemplate<Cabinet>((_, _) => BuildCabPencilButton());
-        Btn("BtnCabAdd").Click += delegate { AddCabinet(); };
+        Btn("BtnCabAdd").Click += async delegate
+        {
+            try { await AddCabinetAsync(); }
+            catch (Exception ex) { Logger.Err("Кабинет: " + ex.Message); CrashLog.Write("AddCabinetAsync", ex); }
+        };
         Btn("BtnCabActivate").Click += delegate
         {
             if (grid.SelectedItem is Cabinet c) ActivateCabinet(c);
@@ -57,7 +61,7 @@ public partial class MainWindow : Window
         finally { _cabGridBusy = false; }
     }
 
-    private void AddCabinet()
+    private async Task AddCabinetAsync()
     {
         StoreSettingsFromUi();
         var c = new Cabinet { Id = Cabinets.NewId(), Name = Cabinets.UniqueName(_settings, "Новый кабинет") };
@@ -75,22 +79,26 @@ public partial class MainWindow : Window
         AppData.Save(_settings);
         RefreshCabinetGrid();
         Logger.Info($"Кабинет «{c.Name}» добавлен — заполните его реквизиты (✎).");
-        _ = EditCabinetAsync(c);
+        await EditCabinetAsync(c);
     }
 
     private void ActivateCabinet(Cabinet c)
     {
         if (ReferenceEquals(c, Cabinets.Active(_settings))) { Logger.Info($"Кабинет «{c.Name}» уже активный."); return; }
-        // Текущие поля уходят в прежний активный кабинет, затем приходят поля нового.
-        StoreSettingsFromUi();
-        c.ApplyTo(_settings);
-        c.Settings.ApplyTo(_settings);
-        _settings.ActiveCabinetId = c.Id;
-        _settings.ActiveCabinet = c.Name;
-        _settings.NoActiveCabinet = false;
-        AppData.Save(_settings);
-        AfterCabinetChange();
-        Logger.Ok($"Активный кабинет: «{c.Name}» (ИНН {c.ParticipantInn}).");
+        try
+        {
+            // Текущие поля уходят в прежний активный кабинет, затем приходят поля нового.
+            StoreSettingsFromUi();
+            c.ApplyTo(_settings);
+            c.Settings.ApplyTo(_settings);
+            _settings.ActiveCabinetId = c.Id;
+            _settings.ActiveCabinet = c.Name;
+            _settings.NoActiveCabinet = false;
+            AppData.Save(_settings);
+            AfterCabinetChange();
+            Logger.Ok($"Активный кабинет: «{c.Name}» (ИНН {c.ParticipantInn}).");
+        }
+        catch (Exception ex) { Logger.Err("Кабинет: " + ex.Message); CrashLog.Write("ActivateCabinet", ex); }
     }
 
     /// <summary>После смены активного кабинета: поля, токены, баланс, журнал, лицензия.</summary>
@@ -162,12 +170,12 @@ public partial class MainWindow : Window
             form.Children.Add(label); form.Children.Add(box);
             boxes.Add(box);
         }
-        _certs = CryptoServices.ListCertificates();
+        var certs = CryptoServices.ListCertificates();
         var cert = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0, 2),
-            ItemsSource = _certs.Select(x => $"{x.Subject} — ИНН {x.Inn}, до {x.NotAfter:dd.MM.yyyy}").ToList(),
-            SelectedIndex = _certs.FindIndex(x => SameThumb(x.Thumbprint, c.CertificateThumbprint)),
+            ItemsSource = certs.Select(x => $"{x.Subject} — ИНН {x.Inn}, до {x.NotAfter:dd.MM.yyyy}").ToList(),
+            SelectedIndex = certs.FindIndex(x => SameThumb(x.Thumbprint, c.CertificateThumbprint)),
         };
         var certLabel = new TextBlock { Text = "Сертификат подписи", VerticalAlignment = VerticalAlignment.Center };
         Grid.SetRow(certLabel, fields.Length); Grid.SetRow(cert, fields.Length); Grid.SetColumn(cert, 1);
@@ -227,10 +235,10 @@ public partial class MainWindow : Window
         // Сменился токен — ИНН и отпечаток токена сбрасываются; ИНН, введённый или взятый из WB сейчас, остаётся.
         c.InvalidateTokenDerived(oldToken);
         if (V(5) != oldInn || innFetched || c.ParticipantInn.Length > 0) c.ParticipantInn = V(5);
-        if (cert.SelectedIndex >= 0 && cert.SelectedIndex < _certs.Count)
+        if (cert.SelectedIndex >= 0 && cert.SelectedIndex < certs.Count)
         {
-            c.CertificateThumbprint = _certs[cert.SelectedIndex].Thumbprint;
-            c.CertificateInn = _certs[cert.SelectedIndex].Inn;
+            c.CertificateThumbprint = certs[cert.SelectedIndex].Thumbprint;
+            c.CertificateInn = certs[cert.SelectedIndex].Inn;
         }
         if (active)
         {

@@ -185,10 +185,9 @@ public partial class MainWindow : Window
         };
     }
 
-    // Двойной щелчок по строке архива показывает её коды, по строке товара — переходит к нему в заказе.
+    // Двойной щелчок по строке товара переходит к нему в заказе (коды строки архива показывает выбор строки).
     private void SetupRowCardClicks()
     {
-        Dg("ArchGrid").DoubleTapped += delegate { ShowArchiveCodes(); };
         Dg("GoodsGrid").DoubleTapped += delegate
         {
             if (Dg("GoodsGrid").SelectedItem is not Models.GoodsItem g) return;
@@ -205,14 +204,19 @@ public partial class MainWindow : Window
             Txt(name).AddHandler(TextBox.PastingFromClipboardEvent, async (object? s, Avalonia.Interactivity.RoutedEventArgs e) =>
             {
                 if (s is not TextBox tb || Clipboard is null) return;
-                var text = await Clipboard.GetTextAsync();
-                if (string.IsNullOrEmpty(text)) return;
+                // До await: иначе TextBox вставит текст сам, и он окажется в поле дважды.
                 e.Handled = true;
-                var lines = text.Replace("\r", "").Split('\n').Select(l => CisCode.NormalizeScanned(l, false, null));
-                var ins = string.Join(Environment.NewLine, lines);
-                int at = Math.Min(tb.CaretIndex, (tb.Text ?? "").Length);
-                tb.Text = (tb.Text ?? "").Insert(at, ins);
-                tb.CaretIndex = at + ins.Length;
+                try
+                {
+                    var text = await Clipboard.GetTextAsync();
+                    if (string.IsNullOrEmpty(text)) return;
+                    var lines = text.Replace("\r", "").Split('\n').Select(l => CisCode.NormalizeScanned(l, _settings.ScannedGsCut, _settings.ScannedGsSegments));
+                    var ins = string.Join(Environment.NewLine, lines);
+                    int at = Math.Min(tb.CaretIndex, (tb.Text ?? "").Length);
+                    tb.Text = (tb.Text ?? "").Insert(at, ins);
+                    tb.CaretIndex = at + ins.Length;
+                }
+                catch (Exception ex) { Logger.Err("Вставка кодов: " + ex.Message); CrashLog.Write("AttachPasteHandlers", ex); }
             }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
     }
 
@@ -224,12 +228,16 @@ public partial class MainWindow : Window
         if (_busy && PowerOffUnsafe.Contains(_busyWhat) && !_closeConfirmed)
         {
             e.Cancel = true;
-            bool yes = await ConfirmDialog.Ask(this, "Идёт операция",
-                $"Сейчас выполняется «{_busyWhat}». Закрыть программу всё равно?", "Закрыть", "Остаться");
-            if (!yes) return;
-            _closeConfirmed = true;
-            _runCts?.Cancel();
-            Close();
+            try
+            {
+                bool yes = await ConfirmDialog.Ask(this, "Идёт операция",
+                    $"Сейчас выполняется «{_busyWhat}». Закрыть программу всё равно?", "Закрыть", "Остаться");
+                if (!yes) return;
+                _closeConfirmed = true;
+                _runCts?.Cancel();
+                Close();
+            }
+            catch (Exception ex) { Logger.Err("Закрытие окна: " + ex.Message); CrashLog.Write("OnWindowClosing", ex); }
             return;
         }
         try { AppData.Save(_settings); } catch (Exception ex) { Logger.Warn("Настройки при выходе не сохранены: " + ex.Message); }
