@@ -14,6 +14,7 @@ public class LicenseTests
         _ = Stand.State;
         var reg = await LicenseClient.RegisterAsync("7700000021", "Кабинет");
         Assert.False(reg.FullAccess);
+        Assert.NotEqual("unreachable", reg.Status);
 
         var (orderId, url, amount) = await LicenseClient.CreatePaymentAsync("7700000021", "Кабинет", "year");
         Assert.StartsWith(Stand.Url, url);

@@ -16,6 +16,10 @@ static class TestSetup
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "home", ".config"));
         Environment.SetEnvironmentVariable("ZENDETRO_DATA_DIR", Path.Combine(Root, "data"));
+        // Diag modes' temp folders stay inside the run; the remote log is flushed only when a test asks.
+        Environment.SetEnvironmentVariable("TMPDIR", Root);
+        Environment.SetEnvironmentVariable("ZENDETRO_LOG_NOFLUSH", "1");
+        AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(Root, true); } catch { } };
     }
 
     /// <summary>A fresh, empty data folder for one test.</summary>

@@ -9,6 +9,8 @@ using GalviVik.Models;
 using GalviVik.Services;
 
 [assembly: AvaloniaTestApplication(typeof(GalviVik.Tests.WindowTests))]
+// One App for the whole run: recreating it per test raced the previous window's background work.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace GalviVik.Tests;
 
