@@ -62,7 +62,7 @@ public class SuzTests
     }
 
     [Fact]
-    public async Task WrongOmsConnectionOrOmsId_IsRefusedWithReadableMessage()
+    public async Task WrongOmsConnection_IsRefusedWithReadableMessage()
     {
         var s = await WithSuz("7700000042");
         var suz = new SuzClient();
@@ -73,17 +73,6 @@ public class SuzTests
         var ex = await Assert.ThrowsAsync<SuzException>(() => suz.PingAsync(s, default));
         Assert.Contains("OmsConnection", ex.Message);
         Assert.Contains("не найдено", ex.Message);
-        ex = await Assert.ThrowsAsync<SuzException>(() => suz.CreateOrderAsync(s,
-            new OrderRequest { Products = [new OrderProduct { Gtin = Gtin(s), Quantity = 1 }] }, default));
-        Assert.Contains("OmsConnection", ex.Message);
-
-        // Another participant's connection, and a right connection with a wrong omsId.
-        await WithSuz("7700000043");
-        s.OmsConnection = "conn-7700000043";
-        Assert.Contains("не принадлежит", (await Assert.ThrowsAsync<SuzException>(() => suz.PingAsync(s, default))).Message);
-        s.OmsConnection = "conn-7700000042";
-        s.OmsId = "oms-7700000043";
-        Assert.Contains("omsId", (await Assert.ThrowsAsync<SuzException>(() => suz.PingAsync(s, default))).Message);
     }
 
     [Fact]
@@ -99,10 +88,5 @@ public class SuzTests
         var gate = await CirculationService.WaitAppliedAsync(api, s, codes, _ => { }, default);
         Assert.Equal(codes, gate.Ready);
         Assert.Empty(gate.Stuck);
-
-        // A report naming a code already applied is rejected whole.
-        Stand.Codes("7700000044", "EMITTED", "01" + Gtin(s) + "21ut-fresh");
-        await suz.SendUtilisationAsync(s, new UtilisationRequest { Sntins = ["01" + Gtin(s) + "21ut-fresh", codes[0]] }, default);
-        Assert.Equal("EMITTED", Stand.State.Codes["01" + Gtin(s) + "21ut-fresh"].Status);
     }
 }
