@@ -182,4 +182,17 @@ public class WindowTests
         Assert.All(ids, id => Assert.Contains(id, shown));
         w.Close();
     }
+
+    // Diag's window modes (--uitest, --winstest) against the real window, in the test's own Avalonia session.
+    [AvaloniaFact]
+    public void DiagWindowModes_CheckTheWindow()
+    {
+        TestSetup.FreshDataDir();
+        _ = Stand.Url;
+        typeof(Diag).GetField("_uiReady", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, true);
+        var sb = new System.Text.StringBuilder();
+        int rc = Diag.RunUitest(l => sb.AppendLine(l), AppData.Load(), ["--uitest"], null, "", sb)
+            + Diag.RunWinstest(l => sb.AppendLine(l), AppData.Load(), ["--winstest"], null, "", sb);
+        Assert.True(rc == 0, sb.ToString());
+    }
 }
