@@ -107,23 +107,17 @@ public sealed class SuzClient
         try
         {
             if (_token.Length > 0 && _tokenFor == key && DateTime.UtcNow - _tokenAt < TokenLife) return _token;
-            var authKey = JsonSerializer.Deserialize(await SendAsync(HttpMethod.Get, s.SuzAuthBase + "/auth/key", null, null, ct),
-                JsonContext.Default.AuthKeyResponse) ?? throw new SuzException("СУЗ: пустой ответ auth/key.");
-            var signature = CryptoServices.SignAttached(s.CertificateThumbprint, Encoding.UTF8.GetBytes(authKey.Data), s.HashOid);
-            var body = JsonSerializer.Serialize(new SimpleSignInRequest { Uuid = authKey.Uuid, Data = signature },
-                JsonContext.Default.SimpleSignInRequest);
-            string text;
+            string token;
             try
             {
-                text = await SendAsync(HttpMethod.Post,
-                    s.SuzAuthBase + "/auth/simpleSignIn/" + Uri.EscapeDataString(s.OmsConnection.Trim()), body, null, ct);
+                token = await TrueApiClient.SignInAsync(s, (m, url, body) => SendAsync(m, url, body, null, ct), s.SuzAuthBase,
+                    s.SuzAuthBase + "/auth/simpleSignIn/" + Uri.EscapeDataString(s.OmsConnection.Trim()), "СУЗ");
             }
             catch (SuzException ex)
             {
                 throw new SuzException("СУЗ: авторизация не прошла — проверьте OmsConnection кабинета и сертификат. " + ex.Message);
             }
-            var token = JsonSerializer.Deserialize(text, JsonContext.Default.TokenResponse)?.Token ?? "";
-            if (token.Length == 0) throw new SuzException("СУЗ: токен не получен.");
+            catch (InvalidOperationException ex) { throw new SuzException(ex.Message); }
             (_token, _tokenFor, _tokenAt) = (token, key, DateTime.UtcNow);
             Logger.Info("СУЗ: получен токен.");
             return token;

@@ -30,19 +30,27 @@ public sealed class TrueApiClient : IDisposable
         try
         {
             if (_token.Length > 0 && _tokenFor == key && DateTime.UtcNow - _tokenAt < TokenLife) return _token;
-            var authKey = JsonSerializer.Deserialize(await SendAsync(HttpMethod.Get, s.TrueApiBase + "/auth/key", null, null, ct),
-                JsonContext.Default.AuthKeyResponse) ?? throw new InvalidOperationException("ЧЗ: пустой ответ auth/key.");
-            var signature = CryptoServices.SignAttached(s.CertificateThumbprint, Encoding.UTF8.GetBytes(authKey.Data), s.HashOid);
-            var body = JsonSerializer.Serialize(new SimpleSignInRequest { Uuid = authKey.Uuid, Data = signature },
-                JsonContext.Default.SimpleSignInRequest);
-            var token = JsonSerializer.Deserialize(await SendAsync(HttpMethod.Post, s.TrueApiBase + "/auth/simpleSignIn", body, null, ct),
-                JsonContext.Default.TokenResponse)?.Token ?? "";
-            if (token.Length == 0) throw new InvalidOperationException("ЧЗ: токен не получен.");
+            var token = await SignInAsync(s, (m, url, body) => SendAsync(m, url, body, null, ct),
+                s.TrueApiBase, s.TrueApiBase + "/auth/simpleSignIn", "ЧЗ");
             (_token, _tokenFor, _tokenAt) = (token, key, DateTime.UtcNow);
             Logger.Info("ЧЗ: получен токен True API.");
             return token;
         }
         finally { _authGate.Release(); }
+    }
+
+    /// <summary>Вход по подписи (ЧЗ и СУЗ входят одинаково): auth/key → прикреплённая подпись вызова
+    /// сертификатом → simpleSignIn; ответ — токен.</summary>
+    internal static async Task<string> SignInAsync(AppSettings s, Func<HttpMethod, string, string?, Task<string>> send,
+        string authBase, string signInUrl, string who)
+    {
+        var authKey = JsonSerializer.Deserialize(await send(HttpMethod.Get, authBase + "/auth/key", null),
+            JsonContext.Default.AuthKeyResponse) ?? throw new InvalidOperationException(who + ": пустой ответ auth/key.");
+        var signature = CryptoServices.SignAttached(s.CertificateThumbprint, Encoding.UTF8.GetBytes(authKey.Data), s.HashOid);
+        var body = JsonSerializer.Serialize(new SimpleSignInRequest { Uuid = authKey.Uuid, Data = signature },
+            JsonContext.Default.SimpleSignInRequest);
+        var token = JsonSerializer.Deserialize(await send(HttpMethod.Post, signInUrl, body), JsonContext.Default.TokenResponse)?.Token ?? "";
+        return token.Length > 0 ? token : throw new InvalidOperationException(who + ": токен не получен.");
     }
 
     /// <summary>Сбросить токен (после HTTP 401) — следующий вызов получит новый.</summary>
