@@ -121,6 +121,7 @@ internal static partial class Diag
                 // Вход в FBS запускает синхронизацию с WB — даём ей время дойти до таблицы.
                 nav.SelectedItem = fbs;
                 Settle(); Settle();
+                for (int i = 0; i < 60 && (w.FindControl<TextBlock>("TxtStatus")?.Text ?? "").Contains("читаю"); i++) Settle();
                 int colors = Shot(w, path);
                 W($"  снимок: {path}, цветов {colors}, строк в таблице FBS {w.FindControl<DataGrid>("FbsGrid")?.ItemsSource?.Cast<object>().Count() ?? 0}");
                 Ck(W, "снимок не пустой", colors > 8, "цветов " + colors, ref fail);

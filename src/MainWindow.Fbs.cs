@@ -536,7 +536,7 @@ public partial class MainWindow : Window
     private string SupplyPickText(FbsSupplyRow r)
     {
         if (r.Id.Length == 0)
-            return $"все сборки · заданий {_fbsList.Count}";
+            return $"все сборки · заданий {_fbsChecks.Count}";
         string created = r.CreatedText;
         return $"{r.Title} · заданий {r.OrdersText} · {r.StateRu}" + (created.Length > 0 ? " · " + created : "");
     }
