@@ -57,7 +57,10 @@ public partial class MainWindow : Window
         {
             if ((_settings.ParticipantInn ?? "").Trim().Length == 0 && FbsPipeline.ResolveWbToken(_settings).Token.Length > 0
                 && await ParticipantInnService.EnsureAsync(_settings))
+            {
                 Txt("TxtParticipantInn").Text = _settings.ParticipantInn;
+                RefreshCabinetGrid();
+            }
             var inn = (_settings.ParticipantInn ?? "").Trim();
             if (inn.Length == 0)
             {

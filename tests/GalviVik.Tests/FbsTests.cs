@@ -69,28 +69,6 @@ public class FbsTests
     }
 
     [Fact]
-    public void Hand_entered_kiz_is_checked_and_kept_after_reload()
-    {
-        var goods = Catalogue();
-        ManualKizStore.Invalidate();
-        var c = new FbsCheck { OrderId = 5815304291L, Gtin = G1 };
-
-        c.KizInput = "01" + G2 + "21ABCDEF123456";
-        Assert.False(c.HasKiz);
-        Assert.Contains("другой товар", c.KizError);
-        c.KizInput = "01" + G1 + "21ABC";
-        Assert.Contains("короткий", c.KizError);
-
-        var code = "01" + G1 + "21ABCDEF123456\u001d91EE10";
-        c.KizInput = code;
-        Assert.True(c.HasKiz && c.KizManual && c.KizError == "");
-        ManualKizStore.Invalidate();
-        Assert.Equal(code, ManualKizStore.All()["5815304291"]);
-        var again = FbsReconciler.Reconcile([new FbsOrder { Id = 5815304291L, Skus = [B1] }], goods)[0];
-        Assert.Equal((code, true), (again.Kiz, again.KizManual));
-    }
-
-    [Fact]
     public async Task Supply_audit_finds_an_order_gone_from_the_WB_supply()
     {
         Catalogue();

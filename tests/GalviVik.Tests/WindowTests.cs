@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using GalviVik.Models;
@@ -180,6 +181,55 @@ public class WindowTests
 
         var shown = Rows<FbsCheck>(w, "FbsGrid").Select(c => c.OrderId).ToList();
         Assert.All(ids, id => Assert.Contains(id, shown));
+        w.Close();
+    }
+
+    // «КИЗ вручную»: a code typed into a task's «КИЗ» cell key by key (as a scanner types it) reaches
+    // the task when the edit is committed.
+    [AvaloniaFact]
+    public async Task FbsKizCell_CodeTypedAndCommitted_IsKept_TaskJoinsWithKizBatch()
+    {
+        TestSetup.FreshDataDir();
+        ManualKizStore.Invalidate();
+        const string gtin = "04659168193640", barcode = "4601234567893";
+        CatalogStore.SaveGoods([new GoodsItem { Gtin = gtin, Name = "Снуд", Barcodes = [barcode] }]);
+        var id = (await FbsTests.OrdersOnAssembly(barcode)).Ids[0];
+        var s = Stand.Participant("7700000077");
+        s.WbToken = "test-token";
+        var w = Open(s);
+        C<TabControl>(w, "NavTabs").SelectedItem = C<TabItem>(w, "TabFbs");
+        await Until(() => Rows<FbsCheck>(w, "FbsGrid").Any(c => c.OrderId == id));
+        var grid = C<DataGrid>(w, "FbsKizGrid");
+        var row = Rows<FbsCheck>(w, "FbsGrid").Single(c => c.OrderId == id);
+        void Enter(string text)
+        {
+            Click(C<Button>(w, "BtnFbsViewKiz"));
+            Dispatcher.UIThread.RunJobs();
+            (grid.SelectedItem, grid.CurrentColumn) = (row, grid.Columns.Single(c => (string?)c.Header == "КИЗ"));
+            Assert.True(grid.BeginEdit());
+            Dispatcher.UIThread.RunJobs();
+            w.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+            w.KeyPress(Key.Back, RawInputModifiers.None, PhysicalKey.Backspace, null);
+            foreach (var ch in text) w.KeyTextInput(ch.ToString());
+            w.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            Dispatcher.UIThread.RunJobs();
+            ManualKizStore.Invalidate();
+        }
+
+        Enter("0104601234567909" + "21ABCDEF1234567");
+        Assert.Contains("другой товар", row.KizError);
+        Assert.Empty(ManualKizStore.All());
+
+        var code = "01" + gtin + "21ABCDEF1234567";
+        Enter(code);
+        Assert.Equal((code, true, ""), (row.Kiz, row.KizManual, row.KizError));
+        Assert.Equal(code, ManualKizStore.All()[id.ToString()]);
+        Click(C<Button>(w, "BtnFbsPrepare"));
+        await Until(() => Rows<FbsGroup>(w, "FbsGroupsGrid").Any(g => g.Kind == FbsGroupKind.WithKiz && g.Checks.Contains(row)));
+
+        Enter("");
+        Assert.Equal((false, ""), (row.HasKiz, row.KizError));
+        Assert.Empty(ManualKizStore.All());
         w.Close();
     }
 
