@@ -93,10 +93,6 @@ public static class WbFbs
         return list.Where(o => o.SupplierStatus == FbsSupplyAudit.AssemblyStatus).ToList();
     }
 
-    /// <summary>Добавить задание в поставку (задание переходит «на сборку»).</summary>
-    public static Task AddOrderToSupplyAsync(string token, string supplyId, long orderId) =>
-        WbClient.MarketPatchAsync(token, $"/api/v3/supplies/{Uri.EscapeDataString(supplyId)}/orders/{orderId}", null, "");
-
     /// <summary>Стикеры заданий (PNG в base64), до 100 за запрос; размер 58x40 или 40x30.</summary>
     public static async Task<List<FbsSticker>> GetStickersAsync(string token, List<long> orderIds, int width = 58, int height = 40)
     {

@@ -7,7 +7,6 @@ public static class FbsLinkStore
 {
     static readonly object Gate = new();
     static string FilePath => Path.Combine(AppPaths.DataDir, "fbs-links.json");
-    static bool _unreadable;   // файл есть, но не прочитан: не перезаписываем его
 
     public static Dictionary<string, FbsLink> ByOrderId()
     {
@@ -20,7 +19,6 @@ public static class FbsLinkStore
         lock (Gate)
         {
             var all = Read();
-            if (_unreadable) { Logger.Warn($"Привязки КИЗ: файл не прочитан — отметка задания {link.OrderId} не сохранена"); return; }
             if (link.At.Length == 0) link.At = DateTime.Now.ToString("s");
             all[link.OrderId] = link;
             File.WriteAllText(FilePath, JsonSerializer.Serialize(all, FbsJsonContext.Default.DictionaryStringFbsLink));
@@ -29,14 +27,13 @@ public static class FbsLinkStore
 
     static Dictionary<string, FbsLink> Read()
     {
-        _unreadable = false;
         try
         {
             if (File.Exists(FilePath))
                 return new Dictionary<string, FbsLink>(JsonSerializer.Deserialize(File.ReadAllText(FilePath),
                     FbsJsonContext.Default.DictionaryStringFbsLink) ?? new(), StringComparer.Ordinal);
         }
-        catch (Exception ex) { _unreadable = true; Logger.Warn("Привязки КИЗ: файл не прочитан (" + ex.Message + ")"); }
+        catch (Exception ex) { Logger.Warn("Привязки КИЗ: файл не прочитан (" + ex.Message + ")"); }
         return new Dictionary<string, FbsLink>(StringComparer.Ordinal);
     }
 }

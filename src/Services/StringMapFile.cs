@@ -10,7 +10,6 @@ internal sealed class StringMapFile(string fileName, string what)
 {
     readonly object _gate = new();
     Dictionary<string, string>? _cache;
-    bool _unreadable;   // файл есть, но не прочитан: не перезаписываем его
     string FilePath => Path.Combine(AppPaths.DataDir, fileName);
 
     public Dictionary<string, string> All()
@@ -20,14 +19,13 @@ internal sealed class StringMapFile(string fileName, string what)
             if (_cache == null)
             {
                 _cache = new Dictionary<string, string>(StringComparer.Ordinal);
-                _unreadable = false;
                 try
                 {
                     if (File.Exists(FilePath))
                         foreach (var kv in JsonSerializer.Deserialize(File.ReadAllText(FilePath), LicenseJsonContext.Default.DictionaryStringString) ?? new())
                             _cache[kv.Key] = kv.Value;
                 }
-                catch (Exception ex) { _unreadable = true; Logger.Warn($"{what}: файл не прочитан ({ex.Message})"); }
+                catch (Exception ex) { Logger.Warn($"{what}: файл не прочитан ({ex.Message})"); }
             }
             return new Dictionary<string, string>(_cache, StringComparer.Ordinal);
         }
@@ -43,8 +41,7 @@ internal sealed class StringMapFile(string fileName, string what)
             var all = All();
             foreach (var kv in items)
                 if (kv.Value.Length == 0) all.Remove(kv.Key); else all[kv.Key] = kv.Value;
-            if (_unreadable) Logger.Warn($"{what}: файл не прочитан — не перезаписываю, изменения только до перезапуска");
-            else File.WriteAllText(FilePath, JsonSerializer.Serialize(all, LicenseJsonContext.Default.DictionaryStringString));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(all, LicenseJsonContext.Default.DictionaryStringString));
             _cache = all;
         }
     }

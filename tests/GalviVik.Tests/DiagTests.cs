@@ -114,7 +114,7 @@ public class DiagTests
         var seeded = await (await http.PostAsJsonAsync("/standin/wb/orders", new { orders = new[] { 1, 2 }.Select(i => new { article = "SN430DEV", nmId = 101, chrtId = 7, skus = new[] { B1 } }) }))
             .Content.ReadFromJsonAsync<JsonObject>();
         var supply = await WbFbs.CreateSupplyAsync(s.WbToken, "Сборка диагностики");
-        foreach (var id in seeded!["orders"]!.AsArray().Select(x => (long)x!)) await WbFbs.AddOrderToSupplyAsync(s.WbToken, supply, id);
+        await Stand.OnSupply(supply, seeded!["orders"]!.AsArray().Select(x => (long)x!));
         Assert.Contains("лист подбора: номер у каждого задания", await RunAsync(Diag.RunFbstest, s));
         Assert.Contains("в партии «с КИЗ»", await RunAsync(Diag.RunManualtest, s));
         Assert.Empty(ManualKizStore.All());

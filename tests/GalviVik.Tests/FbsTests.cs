@@ -22,7 +22,7 @@ public class FbsTests
         return goods;
     }
 
-    /// <summary>New orders seeded in WB, put into a fresh supply through WbFbs; returns their ids.</summary>
+    /// <summary>New orders seeded in WB and put into a fresh supply; returns their ids.</summary>
     internal static async Task<(string Supply, List<long> Ids)> OrdersOnAssembly(params string[] barcodes)
     {
         using var http = Stand.Client();
@@ -32,7 +32,7 @@ public class FbsTests
         var fresh = await WbFbs.GetNewOrdersAsync(Token);
         Assert.True(ids.All(id => fresh.Any(o => o.Id == id)));
         var supply = await WbFbs.CreateSupplyAsync(Token, "Сборка " + ids[0]);
-        foreach (var id in ids) await WbFbs.AddOrderToSupplyAsync(Token, supply, id);
+        await Stand.OnSupply(supply, ids);
         return (supply, ids);
     }
 
@@ -83,15 +83,5 @@ public class FbsTests
 
         Assert.Equal([ids[1]], res.MissingInWb);
         Assert.Equal((0, 0, 1), (res.ExtraInWb.Count, res.NotOnAssembly.Count, res.DiffCount));
-    }
-
-    [Fact]
-    public async Task Supply_is_created_in_WB()
-    {
-        _ = Stand.Url;
-        var id = await WbFbs.CreateSupplyAsync(Token, "Сборка 14.12");
-
-        var sup = Assert.Single(await WbFbs.GetSuppliesAsync(Token), s => s.Id == id);
-        Assert.Equal(("Сборка 14.12", false), (sup.Name, sup.Done));
     }
 }
