@@ -225,12 +225,12 @@ public partial class MainWindow : Window
         {
             _suz ??= new SuzClient();
             var status = await _suz.PingAsync(_settings, CancellationToken.None);
-            Logger.Ok("СУЗ: " + status);
-            SetStatus("СУЗ: " + status);
+            Logger.Ok(status);
+            SetStatus(status);
         }
         catch (Exception ex)
         {
-            Logger.Err("СУЗ: " + ex.Message);
+            Logger.Err(ex is SuzException ? ex.Message : "СУЗ: " + ex.Message);
             SetStatus("СУЗ не отвечает.");
         }
         finally { btn.IsEnabled = true; }

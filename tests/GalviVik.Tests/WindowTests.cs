@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
@@ -116,6 +117,56 @@ public class WindowTests
 
         Assert.Equal("SETS_SENT", rep);
         Assert.Equal(("INTRODUCED", "INTRODUCED"), (Status(set), Status(part)));
+        w.Close();
+    }
+
+    // «Загрузить из ЧЗ/НК»: the participant's goods, with ЧЗ's name and ТН ВЭД, НК's document and set composition.
+    [AvaloniaFact]
+    public async Task GoodsFromZendetro_FillsCatalogueWithOwnGoods()
+    {
+        TestSetup.FreshDataDir();
+        var s = Stand.Participant("7700000078");
+        string hat = "04607700000783", set = "04607700000790", other = "04607700000806";
+        using (var http = Stand.Client())
+            (await http.PostAsJsonAsync("/standin/goods", new { goods = new object[]
+            {
+                new { gtin = hat, ownerInn = s.ParticipantInn, name = "Шапка", tnved = "6505009000", docNumber = "ЕАЭС N RU Д-RU.078", docDate = "2025-02-01" },
+                new { gtin = set, ownerInn = s.ParticipantInn, name = "Набор шапок", tnved = "6505009000", isSet = true, setGtins = new[] { new { gtin = hat, quantity = 2 } } },
+                new { gtin = other, ownerInn = "7700000079", name = "Чужой товар", tnved = "6505009000" },
+            } })).EnsureSuccessStatusCode();
+        var w = Open(s);
+        var btn = C<Button>(w, "BtnGoodsFromZendetro");
+
+        Click(btn);
+        await Until(() => btn.IsEnabled);
+
+        var goods = CatalogStore.LoadGoods().ToDictionary(g => g.Gtin);
+        Assert.Equal(new[] { hat, set }, goods.Keys.Order());
+        Assert.Equal(("Шапка", "6505009000", "ЕАЭС N RU Д-RU.078", "2025-02-01"), (goods[hat].Name, goods[hat].Tnved, goods[hat].DocNumber, goods[hat].DocDate));
+        Assert.Equal(("Набор шапок", true, hat + "×2"), (goods[set].Name, goods[set].IsSet, goods[set].SetComposition));
+        w.Close();
+    }
+
+    // «⛔ Остановить» pressed while a reprint is under way: the run ends after its current label.
+    [AvaloniaFact]
+    public async Task ArchiveReprint_Stopped_PrintsFewerLabels_FreesButtons()
+    {
+        TestSetup.FreshDataDir();
+        var jobs = LabelTests.PrinterStandIn();
+        Directory.CreateDirectory(jobs);
+        var codes = Enumerable.Range(0, 20).Select(i => "0104607700000745" + "21rp" + i.ToString("D9")).ToList();
+        OrderArchiveStore.Save("ord-74", "blk-74", "04607700000745", "Шарф", codes.Count, "APPLIED", codes, "run-74", "ORDER");
+        var w = Open(new AppSettings { PrinterName = "Label-Printer" });
+        C<DataGrid>(w, "ArchGrid").SelectedItem = Assert.Single(Rows<ArchiveRow>(w, "ArchGrid"));
+        var print = C<Button>(w, "BtnArchivePrint");
+
+        Click(print); // returns at the handler's first await: the labels are being printed
+        Assert.False(print.IsEnabled);
+        Click(C<Button>(w, "BtnArchStop"));
+        await Until(() => C<TextBox>(w, "TxtLog").Text?.Contains("Архив: печать остановлена") == true);
+
+        Assert.InRange(Directory.GetFiles(jobs, "*.job").Length, 0, codes.Count - 1);
+        Assert.True(print.IsEnabled && C<Button>(w, "BtnArchiveTidy").IsEnabled);
         w.Close();
     }
 
