@@ -136,7 +136,7 @@ internal static partial class Diag
                                 if (xx > pxMax) pxMax = xx;
                             }
                         }
-                    Yd("подпись не вылезает за правый край", pxMax < pickPrint.Width, "правый край " + pxMax, ref diagFail);
+                    Yd("подпись не вылезает за правый край", pxMax < pickPrint.Width - 1, "правый край " + pxMax, ref diagFail);
                 }
             }
 
@@ -337,6 +337,7 @@ internal static partial class Diag
         // The store reads its location from this variable, so it must be set before the first
         // access and restored in finally.
         Environment.SetEnvironmentVariable("ZENDETRO_DATA_DIR", dir);
+        bool all = false;
         try
         {
             const string gtinA = "04659168193640";
@@ -393,7 +394,7 @@ internal static partial class Diag
             bool cleared = !ManualKizStore.All().ContainsKey("5815304291") && !c.HasKiz;
             W($"  8. очистка: {(cleared ? "ок" : "ОШИБКА")} (записей {ManualKizStore.All().Count})");
 
-            bool all = afterRestart && replaced && cleared;
+            all = afterRestart && replaced && cleared;
             W("  ИТОГ: " + (all ? "всё сошлось" : "ОШИБКА"));
         }
         finally
@@ -401,7 +402,7 @@ internal static partial class Diag
             Environment.SetEnvironmentVariable("ZENDETRO_DATA_DIR", envOld);
             ManualKizStore.Invalidate();
         }
-        // Always returns 0; the outcome is only written to the log.
-        return 0;
+        // A failed check counts as one issue for the caller.
+        return all ? 0 : 1;
     }
 }

@@ -33,6 +33,7 @@ public partial class MainWindow : Window
         var rows = ArchiveRowsWithSets(ArchiveSelectedRows());
         if (rows.Count == 0) { Logger.Warn("Выберите заказ в архиве для ввода в оборот."); return; }
         var groups = new List<IntroduceGroup>();
+        var sent = new List<ArchiveRow>();
         foreach (var r in rows)
         {
             var codes = TakenCodesFor(r.Id);
@@ -51,6 +52,7 @@ public partial class MainWindow : Window
             }
             string name = string.IsNullOrEmpty(r.Name) ? r.Gtin : r.Name;
             groups.Add(new IntroduceGroup(goods, name, codes, "", ""));
+            sent.Add(r);
         }
         if (groups.Count == 0) { Logger.Err("В архиве нет кодов для ввода в оборот."); return; }
         int totalCodes = groups.Sum(g => g.Codes.Count);
@@ -86,10 +88,10 @@ public partial class MainWindow : Window
             // document marks orders as introduced.
             ArchVerdict(ok || setOk ? "ВСЁ ХОРОШО" : "ВСЁ ПЛОХО",
                         ok || setOk ? ZendetroOkColor : ZendetroBadColor);
-            // Every selected row is updated, including those skipped above for having no codes or
-            // no contents.
+            // Only the rows whose codes went into the document are updated; those skipped above for
+            // having no codes or no contents keep their status.
             if (ok)
-                foreach (var r in rows)
+                foreach (var r in sent)
                     OrderArchiveStore.UpdateStatus(r.Id, "INTRODUCED");
             RefreshArchiveList();
         }

@@ -178,7 +178,7 @@ public sealed partial class ComDispatch : IDisposable
     private static object? FromVariant(ref VARIANT v) => v.vt switch
     {
         0 or 1 /* EMPTY/NULL */ => null,
-        8 /* BSTR */           => v.p == IntPtr.Zero ? "" : Marshal.PtrToStringBSTR(v.p),
+        8 /* BSTR */           => v.p == IntPtr.Zero ? "" : TakeBstr(v.p),
         11 /* BOOL */          => v.bval != 0,
         2 /* I2 */             => (int)v.bval,
         3 /* I4 */             => v.i4,
@@ -187,6 +187,13 @@ public sealed partial class ComDispatch : IDisposable
         9 /* DISPATCH */       => v.p == IntPtr.Zero ? null : new ComDispatch(v.p),
         _                      => null,
     };
+
+    /// <summary>A BSTR returned in a result VARIANT belongs to the caller: it is copied, then freed.</summary>
+    private static string TakeBstr(IntPtr p)
+    {
+        try { return Marshal.PtrToStringBSTR(p); }
+        finally { Marshal.FreeBSTR(p); }
+    }
 
     // ── Публичный API ───────────────────────────────────────────────────
 

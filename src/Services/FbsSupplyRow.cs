@@ -10,7 +10,18 @@ public sealed class FbsSupplyRow : INotifyPropertyChanged
 	/// <summary>
 	/// Minus one means the count is not yet known and shows as a dash.
 	/// </summary>
-	public int OrdersCount { get; set; } = -1;
+	public int OrdersCount
+	{
+		get => _ordersCount;
+		set
+		{
+			_ordersCount = value;
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(OrdersCount)));
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(OrdersText)));
+		}
+	}
+
+	private int _ordersCount = -1;
 
 	public string Id => Supply.Id;
 

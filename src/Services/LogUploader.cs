@@ -226,8 +226,10 @@ public static class LogUploader
                 }
                 if (!await SendAsync(batch, ct))
                     break; // не ушло: остаётся в очереди и на диске
+                // Only the entries sent are removed: the cap may already have trimmed some of them
+                // from the front while the batch was on its way.
                 lock (Gate)
-                    Queue.RemoveRange(0, Math.Min(batch.Count, Queue.Count));
+                    Queue.RemoveAll(batch.Contains);
                 sent += batch.Count;
             }
             if (sent > 0)

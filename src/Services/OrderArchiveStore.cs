@@ -23,27 +23,36 @@ public static class OrderArchiveStore
     {
         System.IO.Directory.CreateDirectory(Dir);
         var cn = new SqliteConnection("Data Source=" + DbPath);
-        cn.Open();
-        using var c = cn.CreateCommand();
-        c.CommandText =
-            "CREATE TABLE IF NOT EXISTS order_archive (" +
-            "id INTEGER PRIMARY KEY AUTOINCREMENT," +
-            "ts TEXT NOT NULL," +
-            "order_id TEXT NOT NULL," +
-            "block_id TEXT," +
-            "gtin TEXT," +
-            "name TEXT," +
-            "qty INTEGER NOT NULL," +
-            "status TEXT NOT NULL," +
-            "codes_json TEXT NOT NULL);";
-        c.ExecuteNonQuery();
-        // These run on every Open, after CREATE, so an archive file made before these columns
-        // existed is upgraded the first time it is opened. Each call only adds a column it does
-        // not find.
-        EnsureColumn(cn, "run_id");
-        EnsureColumn(cn, "source");
-        EnsureColumn(cn, "set_of");
-        return cn;
+        try
+        {
+            cn.Open();
+            using var c = cn.CreateCommand();
+            c.CommandText =
+                "CREATE TABLE IF NOT EXISTS order_archive (" +
+                "id INTEGER PRIMARY KEY AUTOINCREMENT," +
+                "ts TEXT NOT NULL," +
+                "order_id TEXT NOT NULL," +
+                "block_id TEXT," +
+                "gtin TEXT," +
+                "name TEXT," +
+                "qty INTEGER NOT NULL," +
+                "status TEXT NOT NULL," +
+                "codes_json TEXT NOT NULL);";
+            c.ExecuteNonQuery();
+            // These run on every Open, after CREATE, so an archive file made before these columns
+            // existed is upgraded the first time it is opened. Each call only adds a column it does
+            // not find.
+            EnsureColumn(cn, "run_id");
+            EnsureColumn(cn, "source");
+            EnsureColumn(cn, "set_of");
+            return cn;
+        }
+        catch
+        {
+            // No caller receives the connection if the upgrade fails, so it is closed here.
+            cn.Dispose();
+            throw;
+        }
     }
 
     private static void EnsureColumn(SqliteConnection cn, string name)

@@ -86,14 +86,15 @@ public class WindowTests
         var codes = new[] { 1, 2 }.Select(_ => "010460770000007221ar" + Guid.NewGuid().ToString("N")[..10]).ToArray();
         Stand.Codes(s.ParticipantInn, "APPLIED", codes);
         OrderArchiveStore.Save("ord-72", "blk-72", "04607700000072", "Шарф", 2, "APPLIED", codes.ToList(), "run-72", "ORDER");
+        // A ticked order with no saved codes is skipped, so it is not marked introduced.
+        OrderArchiveStore.Save("ord-72e", "blk-72e", "04607700000072", "Шарф", 1, "APPLIED", [], "run-72", "ORDER");
         var w = Open(s);
-        var grid = C<DataGrid>(w, "ArchGrid");
-        grid.SelectedItem = Assert.Single(Rows<ArchiveRow>(w, "ArchGrid"));
+        foreach (var r in Rows<ArchiveRow>(w, "ArchGrid")) r.Selected = true;
 
         await Call(w, "IntroduceFromArchiveAsync");
 
-        Assert.Equal("INTRODUCED", Assert.Single(Rows<ArchiveRow>(w, "ArchGrid")).Status);
-        Assert.Equal("INTRODUCED", OrderArchiveStore.ListAll()[0].Status);
+        Assert.Equal(["INTRODUCED", "APPLIED"], Rows<ArchiveRow>(w, "ArchGrid").OrderBy(r => r.OrderId).Select(r => r.Status));
+        Assert.Equal("INTRODUCED", OrderArchiveStore.ListAll().Single(r => r.OrderId == "ord-72").Status);
         Assert.All(codes, c => Assert.Equal("INTRODUCED", Status(c)));
         w.Close();
     }
