@@ -26,15 +26,24 @@ public static class CatalogStore
     public static SqliteConnection Open()
     {
         var cn = new SqliteConnection("Data Source=" + DatabasePath);
-        cn.Open();
-        using var c = cn.CreateCommand();
-        c.CommandText =
-            "CREATE TABLE IF NOT EXISTS goods (gtin TEXT PRIMARY KEY, json TEXT NOT NULL);" +
-            "CREATE TABLE IF NOT EXISTS wb_card (article TEXT PRIMARY KEY, nm_id TEXT, title TEXT, color TEXT, sizes TEXT);" +
-            "CREATE TABLE IF NOT EXISTS barcode_gtin (barcode TEXT NOT NULL, gtin TEXT NOT NULL, unique_kiz INTEGER NOT NULL DEFAULT 0, " +
-            "max_date TEXT, nm_id INTEGER NOT NULL DEFAULT 0, article TEXT, source TEXT, UNIQUE(barcode, gtin));";
-        c.ExecuteNonQuery();
-        return cn;
+        try
+        {
+            cn.Open();
+            using var c = cn.CreateCommand();
+            c.CommandText =
+                "CREATE TABLE IF NOT EXISTS goods (gtin TEXT PRIMARY KEY, json TEXT NOT NULL);" +
+                "CREATE TABLE IF NOT EXISTS wb_card (article TEXT PRIMARY KEY, nm_id TEXT, title TEXT, color TEXT, sizes TEXT);" +
+                "CREATE TABLE IF NOT EXISTS barcode_gtin (barcode TEXT NOT NULL, gtin TEXT NOT NULL, unique_kiz INTEGER NOT NULL DEFAULT 0, " +
+                "max_date TEXT, nm_id INTEGER NOT NULL DEFAULT 0, article TEXT, source TEXT, UNIQUE(barcode, gtin));";
+            c.ExecuteNonQuery();
+            return cn;
+        }
+        catch
+        {
+            // No caller receives the connection if CREATE fails, so it is closed here.
+            cn.Dispose();
+            throw;
+        }
     }
 
     public static List<GoodsItem> LoadGoods()
