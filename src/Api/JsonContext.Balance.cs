@@ -1,4 +1,5 @@
 #nullable enable
+#pragma warning disable CS8618
 
 using System;
 using System.Collections.Generic;
