@@ -35,7 +35,7 @@ internal static partial class Diag
     /// OK/FAIL проверки RunPicktest. Писатель ей не передаётся — строка идёт в Logger.Sink, куда
     /// RunDiagnostics уже направил свой Log (консоль + файл отчёта); без него — на консоль.
     /// </summary>
-    private static void Yd(string label, bool ok, string detail, ref int fail)
+    private static void CkSink(string label, bool ok, string detail, ref int fail)
     {
         int bad = 0;
         Ck(Logger.Sink ?? (Action<string>)Console.WriteLine, label, ok, detail, ref bad);

@@ -64,17 +64,17 @@ internal static partial class Diag
             // The first argument chooses whether the article or the title leads; colour keeps only
             // the part before the first comma.
             var caption = FbsCycle.PickCaptionRows(true, "Снуд детский", "SN430DEV", "песочный, бежевый меланж", "5-10 лет");
-            Yd("подпись: артикул первой строкой", caption.Count == 3 && caption[0] == "SN430DEV" && caption[1] == "песочный" && caption[2] == "5-10 лет", string.Join(" | ", caption), ref diagFail);
+            CkSink("подпись: артикул первой строкой", caption.Count == 3 && caption[0] == "SN430DEV" && caption[1] == "песочный" && caption[2] == "5-10 лет", string.Join(" | ", caption), ref diagFail);
             var caption2 = FbsCycle.PickCaptionRows(false, "Снуд детский", "SN430DEV", "бежевый", "5-10 лет");
-            Yd("подпись: название первой строкой", caption2.Count == 3 && caption2[0] == "Снуд детский", string.Join(" | ", caption2), ref diagFail);
+            CkSink("подпись: название первой строкой", caption2.Count == 3 && caption2[0] == "Снуд детский", string.Join(" | ", caption2), ref diagFail);
             var capOff = FbsCycle.PickCaptionRows(false, "", "SN430DEV", "", "");
             // With an empty title and empty colour and size, the caption falls back to the article
             // alone instead of an empty line.
-            Yd("подпись: нет названия — печатаем артикул, а не пустоту", capOff.Count == 1 && capOff[0] == "SN430DEV", string.Join(" | ", capOff), ref diagFail);
+            CkSink("подпись: нет названия — печатаем артикул, а не пустоту", capOff.Count == 1 && capOff[0] == "SN430DEV", string.Join(" | ", capOff), ref diagFail);
             var long1 = FbsCycle.PickCaptionRows(false, "снуд детский вязаный, шарф-хомут", "SN430DEV", "бежевый, серый", "5-10 лет");
-            Yd("подпись: название до запятой", long1.Count == 3 && long1[0] == "снуд детский вязаный" && long1[1] == "бежевый", string.Join(" | ", long1), ref diagFail);
-            Yd("подпись: первая часть названия — без запятой", FbsCycle.FirstTitle("Снуд детский вязаный, шарф - хомут") == "Снуд детский вязаный", FbsCycle.FirstTitle("Снуд детский вязаный, шарф - хомут"), ref diagFail);
-            Yd("подпись: название без запятой не режется", FbsCycle.FirstTitle("Снуд детский") == "Снуд детский", "", ref diagFail);
+            CkSink("подпись: название до запятой", long1.Count == 3 && long1[0] == "снуд детский вязаный" && long1[1] == "бежевый", string.Join(" | ", long1), ref diagFail);
+            CkSink("подпись: первая часть названия — без запятой", FbsCycle.FirstTitle("Снуд детский вязаный, шарф - хомут") == "Снуд детский вязаный", FbsCycle.FirstTitle("Снуд детский вязаный, шарф - хомут"), ref diagFail);
+            CkSink("подпись: название без запятой не режется", FbsCycle.FirstTitle("Снуд детский") == "Снуд детский", "", ref diagFail);
 
             // Картинка-заглушка в размер точек печати: чёрная полоса слева и квадрат посередине.
             int w = layout.WidthPx, h = layout.HeightPx;
@@ -99,15 +99,15 @@ internal static partial class Diag
             }
 
             string stickerPrint = LabelRenderer.BuildPickStickerPng(stockA, layout, "7", new[] { "SN430DEV", "бежевый", "5-10 лет" });
-            Yd("картинка пересобрана", stickerPrint != stockA, "", ref diagFail);
+            CkSink("картинка пересобрана", stickerPrint != stockA, "", ref diagFail);
             using (var pickPrint = SkiaSharp.SKBitmap.Decode(Convert.FromBase64String(stickerPrint)))
             {
-                Yd("размер = точки печати", pickPrint != null && pickPrint.Width == w && pickPrint.Height == h, pickPrint != null ? $"{pickPrint.Width}x{pickPrint.Height}, ждали {w}x{h}" : "не разобралась", ref diagFail);
+                CkSink("размер = точки печати", pickPrint != null && pickPrint.Width == w && pickPrint.Height == h, pickPrint != null ? $"{pickPrint.Width}x{pickPrint.Height}, ждали {w}x{h}" : "не разобралась", ref diagFail);
                 if (pickPrint != null)
                 {
                     // Boundary at 85% of the print width: with a width of 400 dots, columns 0..339
                     // count as sticker and 340..399 as caption strip.
-                    int blackEnd = (int)Math.Round(w * 0.85f);
+                    int mid = (int)Math.Round(w * 0.85f);
                     int leftDark = 0, rightDark = 0;
                     for (int yy = 0; yy < pickPrint.Height; yy++)
                         for (int xx = 0; xx < pickPrint.Width; xx++)
@@ -118,11 +118,11 @@ internal static partial class Diag
                             // register.
                             if ((px.Red + px.Green + px.Blue) / 3 < 128)
                             {
-                                if (xx < blackEnd) { leftDark++; } else { rightDark++; }
+                                if (xx < mid) { leftDark++; } else { rightDark++; }
                             }
                         }
-                    Yd("стикер ужат и прижат влево", leftDark > 0, "тёмных слева " + leftDark, ref diagFail);
-                    Yd("подпись в правой полосе", rightDark > 0, "тёмных справа " + rightDark, ref diagFail);
+                    CkSink("стикер ужат и прижат влево", leftDark > 0, "тёмных слева " + leftDark, ref diagFail);
+                    CkSink("подпись в правой полосе", rightDark > 0, "тёмных справа " + rightDark, ref diagFail);
                     // pxMin is collected but only pxMax is checked; pxMax stays -1 when no dark
                     // pixel exists, which still passes the edge check.
                     int pxMin = int.MaxValue, pxMax = -1;
@@ -136,25 +136,25 @@ internal static partial class Diag
                                 if (xx > pxMax) pxMax = xx;
                             }
                         }
-                    Yd("подпись не вылезает за правый край", pxMax < pickPrint.Width - 1, "правый край " + pxMax, ref diagFail);
+                    CkSink("подпись не вылезает за правый край", pxMax < pickPrint.Width - 1, "правый край " + pxMax, ref diagFail);
                 }
             }
 
             string stickerOff = LabelRenderer.BuildPickStickerPng(stockA, layout, "", Array.Empty<string>());
             // An empty pick number with no caption rows must return the input string unchanged, so
             // callers can compare strings to detect whether anything was drawn.
-            Yd("без подписи и номера картинка не трогается", stickerOff == stockA, "", ref diagFail);
+            CkSink("без подписи и номера картинка не трогается", stickerOff == stockA, "", ref diagFail);
 
-            var pickGot = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal) { ["1"] = new[] { "SN430DEV", "бежевый", "5-10 лет" } };
+            var pickCaptions = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal) { ["1"] = new[] { "SN430DEV", "бежевый", "5-10 лет" } };
             var pickNos = new Dictionary<string, string>(StringComparer.Ordinal) { ["1"] = "7" };
-            var pickCheck = new Dictionary<string, string>(StringComparer.Ordinal) { ["1"] = stockA };
-            FbsCycle.ApplyPickStyles(pickCheck, pickNos, layout, pickGot, false);
+            var pngNoCaption = new Dictionary<string, string>(StringComparer.Ordinal) { ["1"] = stockA };
+            FbsCycle.ApplyPickStyles(pngNoCaption, pickNos, layout, pickCaptions, false);
             // With the caption flag off, the pick number is still applied, so the image must
             // differ from the stock one while keeping its size.
-            Yd("галочка снята: номер подбора всё равно ставится", pickCheck["1"] != stockA, "", ref diagFail);
-            using (var noCap = SkiaSharp.SKBitmap.Decode(Convert.FromBase64String(pickCheck["1"])))
+            CkSink("галочка снята: номер подбора всё равно ставится", pngNoCaption["1"] != stockA, "", ref diagFail);
+            using (var noCap = SkiaSharp.SKBitmap.Decode(Convert.FromBase64String(pngNoCaption["1"])))
             {
-                Yd("галочка снята: размер стикера не меняется (как обычно)", noCap != null && noCap.Width == w && noCap.Height == h, noCap != null ? $"{noCap.Width}x{noCap.Height}" : "не разобралась", ref diagFail);
+                CkSink("галочка снята: размер стикера не меняется (как обычно)", noCap != null && noCap.Width == w && noCap.Height == h, noCap != null ? $"{noCap.Width}x{noCap.Height}" : "не разобралась", ref diagFail);
                 int mid = (int)Math.Round(w * 0.85f);
                 int darkRight = 0;
                 if (noCap != null)
@@ -167,11 +167,11 @@ internal static partial class Diag
                 // Nothing dark may appear right of the 85% boundary when the caption is off; the
                 // stock image has only the pink square there, which is above the darkness
                 // threshold.
-                Yd("галочка снята: подписи справа нет", darkRight == 0, "тёмных справа " + darkRight, ref diagFail);
+                CkSink("галочка снята: подписи справа нет", darkRight == 0, "тёмных справа " + darkRight, ref diagFail);
             }
-            var pickCheck2 = new Dictionary<string, string>(StringComparer.Ordinal) { ["1"] = stockA };
-            FbsCycle.ApplyPickStyles(pickCheck2, pickNos, layout, pickGot, true);
-            using (var on = SkiaSharp.SKBitmap.Decode(Convert.FromBase64String(pickCheck2["1"])))
+            var pngWithCaption = new Dictionary<string, string>(StringComparer.Ordinal) { ["1"] = stockA };
+            FbsCycle.ApplyPickStyles(pngWithCaption, pickNos, layout, pickCaptions, true);
+            using (var on = SkiaSharp.SKBitmap.Decode(Convert.FromBase64String(pngWithCaption["1"])))
             {
                 int mid = (int)Math.Round(w * 0.85f);
                 int darkRight = 0;
@@ -182,15 +182,15 @@ internal static partial class Diag
                             var px = on.GetPixel(xx, yy);
                             if ((px.Red + px.Green + px.Blue) / 3 < 128) darkRight++;
                         }
-                Yd("галочка стоит: подпись справа печатается", darkRight > 0, "тёмных справа " + darkRight, ref diagFail);
+                CkSink("галочка стоит: подпись справа печатается", darkRight > 0, "тёмных справа " + darkRight, ref diagFail);
             }
 
             if (File.Exists(src))
             {
                 string withCap = LabelRenderer.BuildPickStickerPng(Convert.ToBase64String(File.ReadAllBytes(src)), layout, pickNo, new[] { "SN430DEV", "бежевый", "5-10 лет" });
-                string stickerPrint2 = Path.Combine(dir, Path.GetFileNameWithoutExtension(src) + "-caption-print.png");
-                File.WriteAllBytes(stickerPrint2, Convert.FromBase64String(withCap));
-                W($"  настоящий стикер с подписью: {stickerPrint2} ({layout.WidthPx}x{layout.HeightPx})");
+                string outCaptionPrint = Path.Combine(dir, Path.GetFileNameWithoutExtension(src) + "-caption-print.png");
+                File.WriteAllBytes(outCaptionPrint, Convert.FromBase64String(withCap));
+                W($"  настоящий стикер с подписью: {outCaptionPrint} ({layout.WidthPx}x{layout.HeightPx})");
 
                 // Unlike the synthetic checks, a decode failure here throws and is reported by the
                 // surrounding catch as a failure.
@@ -206,8 +206,8 @@ internal static partial class Diag
                             if (xx < mid) { l++; } else { rr++; }
                         }
                     }
-                Yd("стикер ужат и прижат влево (настоящий)", l > 0, "тёмных слева " + l, ref diagFail);
-                Yd("подпись справа от стикера (настоящий)", rr > 0, "тёмных справа " + rr, ref diagFail);
+                CkSink("стикер ужат и прижат влево (настоящий)", l > 0, "тёмных слева " + l, ref diagFail);
+                CkSink("подпись справа от стикера (настоящий)", rr > 0, "тёмных справа " + rr, ref diagFail);
             }
         }
         catch (Exception ex) { W("  FAIL: " + ex.Message); diagFail = 1; }
@@ -216,8 +216,8 @@ internal static partial class Diag
         W("--- Номер «Заказ N»: сверка правила с листом подбора заказчика ---");
         try
         {
-            var chrtByOrder2 = new Dictionary<long, long>();
-            var stickers2 = new Dictionary<long, FbsSticker>();
+            var chrtByOrder = new Dictionary<long, long>();
+            var stickers = new Dictionary<long, FbsSticker>();
             var expect = new Dictionary<long, string>();
             var box = new List<long>();
 
@@ -235,8 +235,8 @@ internal static partial class Diag
                     var kv = pair.Split(':');
                     long order = long.Parse(kv[0]);
                     box.Add(order);
-                    chrtByOrder2[order] = chrt;
-                    stickers2[order] = new FbsSticker { OrderId = order, PartB = kv[1] };
+                    chrtByOrder[order] = chrt;
+                    stickers[order] = new FbsSticker { OrderId = order, PartB = kv[1] };
                     // Expected number restarts at 1 for each colour/size block, e.g. the first
                     // pair of the second feed expects "1", not "18".
                     expect[order] = (++group).ToString();
@@ -247,7 +247,7 @@ internal static partial class Diag
             // from feed order, which is ascending by the second part of the sticker within each
             // colour/size, so only a rule that sorts on that part and restarts per colour/size
             // reproduces the pick list.
-            var got = FbsCycle.NumberLines(box.AsEnumerable().Reverse().ToList(), chrtByOrder2, stickers2, null).ToDictionary(x => x.Item1, x => x.Item2);
+            var got = FbsCycle.NumberLines(box.AsEnumerable().Reverse().ToList(), chrtByOrder, stickers, null).ToDictionary(x => x.Item1, x => x.Item2);
 
             int diff = expect.Count(kv => !got.TryGetValue(kv.Key, out var t) || t != kv.Value);
             W($"  заданий в листе {expect.Count} (2 цвета/размера, 17 + 12), расхождений: {diff}");
@@ -257,20 +257,20 @@ internal static partial class Diag
 
             // Counts, per colour/size, how many orders got number "1"; a zero means numbering ran
             // across groups instead of restarting inside each one.
-            var both = new[] { 752072469L, 752072467L }.Select(c => got.Count(x => chrtByOrder2.GetValueOrDefault(x.Key) == c && x.Value == "1")).ToList();
+            var both = new[] { 752072469L, 752072467L }.Select(c => got.Count(x => chrtByOrder.GetValueOrDefault(x.Key) == c && x.Value == "1")).ToList();
             W("  " + (both.All(n => n > 0) ? "ok  " : "FAIL") + " «Заказ 1» есть в каждом цвете/размере: " + string.Join(" + ", both));
             if (diff != 0 || both.Any(n => n == 0)) diagFail = 1;
 
-            var chrtOf = chrtByOrder2.ToDictionary(k => k.Key, v => v.Value);
+            var chrtOf = chrtByOrder.ToDictionary(k => k.Key, v => v.Value);
             // The last argument is a copy of the colour/size map, so OrderForPick sees the same
             // grouping under a separate instance.
-            var printed = FbsCycle.OrderForPick(box.AsEnumerable().Reverse().ToList(), o => stickers2.TryGetValue(o, out var st) ? st.PartB : null, chrtByOrder2, stickers2, chrtOf);
+            var printed = FbsCycle.OrderForPick(box.AsEnumerable().Reverse().ToList(), o => stickers.TryGetValue(o, out var st) ? st.PartB : null, chrtByOrder, stickers, chrtOf);
             // Reference print order is the 752072467 block first and then the 752072469 block,
             // each sorted by the second sticker part as a string; the zero-padded four-digit parts
             // make string order match numeric order.
-            var orderDay = box.Where(o => chrtOf.GetValueOrDefault(o) == 752072467L).OrderBy(o => stickers2[o].PartB).Concat(box.Where(o => chrtOf.GetValueOrDefault(o) == 752072469L).OrderBy(o => stickers2[o].PartB)).ToList();
-            W("  " + (printed.SequenceEqual(orderDay) ? "ok  " : "FAIL") + " порядок печати — блоками листа (беж, затем белый)");
-            if (!printed.SequenceEqual(orderDay)) diagFail = 1;
+            var expectedOrder = box.Where(o => chrtOf.GetValueOrDefault(o) == 752072467L).OrderBy(o => stickers[o].PartB).Concat(box.Where(o => chrtOf.GetValueOrDefault(o) == 752072469L).OrderBy(o => stickers[o].PartB)).ToList();
+            W("  " + (printed.SequenceEqual(expectedOrder) ? "ok  " : "FAIL") + " порядок печати — блоками листа (беж, затем белый)");
+            if (!printed.SequenceEqual(expectedOrder)) diagFail = 1;
         }
         catch (Exception ex) { W("  FAIL: " + ex); diagFail = 1; }
 

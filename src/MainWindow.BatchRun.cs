@@ -41,12 +41,12 @@ public partial class MainWindow : Window
                 orderTasks.Add((g, line, OrderLineName(g, line)));
         // Composition lines come from OrderExpander.Expand, so totalCodes already includes the
         // separate codes for units inside sets.
-        int packCount = orderTasks.Count(t => t.line.Role == "состав");
+        int packCount = orderTasks.Count(t => t.line.Role == OrderExpander.RoleComponent);
         if (packCount > 0)
         {
             Logger.Info($"Наборы: разворачиваю состав — позиций заказа {orderTasks.Count} " +
                         $"(добавлено {packCount} строк состава — это ОТДЕЛЬНЫЕ коды на единицы ВНУТРИ набора)");
-            foreach (var t in orderTasks.Where(x => x.line.Role == "состав" && !string.IsNullOrEmpty(x.line.SourceNote)))
+            foreach (var t in orderTasks.Where(x => x.line.Role == OrderExpander.RoleComponent && !string.IsNullOrEmpty(x.line.SourceNote)))
                 Logger.Info("  состав: " + t.line.SourceNote);
         }
         int totalCodes = orderTasks.Sum(t => t.line.Quantity);
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
                 if (ct.IsCancellationRequested) { cancelled = true; break; }
                 // Поиск строки по gtin может дать null, если список товаров изменился за время цикла;
                 // тогда GoodsItem создаётся минимальным.
-                var lineGoods = line.Role == "состав"
+                var lineGoods = line.Role == OrderExpander.RoleComponent
                     ? _settings.Goods.FirstOrDefault(x => SetDocResolver.Normalize(x.Gtin) == line.Gtin)
                       ?? new GoodsItem { Gtin = line.Gtin, Name = name }
                     : g;
@@ -120,11 +120,11 @@ public partial class MainWindow : Window
                     HistoryStore.Add("CODES", line.Gtin, name, codes.Codes.Count, created.OrderId, codes.BlockId,
                         null, null, "EMITTED", line.SourceNote.Length > 0 ? line.SourceNote : null);
                     OrderArchiveStore.Save(created.OrderId, codes.BlockId, line.Gtin, name,
-                        codes.Codes.Count, "EMITTED", codes.Codes.ToList(), runId, "ORDER");
+                        codes.Codes.Count, "EMITTED", codes.Codes.ToList(), runId, OrderArchiveStore.SourceOrder);
                     // Для GTIN-2 (состав) OwnerSetGtin = gtin набора.
                     groups.Add(new IntroduceGroup(lineGoods, name, codes.Codes.ToList(),
-                        line.Role == "состав" ? g.Gtin : "", created.OrderId));
-                    Logger.Ok(line.Role == "состав"
+                        line.Role == OrderExpander.RoleComponent ? g.Gtin : "", created.OrderId));
+                    Logger.Ok(line.Role == OrderExpander.RoleComponent
                         ? $"  {name}: заказ {created.OrderId}, кодов {codes.Codes.Count} — СОСТАВ набора {g.Gtin}"
                         : $"  {name}: заказ {created.OrderId}, кодов {codes.Codes.Count}");
                     done++;
@@ -275,7 +275,7 @@ public partial class MainWindow : Window
             // ═══ Агрегирование: КМ набора сопоставляем с КМ его состава
             //     (SetAggregator.Pair) из пула КМ товаров, не являющихся наборами ═══
             Dictionary<string, List<string>> setNested = new Dictionary<string, List<string>>(StringComparer.Ordinal); // KM набора → KM его состава
-            HashSet<string> setNames = new HashSet<string>(StringComparer.Ordinal);                                      // КМ наборов
+            HashSet<string> allSetCodes = new HashSet<string>(StringComparer.Ordinal);                                      // КМ наборов
             var codesByGtin = new Dictionary<string, List<string>>(StringComparer.Ordinal);
             // The pool holds codes of non-set goods only, keyed by normalized GTIN. Goods whose
             // GTIN normalizes to empty add nothing to it.
@@ -294,7 +294,7 @@ public partial class MainWindow : Window
             foreach (var sg in setGroups)
             {
                 var setCodes = sg.SelectMany(x => x.Codes).ToList();
-                foreach (var n in setCodes) setNames.Add(n);
+                foreach (var n in setCodes) allSetCodes.Add(n);
                 foreach (var pair in SetAggregator.Pair(sg.Key, setCodes, codesByGtin))
                 {
                     setNested[pair.SetCode] = pair.Nested;
@@ -312,25 +312,25 @@ public partial class MainWindow : Window
                 // A composition group is skipped only while its own set group is still in the run:
                 // its codes are printed under each set code through setNested. If the status gate
                 // dropped the set group, the composition codes print as ordinary labels here.
-                if (grp.OwnerSetGtin.Length > 0 && setNames.Count > 0
+                if (grp.OwnerSetGtin.Length > 0 && allSetCodes.Count > 0
                     && groups.Any(x => x.OwnerSetGtin.Length == 0 && x.Goods.Gtin == grp.OwnerSetGtin)) continue;
-                string ph = (grp.Goods.WbArticle ?? "").Trim();
-                WbCard? tag = ph.Length > 0 && batchCards.TryGetValue(ph, out var fh) ? fh : null;
-                string nm = tag != null && tag.Title.Length > 0 ? tag.Title : grp.Name;
-                string cm = tag?.Color ?? "";
+                string wbArticle = (grp.Goods.WbArticle ?? "").Trim();
+                WbCard? wbCard = wbArticle.Length > 0 && batchCards.TryGetValue(wbArticle, out var foundCard) ? foundCard : null;
+                string nm = wbCard != null && wbCard.Title.Length > 0 ? wbCard.Title : grp.Name;
+                string cm = wbCard?.Color ?? "";
                 for (int k = 0; k < grp.Codes.Count; k++)
                 {
                     // The barcode text is derived from the goods GTIN alone, so it is the same for
                     // every code of the group.
                     string bc = noBarcode ? "" : LabelBarcodeFor(grp.Goods.Gtin, "");
-                    string sz = tag?.SizeFor(bc) ?? "";
-                    pdfPages?.Add(new LabelPdfService.LabelPage(grp.Codes[k], nm, (k + 1).ToString(), "", bc, ph, cm, sz, ""));
+                    string sz = wbCard?.SizeFor(bc) ?? "";
+                    pdfPages?.Add(new LabelPdfService.LabelPage(grp.Codes[k], nm, (k + 1).ToString(), "", bc, wbArticle, cm, sz, ""));
                     if (!noPrint && !printPdf)
                     {
                         int cnt = twoLabels ? 2 : 1;
                         for (int j = 0; j < cnt; j++)
-                            LabelPrintService.PrintLabel(_settings.PrinterName, grp.Codes[k], nm, (k + 1).ToString(), "", L, bc, ph, cm, sz, "");
-                        copyPages?.Add(new LabelPdfService.LabelPage(grp.Codes[k], nm, (k + 1).ToString(), "", bc, ph, cm, sz, ""));
+                            LabelPrintService.PrintLabel(_settings.PrinterName, grp.Codes[k], nm, (k + 1).ToString(), "", L, bc, wbArticle, cm, sz, "");
+                        copyPages?.Add(new LabelPdfService.LabelPage(grp.Codes[k], nm, (k + 1).ToString(), "", bc, wbArticle, cm, sz, ""));
                     }
                     _lastPrintedKiz.Add(new KizExportRow(grp.Codes[k], grp.Goods.Gtin, nm, bc, "", "",
                         DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"),
@@ -339,18 +339,18 @@ public partial class MainWindow : Window
                     if (setNested.TryGetValue(grp.Codes[k], out var comp))
                         foreach (var cc in comp)
                         {
-                            var act = CisCode.ShortCi(cc);
+                            var compShortCi = CisCode.ShortCi(cc);
                             // A code missing from compInfo gets an empty GTIN and the set's card
                             // title as its name.
-                            var (cgtin, cart) = compInfo.TryGetValue(act, out var ci2) ? ci2 : ("", nm);
-                            string cname = cart.Length > 0 ? cart : nm;
-                            pdfPages?.Add(new LabelPdfService.LabelPage(cc, cname, (k + 1).ToString(), "", "", ph, cm, "", "в привязке не участвует"));
+                            var (cgtin, compName) = compInfo.TryGetValue(compShortCi, out var compInfoEntry) ? compInfoEntry : ("", nm);
+                            string cname = compName.Length > 0 ? compName : nm;
+                            pdfPages?.Add(new LabelPdfService.LabelPage(cc, cname, (k + 1).ToString(), "", "", wbArticle, cm, "", "в привязке не участвует"));
                             if (!noPrint && !printPdf)
                             {
                                 int cnt = twoLabels ? 2 : 1;
                                 for (int j = 0; j < cnt; j++)
-                                    LabelPrintService.PrintLabel(_settings.PrinterName, cc, cname, (k + 1).ToString(), "", L, "", ph, cm, "", "в привязке не участвует");
-                                copyPages?.Add(new LabelPdfService.LabelPage(cc, cname, (k + 1).ToString(), "", "", ph, cm, "", "в привязке не участвует"));
+                                    LabelPrintService.PrintLabel(_settings.PrinterName, cc, cname, (k + 1).ToString(), "", L, "", wbArticle, cm, "", "в привязке не участвует");
+                                copyPages?.Add(new LabelPdfService.LabelPage(cc, cname, (k + 1).ToString(), "", "", wbArticle, cm, "", "в привязке не участвует"));
                             }
                             _lastPrintedKiz.Add(new KizExportRow(cc, cgtin, cname, "", "", "",
                                 DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"),
@@ -416,29 +416,29 @@ public partial class MainWindow : Window
             StageSet(2, 1);
             // Introduction receives only the groups that passed the gate. Stuck codes are never
             // sent.
-            string outcome2 = await IntroduceWithSetsAsync(groups, prodDate, t => { StageSet(2, 1, t); SetStatus("Ввод в оборот: " + t); }, ct);
-            if (outcome2 == "ACCEPTED") StageSet(2, 2, "документ принят — КМ в обороте");
-            else if (outcome2 == "SETS_SENT") StageSet(2, 2, "наборы отправлены на сборку — ЧЗ переведёт их в оборот");
-            else if (outcome2 == "SETS_UNCONFIRMED") StageSet(2, 3, "набор отправлен, но в оборот НЕ перешёл — проверьте статус кодов");
-            else if (outcome2 == "ERROR") StageSet(2, 3, "документ с ошибкой — см. журнал");
+            string introduceOutcome = await IntroduceWithSetsAsync(groups, prodDate, t => { StageSet(2, 1, t); SetStatus("Ввод в оборот: " + t); }, ct);
+            if (introduceOutcome == "ACCEPTED") StageSet(2, 2, "документ принят — КМ в обороте");
+            else if (introduceOutcome == "SETS_SENT") StageSet(2, 2, "наборы отправлены на сборку — ЧЗ переведёт их в оборот");
+            else if (introduceOutcome == "SETS_UNCONFIRMED") StageSet(2, 3, "набор отправлен, но в оборот НЕ перешёл — проверьте статус кодов");
+            else if (introduceOutcome == "ERROR") StageSet(2, 3, "документ с ошибкой — см. журнал");
             else StageSet(2, 3, "статус не подтверждён — проверьте в кабинете позже");
 
-            StageHead(outcome2 == "ACCEPTED" ? "Готово: КМ в обороте ✓"
-                : outcome2 == "SETS_SENT"    ? "Наборы отправлены на сборку — дождитесь обработки ЧЗ"
-                : outcome2 == "SETS_UNCONFIRMED" ? "Набор НЕ введён в оборот — статус кодов «Нанесён»"
+            StageHead(introduceOutcome == "ACCEPTED" ? "Готово: КМ в обороте ✓"
+                : introduceOutcome == "SETS_SENT"    ? "Наборы отправлены на сборку — дождитесь обработки ЧЗ"
+                : introduceOutcome == "SETS_UNCONFIRMED" ? "Набор НЕ введён в оборот — статус кодов «Нанесён»"
                 : "Завершено с замечаниями");
             // SETS_UNCONFIRMED, ERROR and any other outcome share the generic message here; only
             // the stage line tells them apart.
-            SetStatus(outcome2 == "ACCEPTED" ? $"Готово: {gotCodes} КМ {(noPrint ? "заказаны без печати" : "напечатаны")} и введены в оборот."
-                : outcome2 == "SETS_SENT" ? $"Готово: {gotCodes} ярлыков напечатаны; наборы отправлены на сборку."
+            SetStatus(introduceOutcome == "ACCEPTED" ? $"Готово: {gotCodes} КМ {(noPrint ? "заказаны без печати" : "напечатаны")} и введены в оборот."
+                : introduceOutcome == "SETS_SENT" ? $"Готово: {gotCodes} ярлыков напечатаны; наборы отправлены на сборку."
                 : "Цикл завершён — статус ввода смотрите в журнале.");
             // Вердикт без замечаний — только при вводе в оборот или отправке
             // наборов на сборку и успешном PDF.
-            VerdictFromOutcome((outcome2 != "ACCEPTED" && outcome2 != "SETS_SENT") || pdfFailed > 0);
+            VerdictFromOutcome((introduceOutcome != "ACCEPTED" && introduceOutcome != "SETS_SENT") || pdfFailed > 0);
 
             // На архив: чем ЗАКОНЧИЛСЯ цикл — «Введён» при принятом документе,
             // «Нанесён» при отправке наборов на сборку.
-            if (outcome2 == "ACCEPTED" || outcome2 == "SETS_SENT")
+            if (introduceOutcome == "ACCEPTED" || introduceOutcome == "SETS_SENT")
             {
                 var archByCi = new Dictionary<string, string>(StringComparer.Ordinal);
                 var ownerOf = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -451,7 +451,7 @@ public partial class MainWindow : Window
                             if (!ownerOf.ContainsKey(k)) ownerOf[k] = g.SuOrderId;
                             // ACCEPTED writes «INTRODUCED». SETS_SENT writes «APPLIED», because
                             // the service itself moves sets into circulation after assembly.
-                            archByCi[k] = outcome2 == "ACCEPTED" ? "INTRODUCED" : "APPLIED";
+                            archByCi[k] = introduceOutcome == "ACCEPTED" ? "INTRODUCED" : "APPLIED";
                         }
                 CirculationService.WriteArchiveStatusesFromZendetro(archByCi, ownerOf);
             }

@@ -1,23 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Platform;
 using Avalonia.Data;
-using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Media.Imaging;
-using Avalonia.Threading;
-using System.Collections.Concurrent;
-using System.Timers;
-using System.Text.Json;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Runtime;
-using System.IO.Compression;
-using Microsoft.Win32;
 
 namespace GalviVik
 {

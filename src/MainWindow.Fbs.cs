@@ -656,7 +656,7 @@ public partial class MainWindow : Window
             Logger.Warn($"Документы партий: без годного документа {bad} из {groups.Count} — ввод в оборот по ним "
                         + "не пройдёт; внесите документ на вкладке «Товары».");
         else if (groups.Count > 0)
-            Logger.Ok($"Документы партий: у всех есть" + (fromNk > 0 ? $" (из НК: {fromNk})." : "."));
+            Logger.Ok("Документы партий: у всех есть" + (fromNk > 0 ? $" (из НК: {fromNk})." : "."));
         UpdateFbsGroupsInfo();
         if (_fbsView == "groups")
             RefreshFbsGroupsGrid();
@@ -671,7 +671,7 @@ public partial class MainWindow : Window
         }
         int selected = _fbsGroups.Count(g => g.Selected);
         List<string> bad = _fbsGroups.Where(g => _fbsDocProblems.ContainsKey(g.Gtin)).Select(g => g.Gtin).Distinct().ToList();
-        FbsNote("groups", $"{FbsGroups.Summarize(_fbsGroups)}"
+        FbsNote("groups", FbsGroups.Summarize(_fbsGroups)
                           + (selected > 0 ? $" · отмечено партий {selected}" : "")
                           + (bad.Count > 0 ? $" · без документа {bad.Count}: {string.Join(", ", bad.Take(3))}{(bad.Count > 3 ? "…" : "")}" : "")
                           + $" · собраны в {_fbsGroupsBuiltAt:HH:mm}");

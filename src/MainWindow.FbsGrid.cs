@@ -194,9 +194,9 @@ public partial class MainWindow
         }
         // Searches shorter than 3 characters are rejected and the previous filter stays active, so
         // the grid isn't narrowed by one or two characters.
-        if (text.Length < 3)
+        if (text.Length < MinFbsFindLen)
         {
-            Logger.Warn($"Поиск FBS: нужно не меньше 3 символов (введено {text.Length}).");
+            Logger.Warn($"Поиск FBS: нужно не меньше {MinFbsFindLen} символов (введено {text.Length}).");
             return;
         }
         _fbsFilter = text;
@@ -383,7 +383,7 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> AuditSuppliesAsync(IReadOnlyList<string> supplyIds)
     {
-        string token = FbsPipeline.ResolveWbToken(_settings).Item1;
+        string token = FbsPipeline.ResolveWbToken(_settings).Token;
         if (token.Length == 0)
         {
             Logger.Warn("Сверка сборки: токен WB не задан — состав сборки не проверен.");

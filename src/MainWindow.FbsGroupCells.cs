@@ -24,7 +24,7 @@ namespace GalviVik {
                 var textBlock = new TextBlock
                 {
                     VerticalAlignment = VerticalAlignment.Center,
-                    Foreground = new ImmutableSolidColorBrush(4279900698u),
+                    Foreground = new ImmutableSolidColorBrush(CellForegroundArgb),
                     Margin = new Thickness(6, 0, 6, 0),
                     FontSize = 12
                 };

@@ -11,7 +11,7 @@ public partial class MainWindow : Window
 {
     // ================= список напечатанных единиц FBS =================
 
-    private static IBrush FbsPrintedTextBrush() => new ImmutableSolidColorBrush(Color.FromUInt32(0xFF1A1A1A));
+    private static IBrush FbsPrintedTextBrush() => new ImmutableSolidColorBrush(Color.FromUInt32(CellForegroundArgb));
 
     /// <summary>
     /// Строка напечатанной единицы товара: отметка к перепечатке и сведения о единице.

@@ -12,7 +12,7 @@ namespace GalviVik;
 public partial class MainWindow : Window
 {
     // ---- Шаблоны ячеек грида заданий ----
-    private static readonly IBrush CellForeground = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF1A1A1A));
+    private static readonly IBrush CellForeground = new ImmutableSolidColorBrush(Color.FromUInt32(CellForegroundArgb));
 
     /// <summary>
     /// Each cell gets a new TextBlock. The path is resolved against the row's DataContext at

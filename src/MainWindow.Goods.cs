@@ -171,7 +171,7 @@ public partial class MainWindow : Window
                         _settings.Goods.Add(g);
                         added++;
                     }
-                    bool docFromInfo = g.DocNumber.Length == 0;
+                    bool noDocYet = g.DocNumber.Length == 0;
                     g.IsSet = it.IsSet;
                     g.IsKit = it.IsKit;
                     if (infoBy.TryGetValue(key, out var p))
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
                         if (g.OwnerInn.Length == 0 && (p.Inn ?? "").Length > 0) g.OwnerInn = p.Inn!;
                     }
                     // Состав набора/комплекта и дату документа знает только НК.
-                    if (g.IsSet || g.IsKit || docFromInfo)
+                    if (g.IsSet || g.IsKit || noDocYet)
                     {
                         var card = await _nk.GetCardAsync(_settings, key, ct);
                         if (card != null)

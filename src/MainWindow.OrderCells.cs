@@ -1,32 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
-using Avalonia.Platform.Storage;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Layout;
-using Avalonia.Threading;
 using Avalonia.Controls.Primitives;
 using Avalonia.Markup.Xaml;
 using Avalonia.Data;
-using Avalonia.Input;
-using Avalonia.Media.Imaging;
-
-using System.Text.Json;
-using System.Text.Encodings.Web;
-using Microsoft.Win32;
-using System.Xml.Serialization;
-using SkiaSharp;
-using System.Net.Http;
-using Avalonia.Media.TextFormatting;
-using Avalonia.Controls.Shapes;
-
-using ZXing;
-using System.IO.Compression;
-using System.Runtime.Intrinsics.X86;
-using System.Net.Http.Json;
-using System.Xml.Schema;
-using Avalonia.Threading;
 
 namespace GalviVik
 {
@@ -36,7 +15,7 @@ namespace GalviVik
         /// <summary>
         /// One immutable brush is shared by every cell rather than created per cell.
         /// </summary>
-        private static readonly IBrush OrderCellForeground = new ImmutableSolidColorBrush(0xFF1A1A1A);
+        private static readonly IBrush OrderCellForeground = new ImmutableSolidColorBrush(CellForegroundArgb);
 
         // Text cell of the orders grid; the tooltip repeats a bound value when a path is given
         private static TextBlock BuildOrderCellText(string textPath, bool trimmed = true, string tipPath = null)

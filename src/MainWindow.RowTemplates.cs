@@ -12,7 +12,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// One shared immutable brush for all cells. The value is ARGB, an opaque near-black.
     /// </summary>
-    private static readonly IBrush CellTextBrush = new ImmutableSolidColorBrush(0xFF1A1A1Au);
+    private static readonly IBrush CellTextBrush = new ImmutableSolidColorBrush(CellForegroundArgb);
 
     // Строка единицы в списке перепечатки: отметка + шесть колонок данных
     private Control BuildReprintRow()

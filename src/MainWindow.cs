@@ -111,7 +111,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, string> _fbsDocProblems = new Dictionary<string, string>(StringComparer.Ordinal);
     private readonly HashSet<string> _groupsExpandHooked = new HashSet<string>();
     private readonly HashSet<string> _printedExpandHooked = new HashSet<string>();
-    private string _fbsMsg = "Готово к работе";
+    private string _fbsMsg = FbsMsgIdle;
 
     /// <summary>
     /// Ordinal sets: codes count as the same only when they match character for character.
@@ -325,7 +325,7 @@ public partial class MainWindow : Window
         };
 
         // === Список заказа ===
-        ((ItemsControl)Cmb("CmbGGoodsDocType")).ItemsSource = DocTypes;
+        Cmb("CmbGGoodsDocType").ItemsSource = DocTypes;
 
 
         Btn("BtnApplyFav").Click += delegate
@@ -590,7 +590,7 @@ public partial class MainWindow : Window
                         if (row.DataContext is GoodsItem item)
                         {
                             // Выбор строки при клике в любое её место.
-                            Dg("OrderGrid").SelectedItem = (object)item;
+                            Dg("OrderGrid").SelectedItem = item;
                         }
                         break;
                     }
@@ -622,8 +622,7 @@ public partial class MainWindow : Window
         // Фокус в поле количества → выделить весь текст.
         Dg("OrderGrid").AddHandler(Avalonia.Input.InputElement.GotFocusEvent, delegate (object? _, Avalonia.Input.GotFocusEventArgs e)
         {
-            object? o = e.Source;
-            if (!(o is TextBox tb) || !tb.Classes.Contains("cellNum"))
+            if (!(e.Source is TextBox tb) || !tb.Classes.Contains("cellNum"))
             {
                 return;
             }
@@ -671,11 +670,10 @@ public partial class MainWindow : Window
                 CrashLog.Write("GoodsSelectionChanged", ex);
             }
         };
-        EventHandler<RoutedEventArgs> routedHandler = delegate
+        Btn("BtnClearLog2").Click += delegate
         {
             SetLog("");
         };
-        Btn("BtnClearLog2").Click += routedHandler;
         // The three ForceMaximized blocks run in this order: window mode is disabled, then the
         // maximized size is hooked to the work area, and only then is the window maximized and
         // resizing turned off.

@@ -42,15 +42,13 @@ public partial class JsonContext : JsonSerializerContext {
 		JsonContext typedContext = (JsonContext)context;
 		JsonSerializerOptions options = context.Options;
 		JsonPropertyInfo[] jsonPropertyInfoArray = new JsonPropertyInfo[4];
-		JsonTypeInfo<double?> jsonTypeInfo1 = typedContext.NullableDouble!;
-		JsonTypeInfo<double?> jsonTypeInfo2 = jsonTypeInfo1;
 		
 		var balancePropInfo = new JsonPropertyInfoValues<double?> {
 			IsProperty = true,
 			IsPublic = true,
 			IsVirtual = false,
 			DeclaringType = typeof(BalanceItem),
-			PropertyTypeInfo = jsonTypeInfo2,
+			PropertyTypeInfo = typedContext.NullableDouble,
 			Converter = null,
 			Getter = static (object obj) => ((BalanceItem)obj).Balance,
 			Setter = static (object obj, double? value) => ((BalanceItem)obj).Balance = value!,
@@ -65,15 +63,13 @@ public partial class JsonContext : JsonSerializerContext {
 		jsonPropertyInfoArray[0] = JsonMetadataServices.CreatePropertyInfo<double?>(
 			options, balancePropInfo);
 			
-		JsonTypeInfo<long?> jsonTypeInfo3 = typedContext.NullableInt64!;
-		JsonTypeInfo<long?> jsonTypeInfo4 = jsonTypeInfo3;
 		
 		var contractIdPropInfo = new JsonPropertyInfoValues<long?> {
 			IsProperty = true,
 			IsPublic = true,
 			IsVirtual = false,
 			DeclaringType = typeof(BalanceItem),
-			PropertyTypeInfo = jsonTypeInfo4,
+			PropertyTypeInfo = typedContext.NullableInt64,
 			Converter = null,
 			Getter = static (object obj) => ((BalanceItem)obj).ContractId,
 			Setter = static (object obj, long? value) => ((BalanceItem)obj).ContractId = value!,
@@ -88,15 +84,13 @@ public partial class JsonContext : JsonSerializerContext {
 		jsonPropertyInfoArray[1] = JsonMetadataServices.CreatePropertyInfo<long?>(
 			options, contractIdPropInfo);
 			
-		JsonTypeInfo<long?> jsonTypeInfo5 = typedContext.NullableInt64!;
-		JsonTypeInfo<long?> jsonTypeInfo6 = jsonTypeInfo5;
 		
 		var organisationIdPropInfo = new JsonPropertyInfoValues<long?> {
 			IsProperty = true,
 			IsPublic = true,
 			IsVirtual = false,
 			DeclaringType = typeof(BalanceItem),
-			PropertyTypeInfo = jsonTypeInfo6,
+			PropertyTypeInfo = typedContext.NullableInt64,
 			Converter = null,
 			Getter = static (object obj) => ((BalanceItem)obj).OrganisationId,
 			Setter = static (object obj, long? value) => ((BalanceItem)obj).OrganisationId = value!,
@@ -111,15 +105,13 @@ public partial class JsonContext : JsonSerializerContext {
 		jsonPropertyInfoArray[2] = JsonMetadataServices.CreatePropertyInfo<long?>(
 			options, organisationIdPropInfo);
 			
-		JsonTypeInfo<int?> jsonTypeInfo7 = typedContext.NullableInt32!;
-		JsonTypeInfo<int?> jsonTypeInfo8 = jsonTypeInfo7;
 		
 		var productGroupIdPropInfo = new JsonPropertyInfoValues<int?> {
 			IsProperty = true,
 			IsPublic = true,
 			IsVirtual = false,
 			DeclaringType = typeof(BalanceItem),
-			PropertyTypeInfo = jsonTypeInfo8,
+			PropertyTypeInfo = typedContext.NullableInt32,
 			Converter = null,
 			Getter = static (object obj) => ((BalanceItem)obj).ProductGroupId,
 			Setter = static (object obj, int? value) => ((BalanceItem)obj).ProductGroupId = value!,

@@ -19,7 +19,7 @@ public partial class JsonContext : JsonSerializerContext
 	{
 		// The cast assumes the metadata is requested through a JsonContext instance. Any other
 		// context type throws InvalidCastException.
-		JsonContext typedContext = ((JsonContext)(object)context);
+		JsonContext typedContext = (JsonContext)context;
 		JsonSerializerOptions _ = context.Options;
 
 		JsonPropertyInfoValues<string> info0 = new JsonPropertyInfoValues<string>
@@ -66,7 +66,7 @@ public partial class JsonContext : JsonSerializerContext
 	/// </summary>
 	private static JsonPropertyInfo[] OrderStatusItemPropInit(JsonSerializerContext context)
 	{
-		JsonContext typedContext = ((JsonContext)(object)context);
+		JsonContext typedContext = (JsonContext)context;
 		JsonSerializerOptions _ = context.Options;
 
 		JsonPropertyInfoValues<string> info0 = new JsonPropertyInfoValues<string>

@@ -2,9 +2,6 @@ using System.Text.Json.Serialization;
 using System.Collections.Generic;
 using System;
 using System.Text.Json;
-using System.Text.Encodings.Web;
-using Avalonia.Controls;
-using GalviVik.Api;
 
 namespace GalviVik.Api
 {

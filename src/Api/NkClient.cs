@@ -48,7 +48,7 @@ namespace GalviVik.Api
             // Each attempt builds a new request and new content, because an HttpRequestMessage
             // can't be sent twice. It reads the token again, so a token dropped after a 401 is
             // fetched anew.
-            async Task<HttpResponseMessage> take()
+            async Task<HttpResponseMessage> SendOnceAsync()
             {
                 var token = await _auth.GetTokenAsync(s, ct);
                 var req = new HttpRequestMessage(method, url);
@@ -63,12 +63,12 @@ namespace GalviVik.Api
             // и повторить один раз.
             if (_sentOnce)
             {
-                try { await Task.Delay(RequestGapMs, ct); } catch (OperationCanceledException) { throw; }
+                await Task.Delay(RequestGapMs, ct);
             }
             // The flag is set before the first send, so a failed first call still makes later
             // calls wait.
             _sentOnce = true;
-            var resp = await take();
+            var resp = await SendOnceAsync();
             if (resp.StatusCode == HttpStatusCode.Unauthorized)
             {
                 Logger.Warn("НК: 401 — токен недействителен, переполучаем и повторяем запрос.");
@@ -76,7 +76,7 @@ namespace GalviVik.Api
                 // the pool.
                 resp.Dispose();
                 _auth.InvalidateToken();
-                resp = await take();
+                resp = await SendOnceAsync();
             }
             // 429 — ждём (Retry-After или 2·попытка секунд) и повторяем.
             for (var attempt = 1; attempt <= MaxRateLimitRetries
@@ -91,7 +91,7 @@ namespace GalviVik.Api
                 // Cancellation during the wait throws, and by then the previous response has
                 // already been disposed.
                 await Task.Delay(TimeSpan.FromSeconds(wait), ct);
-                resp = await take();
+                resp = await SendOnceAsync();
             }
             // After the last retry the 429 is logged and still returned, and the caller counts it
             // as a failure.

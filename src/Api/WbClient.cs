@@ -81,11 +81,11 @@ public static class WbClient
             {
                 // The gate instance picks which timestamp applies; any gate not listed falls
                 // through to the market timestamp.
-                var wait = gate == GateAnalytics ? _lastAnalytics : gate == GateContent ? _lastContent
+                var lastCallAt = gate == GateAnalytics ? _lastAnalytics : gate == GateContent ? _lastContent
                     : gate == GateCommon ? _lastCommon : _lastMarket;
                 // Remaining spacing: with a 0.35 s interval and a previous call 0.10 s ago, pause
                 // is 0.25 s and the delay is 250 ms. An interval of 0 never waits.
-                var pause = intervalSec - (DateTime.UtcNow - wait).TotalSeconds;
+                var pause = intervalSec - (DateTime.UtcNow - lastCallAt).TotalSeconds;
                 if (pause > 0) await Task.Delay((int)Math.Ceiling(pause * 1000), ct);
 
                 using var req = new HttpRequestMessage(method, url);

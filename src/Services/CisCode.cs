@@ -62,7 +62,7 @@ public static class CisCode
     /// кроме табуляции и перевода строки.
     /// </summary>
     private static bool IsSeparator(char c)
-        => c == '\u001D' || c > '~' || (c < ' ' && c != '\t' && c != '\n' && c != '\r');
+        => c == Gs || c > '~' || (c < ' ' && c != '\t' && c != '\n' && c != '\r');
 
     private static int FirstSeparator(string s)
     {

@@ -137,34 +137,34 @@ public sealed partial class ComDispatch : IDisposable
         switch (value)
         {
             case null:
-                v.vt = 0;                      // VT_EMPTY
+                v.vt = VT_EMPTY;
                 break;
             case string s:
-                v.vt = 8;                      // VT_BSTR
+                v.vt = VT_BSTR;
                 // The BSTR is allocated here; whoever passes this VARIANT must free it after the
                 // call.
                 v.p = Marshal.StringToBSTR(s);
                 break;
             case bool b:
-                v.vt = 11;                     // VT_BOOL  — true = -1
+                v.vt = VT_BOOL;                // true = -1
                 // COM VARIANT_TRUE is -1 (all bits set), not 1; servers may test for exactly -1.
                 v.bval = (short)(b ? -1 : 0);
                 break;
             case int i:
-                v.vt = 3;                      // VT_I4
+                v.vt = VT_I4;
                 v.i4 = i;
                 break;
             case double d:
-                v.vt = 5;                      // VT_R8
+                v.vt = VT_R8;
                 v.r8 = d;
                 break;
             case DateTime dt:
-                v.vt = 7;                      // VT_DATE
+                v.vt = VT_DATE;
                 // VT_DATE is an OLE Automation date, a double of days since 30 December 1899.
                 v.r8 = dt.ToOADate();
                 break;
             case ComDispatch c:
-                v.vt = 9;                      // VT_DISPATCH
+                v.vt = VT_DISPATCH;
                 // The pointer is shared without AddRef, so the ComDispatch passed in must stay
                 // alive until the call returns.
                 v.p = c._pdisp;
@@ -177,15 +177,15 @@ public sealed partial class ComDispatch : IDisposable
 
     private static object? FromVariant(ref VARIANT v) => v.vt switch
     {
-        0 or 1 /* EMPTY/NULL */ => null,
-        8 /* BSTR */           => v.p == IntPtr.Zero ? "" : TakeBstr(v.p),
-        11 /* BOOL */          => v.bval != 0,
-        2 /* I2 */             => (int)v.bval,
-        3 /* I4 */             => v.i4,
-        5 /* R8 */             => v.r8,
-        7 /* DATE */           => DateTime.FromOADate(v.r8),
-        9 /* DISPATCH */       => v.p == IntPtr.Zero ? null : new ComDispatch(v.p),
-        _                      => null,
+        VT_EMPTY or VT_NULL     => null,
+        VT_BSTR                 => v.p == IntPtr.Zero ? "" : TakeBstr(v.p),
+        VT_BOOL                 => v.bval != 0,
+        VT_I2                   => (int)v.bval,
+        VT_I4                   => v.i4,
+        VT_R8                   => v.r8,
+        VT_DATE                 => DateTime.FromOADate(v.r8),
+        VT_DISPATCH             => v.p == IntPtr.Zero ? null : new ComDispatch(v.p),
+        _                       => null,
     };
 
     /// <summary>A BSTR returned in a result VARIANT belongs to the caller: it is copied, then freed.</summary>

@@ -53,9 +53,8 @@ public static class FbsSupplyAudit
 			// never reported twice.
 			foreach (long key in ourList.Where(wbSet.Contains))
 			{
-				// The literal must match AssemblyStatus; an order with no status entry also counts
-				// as not on assembly.
-				if (!statuses.TryGetValue(key, out (string, string) st) || !string.Equals(st.Item1, "confirm", StringComparison.Ordinal))
+				// An order with no status entry also counts as not on assembly.
+				if (!statuses.TryGetValue(key, out var st) || !string.Equals(st.supplierStatus, AssemblyStatus, StringComparison.Ordinal))
 				{
 					notOnAssembly.Add(key);
 				}

@@ -275,11 +275,11 @@ public static class GtinPairStore
                 var createdAt = r2.IsDBNull(4) ? "" : r2.GetString(4);
                 // GTIN берётся из КИЗа; строки без годного ШК или GTIN пропускаются.
                 if (string.IsNullOrEmpty(sku) || !BarcodeGtin.LabelCodeOk(sku)) continue;
-                var idruk = BarcodeGtin.GtinFromKiz(kiz);
+                var kizGtin = BarcodeGtin.GtinFromKiz(kiz);
                 // Rows whose KIZ yields no GTIN are skipped.
-                if (idruk == null) continue;
+                if (kizGtin == null) continue;
 
-                var key = (sku, idruk);
+                var key = (sku, kizGtin);
                 if (!pairs.TryGetValue(key, out var acc))
                     acc = (new HashSet<string>(StringComparer.Ordinal), "", 0L, "");
                 // The set counts each KIZ once. Three rows with the same KIZ give a UniqueKiz of

@@ -18,11 +18,11 @@ public static class LabelPdfService
     {
         var gtin = CisCode.Gtin(code);
         var g = s.Goods.FirstOrDefault(x => SetDocResolver.Normalize(x.Gtin) == gtin);
-        string ph = (g?.WbArticle ?? "").Trim();
-        WbCard? card = ph.Length > 0 && cards.TryGetValue(ph, out var c) ? c : null;
+        string wbArticle = (g?.WbArticle ?? "").Trim();
+        WbCard? card = wbArticle.Length > 0 && cards.TryGetValue(wbArticle, out var c) ? c : null;
         string nm = card != null && card.Title.Length > 0 ? card.Title : g != null && g.Name.Length > 0 ? g.Name : gtin;
         string bc = BarcodeFor(s, g?.Gtin ?? gtin, "");
-        return new LabelPage(code, nm, index.ToString(), "", bc, ph, card?.Color ?? "", card?.SizeFor(bc) ?? "", "");
+        return new LabelPage(code, nm, index.ToString(), "", bc, wbArticle, card?.Color ?? "", card?.SizeFor(bc) ?? "", "");
     }
 
     /// <summary>Штрихкод ярлыка: GTIN (если так задано в настройках), иначе выбранный штрихкод товара, иначе fallback.</summary>

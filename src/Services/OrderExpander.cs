@@ -54,7 +54,7 @@ public static class OrderExpander
         // A null item or a non-positive quantity gives an empty order.
         if (g == null || qty <= 0) return lines;
         var type = CisType.For(g);
-        var unitLabel = type == "SET" ? "набор" : type == "BUNDLE" ? "комплект" : "единица";
+        var unitLabel = type == CisType.Set ? "набор" : type == CisType.Bundle ? "комплект" : "единица";
         lines.Add(new OrderLine(g.Gtin, qty, type, unitLabel, ""));
         // Non-sets and sets without a composition yield only the single line for the goods item.
         if (!g.IsSet || !g.HasSetComposition) return lines;
@@ -66,7 +66,7 @@ public static class OrderExpander
             if (code == own) continue;
             // For example, 3 sets with "2002513×6" need 18 of that code.
             var need = qty * per;
-            lines.Add(new OrderLine(code, need, "UNIT", RoleComponent, $"набор {g.Gtin} ×{qty} → {code} ×{need}"));
+            lines.Add(new OrderLine(code, need, CisType.Unit, RoleComponent, $"набор {g.Gtin} ×{qty} → {code} ×{need}"));
         }
         return lines;
     }
