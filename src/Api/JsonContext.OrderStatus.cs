@@ -20,7 +20,7 @@ public partial class JsonContext : JsonSerializerContext
 		// The cast assumes the metadata is requested through a JsonContext instance. Any other
 		// context type throws InvalidCastException.
 		JsonContext typedContext = (JsonContext)context;
-		JsonSerializerOptions _ = context.Options;
+		JsonSerializerOptions options = context.Options;
 
 		JsonPropertyInfoValues<string> info0 = new JsonPropertyInfoValues<string>
 		{
@@ -54,9 +54,9 @@ public partial class JsonContext : JsonSerializerContext
 		// Each info block becomes one JsonPropertyInfo. A property added to OrderResponse is not
 		// read unless a matching block is added here and in the serialize handler.
 		return new JsonPropertyInfo[] {
-			JsonMetadataServices.CreatePropertyInfo(_, info0),
-			JsonMetadataServices.CreatePropertyInfo(_, info1),
-			JsonMetadataServices.CreatePropertyInfo(_, info2)
+			JsonMetadataServices.CreatePropertyInfo(options, info0),
+			JsonMetadataServices.CreatePropertyInfo(options, info1),
+			JsonMetadataServices.CreatePropertyInfo(options, info2)
 		};
 	}
 
@@ -67,7 +67,7 @@ public partial class JsonContext : JsonSerializerContext
 	private static JsonPropertyInfo[] OrderStatusItemPropInit(JsonSerializerContext context)
 	{
 		JsonContext typedContext = (JsonContext)context;
-		JsonSerializerOptions _ = context.Options;
+		JsonSerializerOptions options = context.Options;
 
 		JsonPropertyInfoValues<string> info0 = new JsonPropertyInfoValues<string>
 		{
@@ -167,16 +167,16 @@ public partial class JsonContext : JsonSerializerContext
 		// OrderStatusItemSerializeHandler. A field present in one list and not the other is read
 		// but not written, or the other way round.
 		return new JsonPropertyInfo[] {
-			JsonMetadataServices.CreatePropertyInfo(_, info0),
-			JsonMetadataServices.CreatePropertyInfo(_, info1),
-			JsonMetadataServices.CreatePropertyInfo(_, info2),
-			JsonMetadataServices.CreatePropertyInfo(_, info3),
-			JsonMetadataServices.CreatePropertyInfo(_, info4),
-			JsonMetadataServices.CreatePropertyInfo(_, info5),
-			JsonMetadataServices.CreatePropertyInfo(_, info6),
-			JsonMetadataServices.CreatePropertyInfo(_, info7),
-			JsonMetadataServices.CreatePropertyInfo(_, info8),
-			JsonMetadataServices.CreatePropertyInfo(_, info9)
+			JsonMetadataServices.CreatePropertyInfo(options, info0),
+			JsonMetadataServices.CreatePropertyInfo(options, info1),
+			JsonMetadataServices.CreatePropertyInfo(options, info2),
+			JsonMetadataServices.CreatePropertyInfo(options, info3),
+			JsonMetadataServices.CreatePropertyInfo(options, info4),
+			JsonMetadataServices.CreatePropertyInfo(options, info5),
+			JsonMetadataServices.CreatePropertyInfo(options, info6),
+			JsonMetadataServices.CreatePropertyInfo(options, info7),
+			JsonMetadataServices.CreatePropertyInfo(options, info8),
+			JsonMetadataServices.CreatePropertyInfo(options, info9)
 		};
 	}
 
